@@ -1,0 +1,12 @@
+using Kasse.Core.Vorgaenge;
+
+namespace Kasse.Core.Abschluss;
+/// <summary>
+/// The kinds of evaluation reports; the last group applies to gastronomy use.
+/// </summary>
+public enum AuswertungArt
+{
+    Artikel, Warengruppen, Kassierer, Stunden, Wochentage, Tage, Zahlarten, Kunden, Barbewegungen,
+    // Gastro-Auswertungen
+    Tische, Kellner, Gaeste, Wochen, Monate
+}

@@ -1,0 +1,6 @@
+namespace Kasse.Core.EBon;
+
+/// <summary>
+/// Outcome of sending an electronic receipt.
+/// </summary>
+public enum EBonErgebnis { Uebertragen, Warteschlange, Abgelehnt }
