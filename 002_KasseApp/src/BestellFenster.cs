@@ -1,7 +1,5 @@
 using System.Text;
-using Kasse.Core.Sortiment;
 using Kasse.Core.Stammdaten;
-using Kasse.Core.Zeit;
 using System.Windows;
 
 namespace Kasse.App;

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using Kasse.Core.Drucker;
 using Kasse.Core.Stammdaten;
 using Kasse.Core.Verkauf;
 using Kasse.Core.Vorgaenge;

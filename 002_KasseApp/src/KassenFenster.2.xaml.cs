@@ -1,15 +1,9 @@
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
-using Kasse.Core.Portal;
 using System.Windows.Media;
 using System.Windows.Input;
 using System.Windows.Media.Imaging;
-using Kasse.Core.Bondruck;
-using Kasse.Core.Gutscheine;
-using Kasse.Core.Kasse;
-using Kasse.Core.Protokoll;
-using Kasse.Core.Recht;
 using Kasse.Core.Stammdaten;
 using Kasse.Core.Vorgaenge;
 using Kasse.Core.Verkauf;

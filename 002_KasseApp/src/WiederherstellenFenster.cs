@@ -4,7 +4,6 @@ using System.Net.Http;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
-using Kasse.Core.Infrastruktur;
 using Kasse.Core.Sicherung;
 
 namespace Kasse.App;

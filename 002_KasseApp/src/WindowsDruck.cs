@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Printing;
 using Kasse.Core.Beleg;
-using Kasse.Core.Infrastruktur;
 
 namespace Kasse.App;
 

@@ -186,4 +186,7 @@ public sealed partial class KassenabschlussService
             bonnummern.Count > 0 ? bonnummern.Max() : vorigeBisBonNr,
             SoftwareInfo.Version);
     }
+
+    /// <summary>Nachstorno: der Vorgang verweist auf den stornierten Ursprungsbeleg.</summary>
+    private static bool IstSonderfall(Vorgang v) => v.ReferenzVorgangId is not null;
 }

@@ -21,9 +21,9 @@ public sealed record BelegEinstellungen
     public string DruckerName { get; init; } = "";
 
     /// <summary>
-    /// Defaults to printing through the Windows driver.
+    /// Defaults to printing every receipt.
     /// </summary>
-    public DruckModus Modus { get; init; } = DruckModus.WindowsTreiber;
+    public DruckModus Modus { get; init; } = DruckModus.Immer;
 
     /// <summary>Kassenschublade bei Barzahlung öffnen.</summary>
     public bool SchubladeBeiBar { get; init; } = true;

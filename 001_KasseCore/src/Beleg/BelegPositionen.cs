@@ -26,7 +26,7 @@ public static class BelegPositionen
         // Positions that a visible return with positive quantity refers to by number; these must
         // stay separate lines so the reference remains identifiable.
         var formBezug = alleSichtbaren
-            .Where(p => p.GvTyp == GvTyp.Ruecknahme && p.Menge > 0 && p.BezugPosNr is not null)
+            .Where(p => p.GvTyp == GvTyp.Rabatt && p.Menge > 0 && p.BezugPosNr is not null)
             .Select(p => p.BezugPosNr!.Value).ToHashSet();
         var belegt = new List<BelegPosition>();
         // Maps each merge key to the index of its line in the result, so merged lines keep the

@@ -126,14 +126,14 @@ public static class BestellBuchung
         // dictionary order.
         var bruch = gewichte.OrderBy(g => g.Key)
             .Select(g => (g.Key, Wert: (decimal)betrag * g.Value / gesamt)).ToList();
-        var ergebnis = bruch.Select(t => (t.Key, Cent: (long)Math.Floor(t.Wert), Rest: t.Wert - Math.Floor(t.Wert))).ToList();
+        var ergebnis = bruch.Select(t => (t.Key, Cent: (long)Math.Floor(t.Wert), Bruchteil: t.Wert - Math.Floor(t.Wert))).ToList();
         var rest = betrag - ergebnis.Sum(e => e.Cent);
         // Leftover cents go to the shares with the largest fractional parts. Because this sort is
         // stable, ties go to the earlier tax category. The floors lose less than one cent per
         // share, so the remainder is always smaller than the number of shares. Example: 100 cents
         // over three equal weights gives 33.33 each, which floors to 33 each, and the one
         // remaining cent goes to the first category.
-        foreach (var i in Enumerable.Range(0, ergebnis.Count).OrderByDescending(i => ergebnis[i].Rest).Take((int)rest))
+        foreach (var i in Enumerable.Range(0, ergebnis.Count).OrderByDescending(i => ergebnis[i].Bruchteil).Take((int)rest))
             ergebnis[i] = (ergebnis[i].Key, ergebnis[i].Cent + 1, 0m);
         // Zero shares are dropped so no booking line of 0 cents is created.
         return ergebnis.Where(e => e.Cent != 0).Select(e => (e.Key, e.Cent)).ToList();

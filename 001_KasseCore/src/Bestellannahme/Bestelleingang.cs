@@ -278,7 +278,7 @@ public sealed class Bestelleingang
         {
             // Ein begonnener Vorgang ohne Zahlung wird abgebrochen; stand schon Geld auf ihm,
             // bleibt er zum Prüfen stehen.
-            if (vorgang.Status == VorgangsStatus.Offen && vorgang.Zahlungen.Count == 0)
+            if (vorgang.Status == VorgangStatus.Offen && vorgang.Zahlungen.Count == 0)
             {
                 try { await _vorgaenge.Abbrechen(vorgang, "Online-Bestellung konnte nicht gebucht werden", ct); }
                 catch (InvalidOperationException) { }

@@ -2,21 +2,6 @@ using System.Text.Json.Serialization;
 
 namespace Kasse.Core.Bestellannahme;
 
-/// <summary>Wo eine Online-Bestellung in der Kasse steht.</summary>
-public enum EingangsStatus
-{
-    /// <summary>Angekommen, noch nicht bearbeitet.</summary>
-    Neu,
-    /// <summary>Als Buchung in die Kasse genommen (Vorgang angelegt).</summary>
-    Angenommen,
-    /// <summary>Weder übernommen noch gedruckt — Menschenhand nötig.</summary>
-    Fehler,
-    /// <summary>Ausgesiebt: doppelt, veraltet, vom Händler abgelehnt — wird gar nicht erst gedruckt.</summary>
-    Abgelehnt,
-    /// <summary>Übernommen; der Bon wurde bewusst nicht gedruckt (An die Küche).</summary>
-    KuecheOhneBon,
-}
-
 /// <summary>
 /// Eine von einem <c>Bestellsystem</c> bezahlte Online-Bestellung, vor dem Anlegen als Vorgang.
 /// Die Kasse rechnet sie in eine Buchung um (<see cref="BestellBuchung"/>).
@@ -35,7 +20,7 @@ public sealed record EingegangeneBestellung
     public EingangsStatus Status { get; init; }
     /// <summary>Warum sie nicht (allein von der Kasse) verarbeitet wurde, sonst leer.</summary>
     public string? Hinweis { get; init; }
-    /// <summary>Der angelegte Vorgang, sobald <see cref="EingangsStatus.Angenommen"/>.</summary>
+    /// <summary>Der angelegte Vorgang, sobald <see cref="EingangsStatus.Gebucht"/>.</summary>
     public Guid? VorgangId { get; init; }
     /// <summary>Die Bonnummer, unter der sie gedruckt/aufs Display gelegt wurde.</summary>
     public long? BonNr { get; init; }

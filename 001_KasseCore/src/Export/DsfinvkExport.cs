@@ -121,7 +121,7 @@ public static class DsfinvkExport
 
     static string BonTyp(Vorgang v)
         => v.Training ? "AVTraining"
-          : v.Status == VorgangStatus.Abgebrochen && v.Belegtyp == Belegtyp.Kassenbeleg
+          : v.Status == VorgangStatus.Abgebrochen && v.Belegtyp == Belegtyp.Beleg
             ? "AVBelegabbruch"
             : v.Belegtyp.ToString();
 

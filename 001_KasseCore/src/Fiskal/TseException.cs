@@ -14,6 +14,8 @@ public sealed class TseNichtErreichbarException : Exception
 /// <summary>Die angefragte Transaktion ist der TSE unbekannt.</summary>
 public sealed partial class TseTransaktionUnbekanntException : Exception
 {
+    public TseTransaktionUnbekanntException(Guid clientTxId)
+        : base($"Die TSE kennt die Transaktion {clientTxId} nicht.") => ClientTxId = clientTxId;
     public Guid ClientTxId { get; }
 }
 

@@ -23,7 +23,7 @@ public static class Kuechenbon
             new(DruckArt.Normal, new string('-', feld)),
         ];
         // Der Text in der gespeicherten Druckgröße: normal oder doppelt groß.
-        var art = d.GrosseSchrift ? DruckArt.DoppeltGross : DruckArt.Normal;
+        var art = d.GrosseSchrift ? DruckArt.Gross : DruckArt.Normal;
         // Umbruch an der gewählten Zeichenbreite, je Zeile an der Breite der Druckart.
         var breite = Math.Clamp(d.Zeichen, 24, 64) / (d.GrosseSchrift ? 2 : 1);
         foreach (var zeile in text.Split('\n'))

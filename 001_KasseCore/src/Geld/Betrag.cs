@@ -12,11 +12,11 @@ public static class Betrag
     => (long)Math.Round(wertInCent, 0, MidpointRounding.AwayFromZero);
 
   /// <summary>Betrag mit Dezimalpunkt und zwei Stellen, keine Tausendertrenner.</summary>
-  public static string AlsDezimalPunkt(long cent)
+  public static string AlsDezimalPunkt(this long cent)
     => (cent / 100m).ToString("0.00", CultureInfo.InvariantCulture);
 
   /// <summary>Geldbeträge mit zwei Stellen für den Bildschirm: Komma, Tausendertrenner.</summary>
-  public static string AlsAnzeige(long cent)
+  public static string AlsAnzeige(this long cent)
     => (cent / 100m).ToString("#,##0.00", CultureInfo.GetCultureInfo("de-DE"));
 
   /// <summary>Positionssumme: Menge mal Einzelpreis in Cent, auf ganze Cent gerundet. Die Menge darf

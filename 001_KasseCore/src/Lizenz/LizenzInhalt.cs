@@ -101,7 +101,7 @@ public static class LizenzRegeln
         // The warning band runs from more than 45 days up to 60 days, and selling stays allowed in
         // it. For example, a lueck of 50 days gives ceil(60 − 50) = 10 days shown.
         if (lueck > HinweisAb)
-            return new(LizenzStatus.HinweisAusstehend, true,
+            return new(LizenzStatus.PruefungBaldNoetig, true,
                 $"Bitte die Kasse in den nächsten {Math.Ceiling((Karenz - lueck).TotalDays):0} Tagen einmal mit dem Internet verbinden (Lizenzprüfung).", l);
         return new(LizenzStatus.Gueltig, true, "Lizenziert für " + l.Inhaber + ".", l);
     }

@@ -133,8 +133,8 @@ public sealed record ArtikelStamm
     /// <summary>Erzeugt den leichtgewichtigen Vorgangs-Artikel für die Kasse.</summary>
     public Artikel FuerKasse() => new(
         Nummer: Nummer,
-        Bezeichnung: Bezeichnung,
-        PreisBruttoCent: VkBruttoCent,
+        Bontext: Bezeichnung,
+        VkBruttoCent: VkBruttoCent,
         Steuerkategorie: Steuerkategorie,
         Einheit: Einheit,
         GvTyp: GvTyp.Umsatz,

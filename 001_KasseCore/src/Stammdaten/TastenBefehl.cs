@@ -5,29 +5,6 @@ using System.Linq;
 namespace Kasse.Core.Stammdaten;
 
 /// <summary>
-/// Tastenbefehle (erweiterbar, Art. 25.8.23). Die DB-Spalte akzept_func ist
-/// VARCHAR(255) und kann auch mehrere Befehle enthalten, z. B.
-/// "STORNO:EINNAHME:WARENGUTSCHEINEINL" (Kap. 3.6).
-/// </summary>
-public enum BefehlArt
-{
-    /// <summary>Oberste Tastenbefehle (Kap. 4), z. B. STORNO</summary>
-    Funktion,
-    /// <summary>PAD0…PAD999 – virtuelle Ebene aufrufen (Art. 25.8.7)</summary>
-    Seite,
-    /// <summary>Suche im Artikelstamm: Wort = ARTBEZ/ARTNR/ARTGRP</summary>
-    Suche,
-    /// <summary>M:… – Tastenfeld-Makro, Einzelbefehle durch ';' getrennt</summary>
-    Makro,
-    /// <summary>EBENEVOR – Tastenfeld eine Seite weiter</summary>
-    EbeneVor,
-    /// <summary>EBENEZURÜCK – Tastenfeld eine Seite zurück</summary>
-    EbeneZurueck,
-    /// <summary>Noch nicht unterstützter Befehl</summary>
-    Unbekannt,
-}
-
-/// <summary>
 /// Art is the kind of command, Wort its normalized keyword, Seite the PAD target, Wert the text
 /// after '=' or ':', Liste the single steps of a macro.
 /// </summary>

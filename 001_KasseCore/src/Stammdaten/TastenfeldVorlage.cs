@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace Kasse.Core.Stammdaten;
 
-/// <summary>Sortierung innerhalb einer automatisch belegten Warengruppe</summary>
-public enum Sortierung { Bezeichnung, Artikelnummer, Preis }
-
 /// <summary>
 /// Erzeugt aus den Warengruppen (Art. 25.8.22/25.8.6) und Artikeln (Kap. 27)
 /// ein Tastenfeld im Sinne der virtuellen Ebenen (Art. 25.8.7): die Warengruppen

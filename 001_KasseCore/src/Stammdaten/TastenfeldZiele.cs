@@ -51,8 +51,8 @@ namespace Kasse.Core.Stammdaten
             var t2 = Hole(seite, b);
             Loeschen(seite, a);
             Loeschen(seite, b);
-            if (t1 is not null) Tasten.Add(t1.Value with { Index = b });
-            if (t2 is not null) Tasten.Add(t2.Value with { Index = a });
+            if (t1 is not null) Tasten.Add(t1 with { Index = b });
+            if (t2 is not null) Tasten.Add(t2 with { Index = a });
         }
 
         /// <summary>
@@ -244,8 +244,8 @@ namespace Kasse.Core.Stammdaten
             var andere = Gruppe(ziel);
             GruppeLoeschen(position);
             GruppeLoeschen(ziel);
-            if (eine is not null) Gruppen.Add(eine.Value with { Position = ziel });
-            if (andere is not null) Gruppen.Add(andere.Value with { Position = position });
+            if (eine is not null) Gruppen.Add(eine with { Position = ziel });
+            if (andere is not null) Gruppen.Add(andere with { Position = position });
             return ziel;
         }
 

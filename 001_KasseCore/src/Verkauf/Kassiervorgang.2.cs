@@ -21,13 +21,13 @@ public sealed partial class Kassiervorgang
         var bon = Aktuell ?? throw new InvalidOperationException("Kein offener Bon.");
         var zeile = SichtbarePositionen(bon).SingleOrDefault(p => p.PosNr == posNr)
                     ?? throw new InvalidOperationException("Zeile nicht gefunden.");
-        if (zeile.GvTyp != GvTyp.Artikelverkauf || zeile.BruttoCent <= 0)
+        if (zeile.GvTyp != GvTyp.Umsatz || zeile.BruttoCent <= 0)
             throw new InvalidOperationException("Rabatt gibt es nur auf verkaufte Artikel.");
         if (!zeile.Rabattfaehig)
             throw new InvalidOperationException($"„{zeile.Text}“ ist nicht rabattfähig.");
         // Rabatt + Zusatz gelten als Einheit: der Rabatt rabattiert die Zusätze der Zeile mit.
         var basis = new List<Position> { zeile };
-        basis.AddRange(Anhaenge(bon, zeile).Where(a => a.GvTyp == GvTyp.Artikelverkauf
+        basis.AddRange(Anhaenge(bon, zeile).Where(a => a.GvTyp == GvTyp.Umsatz
                                                         && a.Rabattfaehig && a.BruttoCent > 0));
         // The sum includes only positive, discountable add-ons, and it is never zero because the
         // line itself is checked to be positive above.
@@ -75,7 +75,7 @@ public sealed partial class Kassiervorgang
         foreach (var r in AktiveBonRabatte(bon))
             _vorgaenge.Sofortstorno(bon, r.PosNr);
         var basis = SichtbarePositionen(bon)
-            .Where(p => p.GvTyp == GvTyp.Artikelverkauf && p.Rabattfaehig && p.BruttoCent > 0)
+            .Where(p => p.GvTyp == GvTyp.Umsatz && p.Rabattfaehig && p.BruttoCent > 0)
             .GroupBy(p => p.Steuerkategorie)
             .Select(g => (Kategorie: g.Key,
                           Wert: g.Sum(p => p.BruttoCent) + g.SelectMany(p => AktiveRabatte(bon, p.PosNr))
@@ -186,13 +186,13 @@ public sealed partial class Kassiervorgang
             .GroupBy(p => p.Steuerkategorie)
             .ToDictionary(g => g.Key, g => g.Sum(p => p.BruttoCent));
         var rabattBasisJeKategorie = sichtbar
-            .Where(p => p.GvTyp == GvTyp.Artikelverkauf && p.Rabattfaehig && p.BruttoCent > 0)
+            .Where(p => p.GvTyp == GvTyp.Umsatz && p.Rabattfaehig && p.BruttoCent > 0)
             .GroupBy(p => p.Steuerkategorie)
             .ToDictionary(g => g.Key, g => g.Sum(p => Gruppenwert(p)));
         var zeilen = new List<RueckgabeZeile>();
         // Only original sale lines are listed. Add-ons and lines that are themselves returns are
         // excluded, because add-ons are covered by their main line's price.
-        foreach (var p in sichtbar.Where(p => p.GvTyp == GvTyp.Artikelverkauf && p.Menge > 0 && p.Herkunft is null && !IstAnhang(p)))
+        foreach (var p in sichtbar.Where(p => p.GvTyp == GvTyp.Umsatz && p.Menge > 0 && p.Herkunft is null && !IstAnhang(p)))
         {
             var rest = p.Menge - schon.GetValueOrDefault(Herkunft(bon, p));
             // If more was returned than was sold, the remaining quantity stays at 0 rather than

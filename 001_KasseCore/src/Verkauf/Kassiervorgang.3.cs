@@ -56,7 +56,7 @@ public sealed partial class Kassiervorgang
         // A cancellation line counts as open only if the line it cancels was already reported;
         // cancelling an unreported line needs no kitchen notice. Other lines count only while
         // still visible.
-        return v.Positionen.Where(p => !p.KuecheGemeldet && p.GvTyp == GvTyp.Artikel && !IstAnhang(p)
+        return v.Positionen.Where(p => !p.KuecheGemeldet && p.GvTyp == GvTyp.Umsatz && !IstAnhang(p)
             && (p.StorniertPosNr is { } s
                 ? v.Positionen.Any(o => o.PosNr == s && o.KuecheGemeldet)
                 : sichtbar.Contains(p.PosNr))).ToList();   // noch nicht gemeldet: Küchenbon offen
@@ -69,7 +69,7 @@ public sealed partial class Kassiervorgang
         var sichtbar = SichtbarePositionen(v).Select(p => p.PosNr).ToHashSet();
         // Same rule as for kitchen lines, except that an already signed original also makes its
         // cancellation line count.
-        return v.Positionen.Where(p => !p.BestellungSigniert && !p.KuecheGemeldet && p.GvTyp == GvTyp.Artikel && !IstAnhang(p)
+        return v.Positionen.Where(p => !p.BestellungSigniert && !p.KuecheGemeldet && p.GvTyp == GvTyp.Umsatz && !IstAnhang(p)
             && (p.StorniertPosNr is { } s
                 ? v.Positionen.Any(o => o.PosNr == s && (o.BestellungSigniert || o.KuecheGemeldet))
                 : sichtbar.Contains(p.PosNr))).ToList();
@@ -145,7 +145,7 @@ public sealed partial class Kassiervorgang
         var art = fuerBetrieb
             ? new Artikel("", "Trinkgeld (Betrieb)", cent, Steuerkategorie.Allgemein, "Stk", GvTyp.TrinkgeldAG)
             : new Artikel("", "Trinkgeld (Personal)", cent, Steuerkategorie.NullOderNichtSteuerbar, "Stk", GvTyp.TrinkgeldAN);
-        return _vorgaenge.PositionBuchen(v, art, 1m, preis: cent);
+        return _vorgaenge.PositionBuchen(v, art, 1m, abweichenderPreisCent: cent);
     }
 
     /// <summary>Trinkgeld an das Personal auszahlen, als eigene Geldbewegung ohne Tisch.</summary>
@@ -166,7 +166,7 @@ public sealed partial class Kassiervorgang
     {
         var v = Aktuell ?? throw new InvalidOperationException("Kein offener Bon.");
         var alt = v.Positionen.SingleOrDefault(p => p.PosNr == posNr) ?? throw new InvalidOperationException("Zeile nicht gefunden.");
-        if (!Stornierbar(alt) || alt.GvTyp != GvTyp.Artikel || alt.Herkunft is not null)
+        if (!Stornierbar(alt) || alt.GvTyp != GvTyp.Umsatz || alt.Herkunft is not null)
             throw new InvalidOperationException("Diese Zeile kann nicht aufgeteilt werden. Bitte eine Artikelzeile markieren.");
         var menge = Math.Abs(alt.Menge);
         // Only whole quantities of 2 or more can be split; 2.5 or 1 are refused.
@@ -210,7 +210,7 @@ public sealed partial class Kassiervorgang
         if (gast is < 0 or > 99) throw new ArgumentException("Gastnummer 0 bis 99.");
         // Attachments follow their line to the same guest.
         foreach (var p in MitAnhang(v, new[] { posNr }))
-            _vorgaenge.GastroAngaben(v, p.PosNr, gast: gast, setzen: true);
+            _vorgaenge.GastroAngaben(v, p.PosNr, gast: gast);
     }
 
     /// <summary>Eine Küchen-Textinformation nachträglich setzen.</summary>
@@ -220,7 +220,7 @@ public sealed partial class Kassiervorgang
         var p = v.Positionen.SingleOrDefault(x => x.PosNr == posNr) ?? throw new InvalidOperationException("Zeile nicht gefunden.");
         // Reported lines keep their kitchen text.
         if (p.KuecheGemeldet) throw new InvalidOperationException("Diese Zeile ist schon an die Küche gemeldet. Die Info bitte als neue Zeile oder direkt an die Küche geben.");
-        _vorgaenge.GastroAngaben(v, posNr, kuecheninfo: text, setzen: true);
+        _vorgaenge.GastroAngaben(v, posNr, kuecheninfo: text);
     }
 
     /// <summary>
@@ -248,7 +248,7 @@ public sealed partial class Kassiervorgang
         var ziel = _vorgaenge.OffenerTisch(zielTisch)
             ?? await _vorgaenge.TischStarten(zielTisch, kellner: Kellner, ct: ct);
         await _vorgaenge.Umbuchen(quelle, nummern, ziel, Kellner,
-            steuerAendern: zielTisch == 0 ? AusserHausSteuer : null, ct);
+            neueSteuer: zielTisch == 0 ? AusserHausSteuer : null, ct);
         // The target table is parked so it stays open in the background and the current table
         // remains the active one. The Id check keeps it from parking the source itself.
         if (ziel.Id != quelle.Id) _vorgaenge.Parken(ziel, true);
@@ -271,7 +271,7 @@ public sealed partial class Kassiervorgang
     }
 
     /// <summary>Steuersatz einer Position außer Haus: der Außer-Haus-Satz des Artikels, sonst der bisherige der Position.</summary>
-    private Steuerkategorie AusserHausSteuer(Position p) => p.GvTyp == GvTyp.Artikel &&
+    private Steuerkategorie AusserHausSteuer(Position p) => p.GvTyp == GvTyp.Umsatz &&
         p.ArtikelNr is { } nr && _stamm.Artikel(nr)?.SteuerkategorieAusserHaus is { } ah ? ah : p.Steuerkategorie;
 
     /// <summary>
@@ -288,7 +288,7 @@ public sealed partial class Kassiervorgang
         // If the takeaway rate equals the current one, only the takeaway flag is set and the tax
         // stays unchanged.
         if (satz == p.Steuerkategorie)
-        { _vorgaenge.GastroAngaben(v, posNr, ausserHaus: true, setzen: true); return; }
+        { _vorgaenge.GastroAngaben(v, posNr, ausserHaus: true); return; }
         // A discount refers to this line, and a new tax rate would leave it at the old one.
         if (SichtbarePositionen(v).Any(r => r.BezugPosNr == posNr))
             throw new InvalidOperationException(

@@ -30,7 +30,7 @@ public sealed partial class Kassiervorgang
         // Only goods, deposit and discount lines are carried over; payment and voucher lines stay
         // with the reversed receipt.
         foreach (var p in SichtbarePositionen(alt).Where(
-                     p => p.GvTyp is GvTyp.Normal or GvTyp.Pfand or GvTyp.Rabatt))
+                     p => p.GvTyp is GvTyp.Umsatz or GvTyp.Pfand or GvTyp.Rabatt))
         {
             // A reference to an earlier line is mapped to the new line number; this only works
             // because the referenced line was carried over earlier in the loop, otherwise the
@@ -81,7 +81,7 @@ public sealed partial class Kassiervorgang
     /// <summary>Mehrzweckgutschein verkaufen.</summary>
     public async Task<Position> GutscheinVerkaufen(long wertCent, string nummer, string bediener,
         CancellationToken ct = default)
-        => await GutscheinOderWertkarte(wertCent, nummer, bediener, wertkarte: false, ct);
+        => await GutscheinVerkaufenAsync(nummer, wertCent, false, bediener, ct);
 
     /// <summary>Wertkarte aufladen; eine Nummer, die es noch nicht gibt, wird als
     /// neue Wertkarte verkauft.</summary>
@@ -94,7 +94,7 @@ public sealed partial class Kassiervorgang
         // unblocked stored-value card.
         if (_stamm.Gutschein(nummer.Trim()) is { } vorhanden && (!vorhanden.Wertkarte || vorhanden.Gesperrt))
             throw new InvalidOperationException(nummer + " ist keine aufladbare Wertkarte.");
-        return await GutscheinOderWertkarte(betragCent, nummer, bediener, wertkarte: true, ct);
+        return await GutscheinVerkaufenAsync(nummer, betragCent, true, bediener, ct);
     }
 
     private string NeueGutscheinNummer()
@@ -238,7 +238,7 @@ public sealed partial class Kassiervorgang
         // Only plain sales lines count towards the article sales figures; per article the
         // quantities are summed first, so a sale and its reversal within the same receipt cancel
         // out and nothing is written.
-        foreach (var g in v.Positionen.Where(p => p.GvTyp == GvTyp.Normal && p.ArtikelNr is not null)
+        foreach (var g in v.Positionen.Where(p => p.GvTyp == GvTyp.Umsatz && p.ArtikelNr is not null)
                                       .GroupBy(p => p.ArtikelNr!))
         {
             var menge = g.Sum(p => p.Menge);
@@ -378,11 +378,11 @@ public sealed partial class Kassiervorgang
         var vk2 = artikel?.Vk2BruttoCent
             ?? throw new InvalidOperationException($"Für „{alt.Text}“ ist kein zweiter Preis hinterlegt.");
         // Only plain, non-derived lines that may be reversed get the second price.
-        if (alt.GvTyp != GvTyp.Normal || alt.Herkunft is not null || !Stornierbar(alt))
+        if (alt.GvTyp != GvTyp.Umsatz || alt.Herkunft is not null || !Stornierbar(alt))
             throw new InvalidOperationException("Bei dieser Zeile geht das nicht.");
         // The reversal comes first; if it fails, nothing is rebooked and the line keeps its price.
         await Stornieren(posNr, ct);   // erst stornieren, dann zum zweiten Preis neu buchen
-        return await BuchenIntern(artikel!, alt.Menge, vk2, v.BedienerId, ct);
+        return await ArtikelBuchenAsync(artikel!, alt.Menge, v.BedienerId, vk2, ct);
     }
 
     /// <summary>Waagen-Code buchen: mit Preis als ein Stück zu diesem Preis,
@@ -398,7 +398,7 @@ public sealed partial class Kassiervorgang
         {
             if (preis <= 0)
                 throw new InvalidOperationException("Der Waagen-Code enthält keinen Preis.");
-            return await BuchenIntern(artikel, 1, preis, bediener, ct);
+            return await ArtikelBuchenAsync(artikel, 1, bediener, preis, ct);
         }
         // Grams are converted to kilograms, e.g. 1250 g → 1.25 kg at the kilogram price; Gramm is
         // taken to be set whenever no price was read.
@@ -407,6 +407,6 @@ public sealed partial class Kassiervorgang
             throw new InvalidOperationException("Der Waagen-Code enthält kein Gewicht.");
         if (artikel.VkBruttoCent <= 0)
             throw new InvalidOperationException($"Für „{artikel.Bezeichnung}“ fehlt der Kilopreis.");
-        return await BuchenIntern(artikel, kg, null, bediener, ct);
+        return await ArtikelBuchenAsync(artikel, kg, bediener, null, ct);
     }
 }

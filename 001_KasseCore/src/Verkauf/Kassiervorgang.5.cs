@@ -25,7 +25,7 @@ public sealed partial class Kassiervorgang
     {
         // Nur Artikel mit Steuersatz werden auf netto umgerechnet.
         if (UstFrei && a.Steuerkategorie is not (Steuerkategorie.NullOderNichtSteuerbar or Steuerkategorie.Steuerfrei)
-            && a.GvTyp == GvTyp.Artikel)
+            && a.GvTyp == GvTyp.Umsatz)
         {
             var satz = _vorgaenge.SteuersatzFuer(a.Steuerkategorie).SatzBasispunkte;
             // Takes the tax out of the gross price using a rate in basis points. Example: 1190
@@ -163,14 +163,14 @@ public sealed partial class Kassiervorgang
         var kundeNr = v.KundeNr;
         if (kundeNr is null) return;
         var einstellungen = _stamm.KassenEinstellungen();
-        var warenCent = v.Positionen.Where(static x => x.GvTyp is GvTyp.Artikel or GvTyp.Rabatt).Sum(static x => x.BruttoCent);
+        var warenCent = v.Positionen.Where(static x => x.GvTyp is GvTyp.Umsatz or GvTyp.Rabatt).Sum(static x => x.BruttoCent);
         if (v.ReferenzVorgangId is { } refId)
         {
             var original = _vorgaenge.Laden(refId);
             // Integer division drops part-euros before multiplying by the points rate. Example:
             // 1999 cents at 2 points per euro gives 19 * 2 = 38 points.
             var alt = einstellungen.BonusPunkteJeEuro == 0 || original is null ? 0
-                : Math.Max(0, original.Positionen.Where(static x => x.GvTyp is GvTyp.Artikel or GvTyp.Rabatt).Sum(static x => x.BruttoCent))
+                : Math.Max(0, original.Positionen.Where(static x => x.GvTyp is GvTyp.Umsatz or GvTyp.Rabatt).Sum(static x => x.BruttoCent))
                   / 100 * einstellungen.BonusPunkteJeEuro;
             // For a receipt that refers to another one, the referenced receipt's points are
             // reversed. Its redeemed points are given back and the points it earned are taken
@@ -230,7 +230,7 @@ public sealed partial class Kassiervorgang
             throw new InvalidOperationException("Dieser Warengutschein ist schon auf dem Bon.");
         var artikel = _stamm.Artikel(g.ArtikelNr) ?? throw new InvalidOperationException("Artikel " + g.ArtikelNr + " des Gutscheins gibt es nicht mehr.");
         // The article is booked at the voucher value, not at its current price.
-        var buchung = await BuchenIntern(artikel, 1m, g.WertCent, bediener, ct);
+        var buchung = await ArtikelBuchenAsync(artikel, 1m, bediener, g.WertCent, ct);
         // Offsets the article with exactly its booked gross amount in the same tax category, so
         // redeeming a goods voucher adds nothing to the total.
         _vorgaenge.PositionBuchen(Aktuell, new Artikel(WarengutscheinPrefix + g.Nummer + "|" + artikel.Nummer,
@@ -252,13 +252,13 @@ public sealed partial class Kassiervorgang
         if (v.Zahlungen.Count > 0)
             throw new InvalidOperationException("Der Bon hat schon Zahlungen.");
         var positionen = SichtbarePositionen(v)
-            .Where(static p => p.GvTyp == GvTyp.Artikel && p.ArtikelNr is not null && p.Menge > 0)
+            .Where(static p => p.GvTyp == GvTyp.Umsatz && p.ArtikelNr is not null && p.Menge > 0)
             .Select(p => new AuftragPosition(p.ArtikelNr!, p.Text, p.Menge,
                 p.Menge == 0 ? 0 : (long)Math.Round(
                     (p.BruttoCent + AktiveRabatte(v, p.PosNr).Sum(static r => r.BruttoCent)) / p.Menge,
                     MidpointRounding.AwayFromZero), p.Zusatztext))
             .ToList();
-        var auftrag = _stamm.AuftragSpeichern(new Auftrag { KundeNr = v.KundeNr, Name = name, Termin = termin, Notiz = notiz, Positionen = positionen });
+        var auftrag = _stamm.AuftragSpeichern(new Auftrag { KundeNr = v.KundeNr, Name = name, Termin = termin, Notiz = notiz, Positionen = positionen }, null);
         // The receipt is cancelled only after the order is saved. If saving fails, the receipt
         // stays open.
         await _vorgaenge.Abbrechen(v, $"Als Auftrag {auftrag.Nr} abgelegt", ct);

@@ -27,7 +27,7 @@ public sealed partial class Kassiervorgang
         {
             ArtikelStamm artikel = _stamm.Artikel(ap.ArtikelNr)
                 ?? throw new InvalidOperationException($"Artikel {ap.ArtikelNr} gibt es nicht mehr.");
-            Position neu = await BuchenIntern(artikel, ap.Menge, ap.EinzelpreisCent, bediener, ct);
+            Position neu = await ArtikelBuchenAsync(artikel, ap.Menge, bediener, ap.EinzelpreisCent, ct);
             // The note is attached to the position just booked, by its position number.
             if (ap.Zusatztext != null) _vorgaenge.ZusatztextSetzen(Aktuell, neu.PosNr, ap.Zusatztext);
         }

@@ -112,7 +112,7 @@ public sealed partial class Kassiervorgang
         if (preisCent is not null && !artikel.PreiseingabeAnKasse && preisCent != artikel.VkBruttoCent)
             throw new UnauthorizedAccessException(
                 $"Für „{artikel.Bezeichnung}“ ist keine Preiseingabe an der Kasse erlaubt.");
-        return await BuchenIntern(artikel, menge, preisCent, bediener, ct);
+        return await ArtikelBuchenAsync(artikel, menge, bediener, preisCent, ct);
     }
 
     /// <summary>
@@ -134,7 +134,7 @@ public sealed partial class Kassiervorgang
         var artikel = new ArtikelStamm {
             Nummer = SonderNummer, Bezeichnung = text.Trim(),
             VkBruttoCent = preisCent, Steuerkategorie = kategorie, PreiseingabeAnKasse = true };
-        return BuchenIntern(artikel, menge, preisCent, bediener, ct);
+        return ArtikelBuchenAsync(artikel, menge, bediener, preisCent, ct);
     }
 
     /// <summary>Die letzte Artikelzeile am Bon (Zurück-Taste). <c>null</c>, wenn keine da ist.</summary>
@@ -318,7 +318,7 @@ public sealed partial class Kassiervorgang
     /// <exception cref="InvalidOperationException">Nichts gebucht, Auszahlung, oder Bon nicht vollständig bezahlt.</exception>
     public async Task<Vorgang> Karte(Zahlart art = Zahlart.ECKarte, CancellationToken ct = default)
     {
-        if (art is not (Zahlart.ECKarte or Zahlart.Kreditkarte or Zahlart.Debitkarte or Zahlart.Maestrokarte))
+        if (art is not (Zahlart.ECKarte or Zahlart.Kreditkarte or Zahlart.ElZahlungsdienstleister or Zahlart.GuthabenKarte))
             throw new ArgumentException("Keine Kartenzahlart.");
         // A negative open amount means a payout, and a payout is only possible in cash.
         if (OffenCent < 0) throw new InvalidOperationException("Auszahlungen bitte bar vornehmen.");

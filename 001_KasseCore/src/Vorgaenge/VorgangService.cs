@@ -36,6 +36,7 @@ public sealed partial class VorgangService
 
     /// <summary>Beginn des laufenden TSE-Ausfalls.</summary>
     public DateTimeOffset? TseAusfallSeit { get; private set; }
+    public bool TseAusgefallen => TseAusfallSeit is not null;
     public string? TseAusfallUrsache { get; private set; }
 
     public async Task<Vorgang> Starten(string bedienerId, bool training = false,
@@ -54,7 +55,7 @@ public sealed partial class VorgangService
                 _kasseSeriennummer, ct), v, ct);
 
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.VorgangGestartet, new
+        _journal.Schreiben(Ereignisse.VorgangGestartet, new
         {
             v.Id, v.Training, v.ReferenzVorgangId,
             TseClientTxId = v.TseClientTxId,
@@ -69,7 +70,7 @@ public sealed partial class VorgangService
     public Position PositionBuchen(Vorgang v, Artikel artikel, decimal menge = 1,
         long? abweichenderPreisCent = null, int? bezugPosNr = null,
         decimal? rabattProzent = null, string? herkunft = null,
-        long? bruttoCent = null, int? steuersatzId = null)
+        long? bruttoCent = null, int? steuersatzId = null, string? zusatztext = null)
     {
         PruefeOffen(v);
         if (menge == 0) throw new ArgumentException("Menge darf nicht 0 sein.");
@@ -109,6 +110,7 @@ public sealed partial class VorgangService
             BezugPosNr = bezugPosNr,
             RabattProzent = rabattProzent,
             Herkunft = herkunft,
+            Zusatztext = zusatztext,
         };
         // Ein übergebener Bruttobetrag ersetzt den berechneten.
         if (bruttoCent is { } explizit)
@@ -133,7 +135,7 @@ public sealed partial class VorgangService
             };
         v.Positionen.Add(position);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.PositionGebucht,
+        _journal.Schreiben(Ereignisse.PositionGebucht,
             new { v.Id, Position = position, AbweichenderPreis = abweichenderPreisCent is not null }, v.BedienerId);
         return position;
     }
@@ -171,7 +173,7 @@ public sealed partial class VorgangService
         };
         v.Positionen.Add(storno);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.Sofortstorno, new { v.Id, Position = storno }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.Sofortstorno, new { VorgangId = v.Id, storno.Text, storno.BruttoCent }, v.BedienerId);
         return storno;
     }
 
@@ -188,7 +190,7 @@ public sealed partial class VorgangService
         var z = new Zahlung { Zahlart = art, BetragCent = betragCent, Bezeichnung = bezeichnung };
         v.Zahlungen.Add(z);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.ZahlungErfasst, new { v.Id, Zahlung = z, v.RueckgeldCent }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.ZahlungErfasst, new { v.Id, Zahlung = z, v.RueckgeldCent }, v.BedienerId);
         return z;
     }
 
@@ -214,7 +216,7 @@ public sealed partial class VorgangService
         v.Zahlungen.Add(karte);
         v.Zahlungen.Add(bar);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.ZahlungErfasst,
+        _journal.Schreiben(Ereignisse.ZahlungErfasst,
             new { v.Id, Zahlung = karte, Bargeld = bar }, v.BedienerId);
     }
 
@@ -246,7 +248,7 @@ public sealed partial class VorgangService
         }
         v.Zahlungen.Add(zahlung);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.ZahlungErfasst, new { v.Id, Zahlung = zahlung, v.RueckgeldCent }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.ZahlungErfasst, new { v.Id, Zahlung = zahlung, v.RueckgeldCent }, v.BedienerId);
         return zahlung;
     }
 
@@ -260,7 +262,7 @@ public sealed partial class VorgangService
         if (v.Training)
             v.Belegtyp = Belegtyp.AVTraining;
         string processData = ProcessDataFuer(v, mitZahlungen: true);
-        await Beenden(v, processData, VorgangStatus.Abgeschlossen, AuditEreignisse.VorgangAbgeschlossen, ct);
+        await Beenden(v, processData, VorgangStatus.Abgeschlossen, Ereignisse.VorgangAbgeschlossen, ct);
         return v;
     }
 
@@ -291,7 +293,7 @@ public sealed partial class VorgangService
             throw new InvalidOperationException("Vorgang mit erfassten Zahlungen kann nicht abgebrochen werden. Zahlungen zuerst zurückbuchen.");
         v.Belegtyp = Belegtyp.AVBelegabbruch;
         string processData = ProcessDataFuer(v, mitZahlungen: false);
-        await Beenden(v, processData, VorgangStatus.Abgebrochen, AuditEreignisse.VorgangAbgebrochen, ct, grund);
+        await Beenden(v, processData, VorgangStatus.Abgebrochen, Ereignisse.VorgangAbgebrochen, ct, grund);
         return v;
     }
 
@@ -343,7 +345,7 @@ public sealed partial class VorgangService
         storno.KundeNr = ursprung.KundeNr;
         storno.TischNr = ursprung.TischNr;
         _speicher.Speichern(storno);
-        _journal.Schreiben(AuditEreignisse.PositionGebucht,
+        _journal.Schreiben(Ereignisse.PositionGebucht,
             new { storno.Id, StornoVonVorgang = ursprungId, storno.Positionen, storno.Zahlungen }, bedienerId);
         // The negated payments make the open amount 0, so Abschliessen succeeds without any new
         // payment.
@@ -421,9 +423,9 @@ public sealed partial class VorgangService
             // payment list.
             string processData = ProcessDataBuilder.Kassenbeleg("AVBelegabbruch",
                 new Dictionary<Steuerkategorie, long>(), []);
-            await Beenden(waise, processData, VorgangStatus.Abgebrochen, AuditEreignisse.VorgangAbgebrochen,
+            await Beenden(waise, processData, VorgangStatus.Abgebrochen, Ereignisse.VorgangAbgebrochen,
                 ct, grund: "Hängende TSE-Transaktion beim Wiederanlauf beendet");
-            _journal.Schreiben(AuditEreignisse.WiederanlaufTransaktionBeendet,
+            _journal.Schreiben(Ereignisse.WiederanlaufTransaktionBeendet,
                 new { tx.ClientTxId, waise.TseAbschluss?.TransaktionsNummer, waise.TseAbschluss?.SignaturZaehler, waise.BonNr });
             anzahl++;
         }
@@ -439,7 +441,7 @@ public sealed partial class VorgangService
         // Blank text clears the extra text; otherwise it is stored trimmed.
         p.Zusatztext = string.IsNullOrWhiteSpace(text) ? null : text.Trim();
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.ZusatztextGesetzt, new { v.Id, PosNr = posNr, Zusatztext = p.Zusatztext }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.ZusatztextGesetzt, new { v.Id, PosNr = posNr, Zusatztext = p.Zusatztext }, v.BedienerId);
     }
 
     public void Parken(Vorgang v, bool parken)
@@ -447,7 +449,7 @@ public sealed partial class VorgangService
         PruefeOffen(v);
         v.Geparkt = parken;
         _speicher.Speichern(v);
-        _journal.Schreiben(parken ? AuditEreignisse.BonGeparkt : AuditEreignisse.BonFortgesetzt,
+        _journal.Schreiben(parken ? Ereignisse.BonGeparkt : Ereignisse.BonFortgesetzt,
             new { v.Id, v.SummeCent }, v.BedienerId);
     }
 
@@ -456,7 +458,7 @@ public sealed partial class VorgangService
         PruefeOffen(v);
         v.BonusEingeloest = punkte;
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.ZusatztextGesetzt, new { v.Id, Punkte = punkte }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.ZusatztextGesetzt, new { v.Id, Punkte = punkte }, v.BedienerId);
     }
 
     public IReadOnlyList<Vorgang> Geparkte() =>
@@ -470,7 +472,7 @@ public sealed partial class VorgangService
         PruefeOffen(v);
         v.KundeNr = kundeNr;
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.KundeZugeordnet, new { v.Id, KundeNr = kundeNr }, v.BedienerId);
+        _journal.Schreiben(Ereignisse.KundeZugeordnet, new { v.Id, KundeNr = kundeNr }, v.BedienerId);
     }
 
     public Vorgang? NachBonNr(long bonNr) =>
@@ -556,7 +558,7 @@ public sealed partial class VorgangService
             {
                 // Die TSE kennt die Transaktion nicht: mit neuer Client-Transaktion erneut beginnen.
                 var neu = Guid.NewGuid();
-                _journal.Schreiben(AuditEreignisse.TseTransaktionNeu,
+                _journal.Schreiben(Ereignisse.TseTransaktionNeu,
                     new { v.Id, AlteClientTxId = e.ClientTxId, NeueClientTxId = neu, Fehler = e.Message }, v.BedienerId);
                 v.TseClientTxId = neu;
                 // Clearing TseStart makes the next pass call StartTransaction again under the new
@@ -591,7 +593,7 @@ public sealed partial class VorgangService
             {
                 if (versuch > 0)
                 {
-                    _journal.Schreiben(AuditEreignisse.TseWiederholung,
+                    _journal.Schreiben(Ereignisse.TseWiederholung,
                         new { v.Id, Versuch = versuch, Fehler = letzterFehler?.Message });
                     // Vor der Wiederholung prüfen, ob der vorige Aufruf die TSE doch erreicht hat.
                     var status = await _tse.TransactionStatus(v.TseClientTxId, ct);
@@ -637,14 +639,14 @@ public sealed partial class VorgangService
         if (TseAusfallSeit is not null) return;
         TseAusfallSeit = _zeit.JetztUtc;
         TseAusfallUrsache = ursache;
-        _journal.Schreiben(AuditEreignisse.TseAusfallBeginn, new { Seit = TseAusfallSeit, Ursache = ursache });
+        _journal.Schreiben(Ereignisse.TseAusfallBeginn, new { Seit = TseAusfallSeit, Ursache = ursache });
     }
 
     private void AusfallBeenden()
     {
         // Without a running outage, a successful call writes nothing to the journal.
         if (TseAusfallSeit is null) return;
-        _journal.Schreiben(AuditEreignisse.TseAusfallEnde,
+        _journal.Schreiben(Ereignisse.TseAusfallEnde,
             new { Seit = TseAusfallSeit, Bis = _zeit.JetztUtc, Ursache = TseAusfallUrsache });
         TseAusfallSeit = null;
         TseAusfallUrsache = null;
@@ -672,7 +674,7 @@ public sealed partial class VorgangService
         v.TischNr = tischNr;
         v.TischKellner = kellner;
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.TischGeaendert,
+        _journal.Schreiben(Ereignisse.TischGeaendert,
             new { v.Id, v.TischNr, v.TischKellner }, kellner ?? v.BedienerId);
     }
 
@@ -682,7 +684,7 @@ public sealed partial class VorgangService
         PruefeOffen(v);
         v.TischKellner = kellner;
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.TischGeaendert,
+        _journal.Schreiben(Ereignisse.TischGeaendert,
             new { v.Id, v.TischNr, v.TischKellner, Uebergabe = true }, von);
     }
 
@@ -693,7 +695,7 @@ public sealed partial class VorgangService
         // 0 guests is stored as null, the same as "not set".
         v.Gaeste = anzahl == 0 ? null : anzahl;
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.TischGeaendert,
+        _journal.Schreiben(Ereignisse.TischGeaendert,
             new { v.Id, v.TischNr, v.Gaeste }, v.BedienerId);
     }
 
@@ -715,7 +717,7 @@ public sealed partial class VorgangService
         if (bestellungSigniert is { } sig) p.BestellungSigniert = sig;
         _speicher.Speichern(v);
         if (protokollieren)
-            _journal.Schreiben(AuditEreignisse.ZusatztextGesetzt,
+            _journal.Schreiben(Ereignisse.ZusatztextGesetzt,
                 new { v.Id, PosNr = posNr, p.Gast, p.Kuecheninfo, p.AusserHaus }, v.BedienerId);
     }
 
@@ -739,7 +741,7 @@ public sealed partial class VorgangService
         _speicher.Atomar(() =>
         {
             _speicher.Speichern(v);
-            _journal.Schreiben(AuditEreignisse.KuechenbonGedruckt,
+            _journal.Schreiben(Ereignisse.KuechenbonGedruckt,
                 new { v.Id, v.TischNr, Zeilen = zeilen.Select(BestellZeile), TseProzessTyp = "Bestellung-V1", TransaktionsNummer = tx, Hinweis = fehler }, kellner);
         });
         return tx;
@@ -761,11 +763,16 @@ public sealed partial class VorgangService
         _speicher.Atomar(() =>
         {
             _speicher.Speichern(v);
-            _journal.Schreiben(AuditEreignisse.BestellungSigniert,
+            _journal.Schreiben(Ereignisse.BestellungSigniert,
                 new { v.Id, v.TischNr, Zeilen = offen.Select(BestellZeile), TseProzessTyp = "Bestellung-V1", TransaktionsNummer = tx, Hinweis = fehler }, kellner);
         });
         return tx;
     }
+
+    private static object BestellZeile(Position p) => new
+    {
+        p.PosNr, p.Menge, p.Text, p.Kuecheninfo, Storno = p.StorniertPosNr is not null, p.Gast, p.AusserHaus, p.EinzelpreisCent,
+    };
 
     private async Task<(TseTransaktion? Tx, string? Fehler)> BestellungTse(
         Vorgang v, IReadOnlyList<Position> zeilen, CancellationToken ct)
@@ -858,7 +865,7 @@ public sealed partial class VorgangService
         }
         _speicher.Speichern(ziel);
         _speicher.Speichern(quelle);
-        _journal.Schreiben(AuditEreignisse.TischUmbuchung, new
+        _journal.Schreiben(Ereignisse.TischUmbuchung, new
         {
             VonVorgang = quelle.Id, VonTisch = quelle.TischNr,
             AnVorgang = ziel.Id, AnTisch = ziel.TischNr,
@@ -872,7 +879,7 @@ public sealed partial class VorgangService
         {
             quelle.Belegtyp = Belegtyp.AVTransfer;
             await Beenden(quelle, ProcessDataFuer(quelle, mitZahlungen: false), VorgangStatus.Abgebrochen,
-                AuditEreignisse.VorgangAbgebrochen, ct, grund: $"Umgebucht auf {(ziel.TischNr is int n ? $"Tisch {n}" : "Einzelabrechnung")}");
+                Ereignisse.VorgangAbgebrochen, ct, grund: $"Umgebucht auf {(ziel.TischNr is int n ? $"Tisch {n}" : "Einzelabrechnung")}");
         }
         return zuordnung;
     }
@@ -917,7 +924,7 @@ public sealed partial class VorgangService
         };
         v.Positionen.Add(neu);
         _speicher.Speichern(v);
-        _journal.Schreiben(AuditEreignisse.PositionGebucht,
+        _journal.Schreiben(Ereignisse.PositionGebucht,
             new { v.Id, Position = neu, SteuerAenderung = true, VPos = posNr }, v.BedienerId);
         return neu;
     }
@@ -961,7 +968,7 @@ public sealed partial class VorgangService
         _speicher.Atomar(() =>
         {
             _speicher.Speichern(v);
-            _journal.Schreiben(AuditEreignisse.ZwischenbonGedruckt,
+            _journal.Schreiben(Ereignisse.ZwischenbonGedruckt,
                 new { v.Id, v.TischNr, v.SummeCent,
                     TseProzessTyp = "SonstigerVorgang", Transaktion = fertig },
                 kellner);
