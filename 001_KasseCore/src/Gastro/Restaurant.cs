@@ -26,4 +26,5 @@ public enum KuechenbonDruck
     BeimVerlassenFragen = 0,
     BeimVerlassenImmer = 1,
     NurManuell = 2,
+    NachBezahlung = 3,
 }

@@ -34,7 +34,7 @@ public static class SicherungsDatei
     private const int KopfLaenge = 4 + 4 + 16 + 12;
 
     /// <summary>Prüft das Kennwort samt Wiederholung. Liefert den Grund oder null.</summary>
-    public static string? KennwortPruefen(string kennwort, string? wiederholung)
+    public static string? KennwortPruefen(string kennwort, string? wiederholung = null)
     {
         // Length counts UTF-16 code units, not characters or bytes. A null kennwort also ends up
         // here and gets the length message.
