@@ -43,7 +43,7 @@ internal static class AbrechnungMenue
         }
 
         var gitter = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
-        gitter.Children.Add(Dialog.Taste("X-Bericht (Zwischenstand)", (_, _) => Pruefen(Recht.BerichtXZ, () =>
+        gitter.Children.Add(Dialog.Taste("X-Bericht (Zwischenstand)", (_, _) => Pruefen(Recht.XBericht, () =>
         {
             var text = Berichte.Text(K.Abschluss.XBericht(), "X-BERICHT (Zwischenstand, kein Abschluss)");
             Hilfen.TextZeigen(fenster, "X-Bericht", text, w => Bondrucker.TextDrucken(w, text, false));
@@ -52,11 +52,11 @@ internal static class AbrechnungMenue
         // Counting here is informational only and books nothing, so it needs no right.
         gitter.Children.Add(Dialog.Taste("Bargeld zählen", (_, _) =>
             ZaehlhilfeDialog.Zeigen(fenster, K.Abschluss.XBericht().BarSollCent), false, 18));
-        gitter.Children.Add(Dialog.Taste("Wechselgeld-Einlage", (_, _) => Pruefen(Recht.Geldbewegung, () => Geld(0)), false, 18));
-        gitter.Children.Add(Dialog.Taste("Entnahme zur Bank", (_, _) => Pruefen(Recht.Geldbewegung, () => Geld(1)), false, 18));
-        gitter.Children.Add(Dialog.Taste("Einzahlung / Auszahlung", (_, _) => Pruefen(Recht.Geldbewegung, () => Geld(2)), false, 18));
+        gitter.Children.Add(Dialog.Taste("Wechselgeld-Einlage", (_, _) => Pruefen(Recht.EinlageEntnahme, () => Geld(0)), false, 18));
+        gitter.Children.Add(Dialog.Taste("Entnahme zur Bank", (_, _) => Pruefen(Recht.EinlageEntnahme, () => Geld(1)), false, 18));
+        gitter.Children.Add(Dialog.Taste("Einzahlung / Auszahlung", (_, _) => Pruefen(Recht.EinlageEntnahme, () => Geld(2)), false, 18));
         gitter.Children.Add(Dialog.Taste("Bon-Historie / Nachdruck", (_, _) => BonHistorie.Zeigen(fenster), false, 18));
-        gitter.Children.Add(Dialog.Taste("Schublade öffnen", (_, _) => Pruefen(Recht.SchubladeOeffnen, () =>
+        gitter.Children.Add(Dialog.Taste("Schublade öffnen", (_, _) => Pruefen(Recht.SchubladeOhneVerkauf, () =>
         {
             // Opening the drawer without a sale is journalled before the drawer is triggered.
             K.Journal.Schreiben("SchubladeGeoeffnet", new { Grund = "ohne Verkauf" }, K.Angemeldet?.Anzeige);
@@ -65,7 +65,7 @@ internal static class AbrechnungMenue
         gitter.Children.Add(Dialog.Taste("Kassenabschluss (Z) …", async (_, _) =>
         {
             // The Z closing needs its own right, separate from the X report right.
-            if (!K.Darf(Recht.BerichtZ)) { Hilfen.Fehler(fenster, new UnauthorizedAccessException("Für den Kassenabschluss fehlt die Berechtigung.")); return; }
+            if (!K.Darf(Recht.ZAbschluss)) { Hilfen.Fehler(fenster, new UnauthorizedAccessException("Für den Kassenabschluss fehlt die Berechtigung.")); return; }
             try
             {
                 var bericht = await AbschlussAssistent.Ausfuehren(fenster);

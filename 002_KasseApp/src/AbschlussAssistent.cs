@@ -146,7 +146,7 @@ internal static class AbschlussAssistent
             // Booked with a negative amount because cash leaves the drawer; this runs before the
             // closing so the closing can account for it as a separate movement.
             var entnahmeVorgang = await K.Vorgaenge.Geldbewegung(
-                GvTyp.BanktransferAusbuchung, -entnahme,
+                GvTyp.Geldtransit, -entnahme,
                 "Entnahme zur Bank (Kassenabschluss)", bediener);
             Bondrucker.Drucken(besitzer, entnahmeVorgang, false);
         }

@@ -242,7 +242,7 @@ public partial class ArtikelFenster : Window
         Anzeigen(new ArtikelStamm
         {
             WarengruppeNr = g?.Nr ?? 0,
-            Steuerkategorie = g?.StandardSteuerkategorie ?? Steuerkategorie.Voll,
+            Steuerkategorie = g?.StandardSteuerkategorie ?? Steuerkategorie.Allgemein,
         });
         NummerFeld.Focus();
     }
@@ -291,7 +291,7 @@ public partial class ArtikelFenster : Window
         var dlg = new SaveFileDialog { Filter = "CSV-Datei|*.csv", FileName = "artikel.csv" };
         if (dlg.ShowDialog(this) != true) return;
         var zeilen = new System.Text.StringBuilder("ArtNr;Bezeichnung;Warengruppe;MwSt;VK-Preis;EK-Preis;Einheit;EAN\r\n");
-        foreach (var a in K.Stamm.Suchen())
+        foreach (var a in K.Stamm.Suchen(""))
         {
             // The rate is stored in basis points, so 1900 is written as 19. It uses the rate valid
             // now, not at sale time.

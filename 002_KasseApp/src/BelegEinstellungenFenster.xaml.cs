@@ -99,7 +99,7 @@ public partial class BelegEinstellungenFenster : Window
                 // A sample of 1.99 paid in exact cash, at a 19 % rate (1900 basis points).
                 PosNr = 1, Text = "Beispielartikel", Menge = 1, EinzelpreisCent = 199, BruttoCent = 199,
                 SatzBasispunkte = 1900, SteuerKennzeichen = "A",
-                Steuerkategorie = Kasse.Core.Steuer.Steuerkategorie.Normal,
+                Steuerkategorie = Kasse.Core.Steuer.Steuerkategorie.Allgemein,
             },
         },
         Zahlungen = { new Kasse.Core.Vorgaenge.Zahlung { Zahlart = Kasse.Core.Vorgaenge.Zahlart.Bar, BetragCent = 199, GegebenCent = 199 } },
@@ -264,7 +264,7 @@ public partial class BelegEinstellungenFenster : Window
             // Ein leerer Eintrag bleibt unbelegt.
             if (inhalt.Length == 0) continue;
             // Nur ein bekanntes Kommando – was die Kasse gar nicht kennt, griffe beim Druck sonst stumm ins Leere.
-            if (Kasse.Core.Stammdaten.TastenBefehl.Deuten(inhalt) is not { Art: not Kasse.Core.Stammdaten.BefehlArt.Text })
+            if (Kasse.Core.Stammdaten.TastenBefehl.Deuten(inhalt) is not { Art: not Kasse.Core.Stammdaten.BefehlArt.Unbekannt })
                 throw new System.ArgumentException($"Funktionstasten: „{inhalt}“ ist kein bekanntes Kommando.");
             werte[schluessel] = inhalt;
         }

@@ -29,8 +29,8 @@ internal static class BerichtDruck
         var fenster = Dialog.Fenster(besitzer, "Drucken", frage, 480);
         var auswahl = new System.Windows.Controls.Primitives.UniformGrid { Columns = 1 };
         if (hatBondrucker)
-            auswahl.Children.Add(Dialog.Taste("Auf dem Bondrucker", (_, _) => { ziel = "Bondrucker"; fenster.Close(); }, primär: true));
-        auswahl.Children.Add(Dialog.Taste("Auf einem Windows-Drucker (A4 oder PDF) …", (_, _) => { ziel = "Windows-Drucker"; fenster.Close(); }, primär: !hatBondrucker));
+            auswahl.Children.Add(Dialog.Taste("Auf dem Bondrucker", (_, _) => { ziel = "Bondrucker"; fenster.Close(); }, haupt: true));
+        auswahl.Children.Add(Dialog.Taste("Auf einem Windows-Drucker (A4 oder PDF) …", (_, _) => { ziel = "Windows-Drucker"; fenster.Close(); }, haupt: !hatBondrucker));
         var abbrechen = Dialog.Taste("Abbrechen", (_, _) => fenster.Close());
         abbrechen.IsCancel = true;
         auswahl.Children.Add(abbrechen);
@@ -46,7 +46,7 @@ internal static class BerichtDruck
             Bondrucker.TextDrucken(besitzer, text, false);
         else if (!Hilfen.Versuchen(besitzer,
                 () => WindowsDruck.MitDialog(besitzer,
-                    text.Split('\n').Select(z => new DruckZeile(DruckArt.Text, z.TrimEnd('\r'))).ToList(),
+                    text.Split('\n').Select(z => new DruckZeile(DruckArt.Normal, z.TrimEnd('\r'))).ToList(),
                     titel)))
             return;
         // Anzeige is null when nobody is signed in.

@@ -15,7 +15,7 @@ public sealed class BestellFenster : ListenFenster
         /// evening keeps its local date.
         /// </summary>
         public string Datum => TimeZoneInfo.ConvertTime(B.AngelegtUtc, KassenKontext.Aktuell.Zeitzone).ToString("dd.MM.yyyy");
-        public string Status => B.Status switch { BestellStatus.Angelegt => "angelegt", BestellStatus.Bestellt => "bestellt", BestellStatus.Geliefert => "geliefert", _ => "storniert" };
+        public string Status => B.Status switch { BestellStatus.Offen => "angelegt", BestellStatus.Bestellt => "bestellt", BestellStatus.Geliefert => "geliefert", _ => "storniert" };
         public string Positionen => B.Positionen.Count.ToString();
         public string Summe => Hilfen.Euro(B.SummeCent);
     }

@@ -121,7 +121,7 @@ internal sealed class BestellannahmeEinstellungenFenster : Window
             _status.Text = "Diesen Code im Bestellprogramm eingeben. "
                            + "Er gilt 10 Minuten und nur einmal.";
             _status.Foreground = (Brush)FindResource("Text");
-        }, fuellen: false, schrift: 18);
+        }, haupt: false, schrift: 18);
         var speichern = Dialog.Taste("Speichern", (_, _) =>
         {
             if (!Hilfen.Versuchen(this, () => K.Bestellungen.EinstellungenSpeichern(
@@ -139,7 +139,7 @@ internal sealed class BestellannahmeEinstellungenFenster : Window
             StatusZeigen();
             Rueckmeldung.Zeigen(this);
         });
-        var zu = Dialog.Taste("Schließen", (_, _) => Close(), fuellen: false, schrift: 18);
+        var zu = Dialog.Taste("Schließen", (_, _) => Close(), haupt: false, schrift: 18);
         Grid.SetColumn(speichern, 2);
         Grid.SetColumn(zu, 4);
         leiste.Children.Add(kopplung);

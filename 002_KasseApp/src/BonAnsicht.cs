@@ -28,7 +28,7 @@ internal static class BonAnsicht
         {
             switch (zeile.Art)
             {
-                case DruckArt.Qr:
+                case DruckArt.QrCode:
                     // Nearest-neighbour scaling and pixel snapping keep the QR modules hard-edged
                     // when the bitmap is enlarged to 170 units.
                     stapel.Children.Add(new Image
@@ -38,7 +38,7 @@ internal static class BonAnsicht
                         SnapsToDevicePixels = true,
                     }.Mit(i => RenderOptions.SetBitmapScalingMode(i, BitmapScalingMode.NearestNeighbor)));
                     break;
-                case DruckArt.Breit:
+                case DruckArt.Gross:
                     stapel.Children.Add(new TextBlock
                     {
                         Text = zeile.Text.Trim(), FontFamily = mono, FontSize = schrift * 1.4,

@@ -60,9 +60,9 @@ internal static class BonHistorie
             var vorgang = Aktuell();
             if (vorgang == null) return;
             var einstellungen = K.Stamm.BelegEinstellungen();
-            // Rendered with demo: true, so the preview is built the same way as the reprinted
+            // Rendered with simulatorTse: true, so the preview is built the same way as the reprinted
             // copy.
-            var zeilenAus = Belegdruck.Zeilen(vorgang, einstellungen.Firma, K.Zeitzone, demo: true, einstellungen: einstellungen);
+            var zeilenAus = Belegdruck.Zeilen(vorgang, einstellungen.Firma, K.Zeitzone, simulatorTse: true, e: einstellungen);
             Hilfen.BelegZeigen(fenster, $"Bon {vorgang.BonNr}", zeilenAus);
         }
 
@@ -77,8 +77,8 @@ internal static class BonHistorie
                 Hilfen.Fehler(fenster, new InvalidOperationException("Es ist kein Bondrucker eingerichtet."));
                 return;
             }
-            // demo: true prints the receipt as a copy rather than as a new original receipt.
-            Bondrucker.Drucken(fenster, vorgang, demo: true);
+            // kopie: true prints the receipt as a copy rather than as a new original receipt.
+            Bondrucker.Drucken(fenster, vorgang, kopie: true);
         }
 
         var leiste = new System.Windows.Controls.Primitives.UniformGrid { Columns = 3, Margin = new Thickness(0, 8, 0, 0) };
@@ -118,7 +118,7 @@ internal static class BonHistorie
         /// </summary>
         public string Art => V.Status == VorgangStatus.Abgebrochen
             ? "Abbruch"
-            : V.Positionen.Any(p => p.GvTyp is GvTyp.Beleg or GvTyp.Storno or GvTyp.BanktransferAusbuchung or GvTyp.Retoure
+            : V.Positionen.Any(p => p.GvTyp is GvTyp.Umsatz or GvTyp.Umsatz or GvTyp.Geldtransit or GvTyp.Umsatz
                 or GvTyp.InternerBon or GvTyp.Reservierung)
                 ? "Verkauf" : "Geldbewegung";
 

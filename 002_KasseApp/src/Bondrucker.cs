@@ -52,9 +52,9 @@ internal static class Bondrucker
         {
             if (soll)
             {
-                List<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, barcode: true, e).ToList();
-                if (kopie) { zeilen.Insert(0, new DruckZeile(DruckArt.Ueberschrift1, "*** KOPIE ***")); }
-                RawDrucker.Zeilen(e.DruckerName, zeilen, e.QrCodeDrucken, oeffneSchublade: schublade, e.Logo);
+                List<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, simulatorTse: true, e).ToList();
+                if (kopie) { zeilen.Insert(0, new DruckZeile(DruckArt.Mittig, "*** KOPIE ***")); }
+                RawDrucker.Zeilen(e.DruckerName, zeilen, e.QrCodeDrucken, schublade: schublade, e.Logo);
             }
             else if (schublade)
             {
@@ -85,8 +85,8 @@ internal static class Bondrucker
         bool original = Ungedruckt.Contains(v.Id);
         try
         {
-            List<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, barcode: true, e).ToList();
-            if (!original) { zeilen.Insert(0, new DruckZeile(DruckArt.Ueberschrift1, "*** KOPIE ***")); }
+            List<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, simulatorTse: true, e).ToList();
+            if (!original) { zeilen.Insert(0, new DruckZeile(DruckArt.Mittig, "*** KOPIE ***")); }
             // A reprint never opens the drawer.
             RawDrucker.Zeilen(e.DruckerName, zeilen, e.QrCodeDrucken, false, e.Logo);
             // Removed only after a successful print, so after a failure the next attempt still
@@ -102,7 +102,7 @@ internal static class Bondrucker
     /// <summary>Ohne eingerichteten Drucker: Bon auf dem Bildschirm zeigen; mit Hinweis auf einmalige Einrichtung.</summary>
     public static void OhneDruckerZeigen(Window? besitzer, Vorgang v, BelegEinstellungen e)
     {
-        IReadOnlyList<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, barcode: true, e);
+        IReadOnlyList<DruckZeile> zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, simulatorTse: true, e);
         Hilfen.BelegZeigen(besitzer, $"Bon {v.BonNr}", zeilen, drucken: w =>
         {
             try
@@ -128,20 +128,20 @@ internal static class Bondrucker
         List<DruckZeile> zeilen =
         [
             new(DruckArt.Leerzeile, ""),
-            new(DruckArt.Breit, e.Firma.Name),
-            new(DruckArt.Ueberschrift1, e.Firma.Strasse),
-            new(DruckArt.Ueberschrift1, e.Firma.PlzOrt),
+            new(DruckArt.Gross, e.Firma.Name),
+            new(DruckArt.Mittig, e.Firma.Strasse),
+            new(DruckArt.Mittig, e.Firma.PlzOrt),
             new(DruckArt.Normal, new string('-', e.Zeichen)),
-            new(DruckArt.Ueberschrift1, "TESTDRUCK"),
+            new(DruckArt.Mittig, "TESTDRUCK"),
             new(DruckArt.Normal, "Umlaute: ÄÖÜ äöü ß  Euro: €"),
             new(DruckArt.Normal, new string('1', e.Zeichen)),
-            new(DruckArt.Qr, "Testdruck Dalvorio"),
+            new(DruckArt.QrCode, "Testdruck Dalvorio"),
         ];
         RawDrucker.Zeilen(e.DruckerName, zeilen, e.QrCodeDrucken, logo: e.Logo);
     }
 
     /// <summary>Beliebigen Text auf dem Bondrucker drucken, auf Wunsch nach Rückfrage.</summary>
-    public static void TextDrucken(Window? besitzer, string text, bool frage)
+    public static void TextDrucken(Window? besitzer, string text, bool frage = false)
     {
         BelegEinstellungen e = K.Stamm.BelegEinstellungen();
         if (string.IsNullOrWhiteSpace(e.DruckerName))

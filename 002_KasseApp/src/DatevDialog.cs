@@ -46,7 +46,7 @@ public static class DatevDialog
             };
             // Without the export right the entered accounts still go into this export, but are not
             // kept for next time.
-            if (K.Darf(Recht.DatevExport)) K.Stamm.DatevKontenSpeichern(k, K.Angemeldet);
+            if (K.Darf(Recht.Einstellungen)) K.Stamm.DatevKontenSpeichern(k, K.Angemeldet);
             // The end date is inclusive: one day is added and compared with "<", so closings late
             // on the last day still count.
             var von = Lesen(w[0]); var bis = Lesen(w[1]).AddDays(1);

@@ -99,7 +99,7 @@ internal sealed class EBonFenster : Window
         var uebertragung = EBonKasse.Uebertragung(id);
         // No running transfer for this id counts as delivered, so the window shows success instead
         // of waiting forever.
-        var ergebnis = uebertragung == null ? EBonErgebnis.Ok : await uebertragung;
+        var ergebnis = uebertragung == null ? EBonErgebnis.Uebertragen : await uebertragung;
         // The window may have been closed while the transfer was awaited; writing to the status
         // and looking up resources after that would touch a window that is gone, so the result is
         // dropped.
@@ -107,14 +107,14 @@ internal sealed class EBonFenster : Window
 
         switch (ergebnis)
         {
-            case EBonErgebnis.Ok:
+            case EBonErgebnis.Uebertragen:
                 _status.Text = "✓  Der E-Bon ist bereit.";
                 _status.Foreground = (Brush)FindResource("Gut");
                 break;
             // A waiting receipt stays in the queue and is sent later, so the QR code stays valid;
             // the last queue error is shown, or a generic no-connection text when none was
             // recorded.
-            case EBonErgebnis.Wartend:
+            case EBonErgebnis.Warteschlange:
                 _status.Text = "Der E-Bon konnte gerade nicht übertragen werden " +
                                $"({EBonKasse.Versand.LetzterFehler ?? "keine Verbindung"})\n" +
                                "Der QR-Code gilt trotzdem: Dalvorio reicht den Bon nach, " +

@@ -36,7 +36,7 @@ public static class EtikettenDruck {
             // A list of numbers takes priority over the group; each entry is looked up first as an
             // item number, then as a code. The first one not found stops the whole print run.
             if (feld[0].Length > 0)
-                artikel = [.. feld[0].Split(',', ';', ' ', StringSplitOptions.RemoveEmptyEntries)
+                artikel = [.. feld[0].Split([',', ';', ' '], StringSplitOptions.RemoveEmptyEntries)
                     .Select(n => K.Stamm.Artikel(n) ?? K.Stamm.NachCode(n) ?? throw new ArgumentException($"Artikel {n} gibt es nicht."))];
             else if (feld[1].Length > 0) {
                 var wg = Hilfen.ZahlLesen(feld[1], "Warengruppe");

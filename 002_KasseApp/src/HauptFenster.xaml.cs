@@ -21,7 +21,7 @@ public partial class HauptFenster : Window
     private bool _updateAngeboten;
 
     private void AuswertungOeffnen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () =>
+        => MitRecht(Recht.Berichte, () =>
         {
             // A missing or non-string Tag falls back to the article report. A Tag like "Monate:2"
             // is split at the colon: the part before names the report kind, the part after is the
@@ -38,21 +38,21 @@ public partial class HauptFenster : Window
         });
 
     private void KassenberichtZeitraumZeigen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () => KassenberichtZeitraum.Zeigen(this));
+        => MitRecht(Recht.Berichte, () => KassenberichtZeitraum.Zeigen(this));
 
     private void ZAbschluesseZeigen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () =>
+        => MitRecht(Recht.Berichte, () =>
             new ZAbschluesseFenster { Owner = this }.ShowDialog());
 
     private void BonuspunkteZeigen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Keller, () =>
+        => MitRecht(Recht.Kundendaten, () =>
             new BonusFenster { Owner = this }.ShowDialog());
 
     private void ZaehllisteZeigen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () => LagerListen.Zaehlliste(this));
+        => MitRecht(Recht.Stammdaten, () => LagerListen.Zaehlliste(this));
 
     private void LagerbewertungZeigen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () => LagerListen.Lagerbewertung(this));
+        => MitRecht(Recht.Stammdaten, () => LagerListen.Lagerbewertung(this));
 
     private static KassenKontext K => KassenKontext.Aktuell;
 
@@ -222,11 +222,11 @@ public partial class HauptFenster : Window
         }
 
         // Je nach Startmodus gleich in die Kasse
-        if (!K.Darf(Recht.Verkauf)) return;
+        if (!K.Darf(Recht.Verkaufen)) return;
         var start = K.Stamm.KassenEinstellungen().StartWirksam;
-        if (start == Kasse.Core.Verkauf.Startmodus.NachfragenBeimStart)
+        if (start == Kasse.Core.Verkauf.Startmodus.Fragen)
             start = StartAuswahl.Zeigen(this);
-        if (start == Kasse.Core.Verkauf.Startmodus.DirektInDieKasse)
+        if (start == Kasse.Core.Verkauf.Startmodus.Kasse)
             Kassenmaske(this, e);
     }
 
@@ -319,7 +319,7 @@ public partial class HauptFenster : Window
     }
 
     private void SicherungEinrichten(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             var fenster = new SicherungFenster { Owner = this };
             fenster.ShowDialog();
@@ -327,7 +327,7 @@ public partial class HauptFenster : Window
         });
 
     private void SicherungZurueckspielen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             var fenster = new WiederherstellenFenster { Owner = this };
             fenster.ShowDialog();
@@ -382,42 +382,42 @@ public partial class HauptFenster : Window
     }
 
     private void Kassierer(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new KassiererFenster { Owner = this }.ShowDialog());
 
     private void Warengruppen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new WarengruppenFenster { Owner = this }.ShowDialog());
 
     private void Artikel(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new ArtikelFenster { Owner = this }.ShowDialog());
 
     private void Protokolle(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () =>
-            new ProtokollFenster(ProtokollArt.Alle) { Owner = this }.ShowDialog());
+        => MitRecht(Recht.Berichte, () =>
+            new ProtokollFenster(ProtokollArt.Alles) { Owner = this }.ShowDialog());
 
     private void DsfinvkExport(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Journal, () => DsfinvkDialog.Zeigen(this));
+        => MitRecht(Recht.Betriebspruefung, () => DsfinvkDialog.Zeigen(this));
 
     private void Coupons(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new CouponFenster { Owner = this }.ShowDialog());
 
     private void Lager(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new LagerFenster { Owner = this }.ShowDialog());
 
     private void Bestellungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new BestellFenster { Owner = this }.ShowDialog());
 
     private void Lieferanten(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new LieferantenFenster { Owner = this }.ShowDialog());
 
     private void Etiketten(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () => EtikettenDruck.Zeigen(this));
+        => MitRecht(Recht.Stammdaten, () => EtikettenDruck.Zeigen(this));
 
     /// <summary>
     /// No rights check here. This menu item is open to every signed-in cashier.
@@ -426,34 +426,34 @@ public partial class HauptFenster : Window
         => Monatsbericht.Zeigen(this);
 
     private void Auswertungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () =>
+        => MitRecht(Recht.Berichte, () =>
             new AuswertungFenster { Owner = this }.ShowDialog());
 
     private void Lastschriften(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Keller, () =>
+        => MitRecht(Recht.Kundendaten, () =>
             LastschriftDialog.Zeigen(this));
 
     private void Auftraege(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Verkauf, () =>
+        => MitRecht(Recht.Verkaufen, () =>
             new AuftragFenster { Owner = this }.ShowDialog());
 
     private void DatevExport(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Ansehen, () => DatevDialog.Zeigen(this));
+        => MitRecht(Recht.Berichte, () => DatevDialog.Zeigen(this));
 
     private void Kunden(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Keller, () =>
+        => MitRecht(Recht.Kundendaten, () =>
             new KundenFenster(false) { Owner = this }.ShowDialog());
 
     private void Gutscheine(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Geldschublade, () =>
+        => MitRecht(Recht.Gutscheine, () =>
             new GutscheinFenster { Owner = this }.ShowDialog());
 
     private void OffenePosten(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Keller, () =>
+        => MitRecht(Recht.Kundendaten, () =>
             new OffenePostenFenster { Owner = this }.ShowDialog());
 
     private void Import(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Lager, () =>
+        => MitRecht(Recht.Stammdaten, () =>
             new ImportFenster { Owner = this }.ShowDialog());
 
     private void Tastenfeld(object sender, RoutedEventArgs e)
@@ -461,14 +461,14 @@ public partial class HauptFenster : Window
             new TastenfeldFenster { Owner = this }.ShowDialog());
 
     private void BelegEinstellungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             new BelegEinstellungenFenster { Owner = this }.ShowDialog();
             HinweiseAktualisieren();
         });
 
     private void MeldungFinanzamt(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             new MeldungFenster { Owner = this }.ShowDialog();
             HinweiseAktualisieren();
@@ -548,7 +548,7 @@ public partial class HauptFenster : Window
     {
         // Returns false if an update was already offered this run, none is available, or the
         // cashier lacks the rights. A false result lets the start-up continue into the till.
-        if (_updateAngeboten || Aktualisierung.Verfuegbar == null || !K.Darf(Recht.Datensicherung))
+        if (_updateAngeboten || Aktualisierung.Verfuegbar == null || !K.Darf(Recht.Einstellungen))
             return false;
         // Set before offering, so that a refused offer is not shown again after the next till
         // session.
@@ -560,7 +560,7 @@ public partial class HauptFenster : Window
 
     /// <summary>Ein bereitstehendes Update anbieten.</summary>
     private void UpdateJetzt()
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             if (Aktualisierung.Verfuegbar is { } info)
                 Aktualisierung.Anbieten(this, info, () => K.Sichern());
@@ -723,7 +723,7 @@ public partial class HauptFenster : Window
         // right. A missing number that was never applied for is left to the notice panel.
         if (!firma.SteuernummerFehlt
             || firma.SteuernummerBeantragtSeit is not { } seit
-            || !K.Darf(Recht.Datensicherung))
+            || !K.Darf(Recht.Einstellungen))
             return;
 
         var tage = DateOnly.FromDateTime(DateTime.Today).DayNumber - seit.DayNumber;
@@ -753,7 +753,7 @@ public partial class HauptFenster : Window
     }
 
     private void Kassenmaske(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Verkauf, () =>
+        => MitRecht(Recht.Verkaufen, () =>
     {
         var lizenz = K.Lizenz.Zustand();
         if (!lizenz.VerkaufErlaubt)
@@ -803,7 +803,7 @@ public partial class HauptFenster : Window
     {
         var einst = K.Stamm.GastroEinstellungen();
         // Nur solange keine Betriebsart gewählt ist und nur mit dem nötigen Recht.
-        if (einst.Betriebsart is not null || K.Angemeldet?.Darf(Recht.Datensicherung) != true) return false;
+        if (einst.Betriebsart is not null || K.Angemeldet?.Darf(Recht.Einstellungen) != true) return false;
 
         var betrieb = BetriebsartDialog.Zeigen(this);
         if (betrieb is null) return false;
@@ -821,21 +821,21 @@ public partial class HauptFenster : Window
     }
 
     private void GastroEinstellungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
         {
             new GastroEinstellungenFenster { Owner = this }.ShowDialog();
             StatusAktualisieren();
         });
 
     private void EBonEinstellungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
             new EBonEinstellungenFenster { Owner = this }.ShowDialog());
 
     private void BonHistorieOeffnen(object sender, RoutedEventArgs e)
         => BonHistorie.Zeigen(this);
 
     private void BestellannahmeEinstellungen(object sender, RoutedEventArgs e)
-        => MitRecht(Recht.Datensicherung, () =>
+        => MitRecht(Recht.Einstellungen, () =>
             new BestellannahmeEinstellungenFenster { Owner = this }.ShowDialog());
 
     private void OnlineBestellungenOeffnen(object sender, RoutedEventArgs e)

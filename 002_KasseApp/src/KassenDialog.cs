@@ -169,9 +169,9 @@ internal static class KartenartDialog
         BelegAuswahl.Letzte = BelegWahl.Standard;
         inhalt.Children.Add(beleg.Element);
         var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2, Margin = new(0, 12, 0, 0) };
-        grid.Children.Add(Dialog.Taste("girocard / EC", (_, _) => { wahl = Zahlart.EC; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }, haupt: true, schrift: 22));
-        grid.Children.Add(Dialog.Taste("Kreditkarte", (_, _) => { wahl = Zahlart.Karte; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }, haupt: true, schrift: 22));
-        grid.Children.Add(Dialog.Taste("Online / App", (_, _) => { wahl = Zahlart.Online; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }));
+        grid.Children.Add(Dialog.Taste("girocard / EC", (_, _) => { wahl = Zahlart.ECKarte; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }, haupt: true, schrift: 22));
+        grid.Children.Add(Dialog.Taste("Kreditkarte", (_, _) => { wahl = Zahlart.Kreditkarte; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }, haupt: true, schrift: 22));
+        grid.Children.Add(Dialog.Taste("Online / App", (_, _) => { wahl = Zahlart.ElZahlungsdienstleister; BelegAuswahl.Letzte = beleg.Wahl; f.DialogResult = true; }));
         var nein = Dialog.Taste("Zurück", (_, _) => f.DialogResult = false);
         nein.IsCancel = true;
         grid.Children.Add(nein);

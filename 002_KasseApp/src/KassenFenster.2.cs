@@ -100,7 +100,7 @@ public partial class KassenFenster : Window
         var gewaehlt = false;
         // Offered targets are active staff allowed to take payments, minus the current owner, so a
         // table is never handed to the waiter who already has it.
-        foreach (var b in K.Stamm.Bediener().Where(b => b.Aktiv && b.Darf(Recht.Kassieren)
+        foreach (var b in K.Stamm.Bediener().Where(b => b.Aktiv && b.Darf(Recht.Verkaufen)
                                                           && b.Anzeige != _k.Aktuell.TischKellner))
             stapel.Children.Add(Dialog.Taste(b.Anzeige, (_, _) =>
                 { ziel = b.Anzeige; gewaehlt = true; fenster.Close(); }).Mit(x => x.Margin = new Thickness(0, 3, 0, 0)));
@@ -195,7 +195,7 @@ public partial class KassenFenster : Window
     /// </summary>
     private async void GutscheinAusgeben(object sender, RoutedEventArgs e)
     {
-        if (!K.Darf(Recht.GutscheineVerarbeiten))
+        if (!K.Darf(Recht.Gutscheine))
         {
             Hilfen.Fehler(this, new UnauthorizedAccessException("Für Gutscheine fehlt die Berechtigung."));
             return;
@@ -283,7 +283,7 @@ public partial class KassenFenster : Window
                 _letzterBon = null;
                 // Customer discount is offered only when the customer has a rate, the operator may
                 // grant discounts, and the receipt total is above zero.
-                if (gewaehlt.RabattProzent > 0 && K.Darf(Recht.RabattErlauben) && _k.Aktuell is { } vor
+                if (gewaehlt.RabattProzent > 0 && K.Darf(Recht.Rabatt) && _k.Aktuell is { } vor
                     && vor.SummeCent > 0
                     && MessageBox.Show(this,
                            $"{gewaehlt.Anzeige} erhält {gewaehlt.RabattProzent:0.##} % Kundenrabatt.\n\nJetzt auf den Bon geben?",
@@ -309,7 +309,7 @@ public partial class KassenFenster : Window
         }
         // Open items are read including inactive ones, so every open invoice of this customer is
         // listed.
-        var offen = K.Stamm.OffenePosten(nurAktive: false).Where(o => o.KundeNr == k.Nummer).ToList();
+        var offen = K.Stamm.OffenePosten(auchErledigte: true).Where(o => o.KundeNr == k.Nummer).ToList();
         var meldung = string.Join("\n", k.Anschrift()) + "\n\n"
                       + (k.Telefon is null ? "" : $"Telefon: {k.Telefon}\n")
                       + (k.Email is null ? "" : $"E-Mail: {k.Email}\n")
@@ -354,7 +354,7 @@ public partial class KassenFenster : Window
             Abgeschlossen(bon);
             // The invoice number shown and passed to the e-invoice and A4 output comes from the
             // first position of type Rechnung; First throws if the closed receipt has none.
-            var vorgang = bon.Positionen.First(p => p.GvTyp == GvTyp.Rechnung).Herkunft;
+            var vorgang = bon.Positionen.First(p => p.GvTyp == GvTyp.Forderungsentstehung).Herkunft;
             // Ab 2027/2028: ist der Kunde ein Unternehmen und liegt der Brutto-Betrag ueber
             // 250 EUR, so ist spaetestens dann eine E-Rechnung vorgeschrieben. Die Kasse bietet
             // hier die strukturierte Form direkt am Bon an - der Bediener entscheidet.
@@ -472,7 +472,7 @@ public partial class KassenFenster : Window
         if (string.IsNullOrWhiteSpace(betrag)) return;
         await Ausfuehren(async () =>
         {
-            Pruefe(Recht.Kassieren);
+            Pruefe(Recht.Verkaufen);
             _eingabe = "";
             _letzterBon = null;
             // A scanned deposit-return receipt code is tried first; only when it is not recognised
@@ -504,7 +504,7 @@ public partial class KassenFenster : Window
         }
         await Ausfuehren(async () =>
         {
-            Pruefe(Recht.Kassieren);
+            Pruefe(Recht.Verkaufen);
             _eingabe = "";
             _letzterBon = null;
             // Each chosen type and count is booked one at a time; if one fails, the ones before it

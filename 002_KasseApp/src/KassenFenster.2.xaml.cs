@@ -241,16 +241,16 @@ public partial class KassenFenster : Window
         var leer = new RoutedEventArgs();
         switch (befehl.Art)
         {
-            case BefehlArt.Gruppe:
+            case BefehlArt.Seite:
                 SeiteZeigen(befehl.Seite);
                 break;
-            case BefehlArt.Blaettern:
+            case BefehlArt.EbeneVor:
                 // Paging commands first switch back to the key page, so they page the key field
                 // even from a list or search.
                 if (_ansicht != Ansicht.Seite) SeiteZeigen(_seite);   // zurück aufs Blatt
                 Blaettern(1);
                 break;
-            case BefehlArt.BlaetternZurueck:
+            case BefehlArt.EbeneZurueck:
                 if (_ansicht != Ansicht.Seite) SeiteZeigen(_seite);
                 Blaettern(-1);
                 break;
@@ -274,7 +274,7 @@ public partial class KassenFenster : Window
                 // behind the message.
                 if (_liste.Count == 0) Hilfen.Fehler(this, new ArgumentException("Die Suchliste ist leer."));
                 break;
-            case BefehlArt.AbSchluessel:
+            case BefehlArt.Makro:
                 foreach (string abNr in befehl.Liste)
                 {
                     ArtikelStamm? folgeArtikel = K.Stamm.Artikel(abNr);
@@ -308,10 +308,10 @@ public partial class KassenFenster : Window
                     case "OEFFNESCHUBLADE":
                         Hilfen.Versuchen(this, () =>
                         {
-                            Pruefe(Recht.Schublade);
+                            Pruefe(Recht.SchubladeOhneVerkauf);
                             // The drawer opening is journalled before the drawer is opened, after
                             // the permission check passes.
-                            K.Journal.Schreiben("SchubladeGeoeffnet", new { Vorgangsnummer = "ohne Verkauf" }, K.Angemeldet?.Anzeige);
+                            K.Journal.Schreiben("SchubladeGeoeffnet", new { Grund = "ohne Verkauf" }, K.Angemeldet?.Anzeige);
                             Bondrucker.SchubladeOeffnen(this);
                         });
                         break;
@@ -390,8 +390,8 @@ public partial class KassenFenster : Window
     {
         await Ausfuehren(async () =>
         {
-            Pruefe(Recht.Kassieren);
-            if (_rueckgabe) Pruefe(Recht.Rueckgabe);
+            Pruefe(Recht.Verkaufen);
+            if (_rueckgabe) Pruefe(Recht.Retoure);
             long? preis = null;
             if (mitPreis)
             {

@@ -77,7 +77,7 @@ namespace Kasse.App
                 Suchfeld.Clear();
                 await Ausfuehren(async () =>
                 {
-                    Pruefe(Recht.VerkaufBuchen);
+                    Pruefe(Recht.Verkaufen);
                     // Any new booking clears the last finished receipt, so reprint and e-receipt
                     // buttons fall back to the journal's last closed sale.
                     _letzterBon = null;
@@ -115,7 +115,7 @@ namespace Kasse.App
                 Suchfeld.Clear();
                 await Ausfuehren(async () =>
                 {
-                    Pruefe(Recht.VerkaufBuchen);
+                    Pruefe(Recht.Verkaufen);
                     _letzterBon = null;
                     await _k.WaageBuchen(text, K.Stamm.KassenEinstellungen(), K.Angemeldet?.Anzeige);
                     // The pending quantity is cleared after a weight booking, because the weight
@@ -129,7 +129,7 @@ namespace Kasse.App
             var sofort = _k.Finden(text);
             // Eingetippte Kommandos: Existiert ein Artikel zu diesem Text, hat er Vorrang.
             if (sofort is null && text == text.ToUpperInvariant() && text.Any(char.IsLetter)
-                && TastenBefehl.Deuten(text) is { } bef && bef.Art != BefehlArt.Warengruppe)
+                && TastenBefehl.Deuten(text) is { } bef && bef.Art != BefehlArt.Unbekannt)
             {
                 if (ausZiffernblock)
                     _eingabe = "";
@@ -184,10 +184,10 @@ namespace Kasse.App
                 // the amount needs no extra right here.
                 if (Math.Abs(neu) < Math.Abs(zeile.Menge))
                 {
-                    Pruefe(Recht.ArtikelBearbeiten); // Teilstorno: wie ein Artikelstorno behandelt
+                    Pruefe(Recht.Sofortstorno); // Teilstorno: wie ein Artikelstorno behandelt
                     // Lines already sent to the kitchen or signed as an order may only be reduced
                     // by someone with the void right for this till.
-                    if ((zeile.KuecheGemeldet || zeile.BestellungSigniert) && !K.Darf(Recht.StornierungEigeneKasse))
+                    if ((zeile.KuecheGemeldet || zeile.BestellungSigniert) && !K.Darf(Recht.Nachstorno))
                         throw new UnauthorizedAccessException("Diese Zeile ist schon an die Küche gemeldet. Die Menge verringern (Teilstorno) darf nur, wer stornieren darf (Schichtleiter oder Chef).");
                 }
                 await _k.MengeAendern(zeile.PosNr, neu);
@@ -213,11 +213,11 @@ namespace Kasse.App
             }
             await Ausfuehren(async () =>
             {
-                Pruefe(Recht.VerkaufBuchen);
+                Pruefe(Recht.Verkaufen);
                 // In return mode a special article is booked negative, which needs the void right
                 // as well as the booking right.
                 if (_rueckgabe)
-                    Pruefe(Recht.Storno);
+                    Pruefe(Recht.Retoure);
                 // Without a pending quantity one piece is booked; 2,5 in return mode becomes -2,5.
                 var menge = (_menge ?? 1m) * (_rueckgabe ? -1 : 1);
                 _letzterBon = null;
@@ -248,13 +248,13 @@ namespace Kasse.App
                 return;
             await Ausfuehren(async () =>
             {
-                Pruefe(Recht.ArtikelBearbeiten);
+                Pruefe(Recht.Sofortstorno);
                 var zeile = Bezugszeile() ?? throw new ArgumentException("Bitte die Zeile markieren, die entfernt werden soll.");
                 // Deposit lines can't be voided on their own; the article line takes its deposit
                 // with it.
                 if (!_k.Stornierbar(zeile))
                     throw new InvalidOperationException("Pfand wird zusammen mit dem Artikel entfernt. Bitte die Artikelzeile markieren.");
-                if ((zeile.KuecheGemeldet || zeile.BestellungSigniert) && !K.Darf(Recht.StornierungEigeneKasse))
+                if ((zeile.KuecheGemeldet || zeile.BestellungSigniert) && !K.Darf(Recht.Nachstorno))
                     throw new UnauthorizedAccessException("Diese Zeile ist schon an die Küche gemeldet. Storno nur mit Berechtigung (Schichtleiter oder Chef).");
                 await _k.Stornieren(zeile.PosNr);
             });
@@ -266,7 +266,7 @@ namespace Kasse.App
             // Only switching return mode on needs the void right; switching it off is always
             // allowed.
             if (!_rueckgabe)
-                Pruefe(Recht.Storno);
+                Pruefe(Recht.Retoure);
             _rueckgabe = !_rueckgabe;
             Anzeigen();
         });
@@ -277,7 +277,7 @@ namespace Kasse.App
                 return;
             await Ausfuehren(async () =>
             {
-                Pruefe(Recht.BonAbbrechen);
+                Pruefe(Recht.Bonabbruch);
                 if (MessageBox.Show(this, "Den ganzen Bon abbrechen? Der Abbruch wird signiert und bleibt im Journal.",
                     "Bon abbrechen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
                     return;
@@ -293,7 +293,7 @@ namespace Kasse.App
                 Hilfen.Fehler(this, new InvalidOperationException("Bitte zuerst einen Artikel buchen oder eine Zeile markieren."));
                 return;
             }
-            if (!K.Darf(Recht.RabattErfassen))
+            if (!K.Darf(Recht.Rabatt))
             {
                 Hilfen.Fehler(this, new UnauthorizedAccessException("Für Rabatte fehlt die Berechtigung."));
                 return;
@@ -316,7 +316,7 @@ namespace Kasse.App
                 Hilfen.Fehler(this, new InvalidOperationException("Es ist kein Bon offen."));
                 return;
             }
-            if (!K.Darf(Recht.RabattErfassen))
+            if (!K.Darf(Recht.Rabatt))
             {
                 Hilfen.Fehler(this, new UnauthorizedAccessException("Für Rabatte fehlt die Berechtigung."));
                 return;
@@ -335,7 +335,7 @@ namespace Kasse.App
         {
             await Ausfuehren(() =>
             {
-                Pruefe(Recht.RabattErfassen);
+                Pruefe(Recht.Rabatt);
                 // Comma and dot are both read as the decimal mark; zero, negative or unreadable
                 // values are refused.
                 if (!decimal.TryParse(wert.Replace(',', '.'), System.Globalization.NumberStyles.Number,
@@ -410,7 +410,7 @@ namespace Kasse.App
 
         private async void RueckgabeZuBon(string vorbelegung)
         {
-            if (!K.Darf(Recht.Storno))
+            if (!K.Darf(Recht.Retoure))
             {
                 Hilfen.Fehler(this, new UnauthorizedAccessException("Für Rückgaben fehlt die Berechtigung."));
                 return;
@@ -479,7 +479,7 @@ namespace Kasse.App
                 Hilfen.Fehler(this, new InvalidOperationException("Auszahlungen bitte bar vornehmen."));
                 return;
             }
-            var art = Zahlart.Karte;
+            var art = Zahlart.ECKarte;
             // With a zero balance no card type is asked and nothing runs through the terminal.
             if (_k.OffenCent > 0)
             {

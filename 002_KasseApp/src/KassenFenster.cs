@@ -50,7 +50,7 @@ public partial class KassenFenster : Window
         {
             var bediener = K.Angemeldet
                 ?? throw new UnauthorizedAccessException("Bitte zuerst als Kellner anmelden.");
-            if (!bediener.Darf(Recht.Kassieren))
+            if (!bediener.Darf(Recht.Verkaufen))
                 throw new UnauthorizedAccessException("Dieser Bediener darf nicht kassieren.");
             fenster._k.TischOeffnen(tischNr, bediener.Anzeige,
                 GE.KellnerZuordnungPruefen, bediener.DarfAlleTische);
@@ -216,10 +216,10 @@ public partial class KassenFenster : Window
         if (offen.Count > 0)
             switch (GE.KuechenbonDruck)
             {
-                case KuechenbonDruck.Immer:
+                case KuechenbonDruck.BeimVerlassenImmer:
                     await KuechenbonDrucken();
                     break;
-                case KuechenbonDruck.Nachfragen:
+                case KuechenbonDruck.BeimVerlassenFragen:
                     var antwort = MessageBox.Show(this, $"{offen.Count} Zeile(n) an die Küche melden (Küchenbon drucken)?",
                         "Küchenbon", MessageBoxButton.YesNoCancel, MessageBoxImage.Question);
                     // Cancel aborts leaving completely. "No" leaves without a kitchen ticket, and
@@ -383,7 +383,7 @@ public partial class KassenFenster : Window
         // Only positive tip lines are added up. Reversed (negative) lines do not reduce the payout
         // offered here.
         var tg = Kassiervorgang.SichtbarePositionen(v)
-            .Where(p => p.GvTyp == GvTyp.Trinkgeld && p.BruttoCent > 0)
+            .Where(p => p.GvTyp == GvTyp.TrinkgeldAN && p.BruttoCent > 0)
             .Sum(p => p.BruttoCent);
         if (tg <= 0) return;
         // The table waiter gets the payout. Without one, it goes to the signed-in operator.

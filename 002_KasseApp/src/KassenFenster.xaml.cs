@@ -37,7 +37,7 @@ namespace Kasse.App
         // ---- Warengutschein / Wertkarte ---------------------------------- //
         private async void Warengutschein()
         {
-            if (!K.Darf(Recht.KorrekturStorno)) { Hilfen.Fehler(this, new System.UnauthorizedAccessException("Für Gutscheine fehlt die Berechtigung.")); return; }
+            if (!K.Darf(Recht.Gutscheine)) { Hilfen.Fehler(this, new System.UnauthorizedAccessException("Für Gutscheine fehlt die Berechtigung.")); return; }
             var f = Hilfen.Formular(this, "Warengutschein verkaufen",
                 ("Artikelnummer oder EAN der Leistung", ""),
                 ("Gutscheinnummer (leer = automatisch)", ""));
@@ -74,7 +74,7 @@ namespace Kasse.App
             // stored as an order; otherwise the dialog goes straight to collecting or paying on an
             // existing order.
             if (vorgang != null && vorgang.Zahlungen.Count == 0 &&
-                Kassiervorgang.SichtbarePositionen(vorgang).Any(p => p.GvTyp == GvTyp.Keiner) &&
+                Kassiervorgang.SichtbarePositionen(vorgang).Any(p => p.GvTyp == GvTyp.Umsatz) &&
                 MessageBox.Show(this,
                     "Die Artikel dieses Bons als Kundenbestellung ablegen?\n(Nein = vorhandene Bestellung abholen oder anzahlen)",
                     "Kundenbestellung", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
@@ -101,7 +101,7 @@ namespace Kasse.App
             }
             // All orders are fetched, not only open ones, and only the first 15 are listed; a
             // number outside that list can still be typed.
-            var offen = K.Stamm.Auftraege(nurOffene: false);
+            var offen = K.Stamm.Auftraege(auchErledigte: true);
             if (offen.Count == 0) { Hilfen.Fehler(this, new System.InvalidOperationException("Es gibt keine offenen Kundenbestellungen.")); return; }
             var zeilen = string.Join("\n", offen.Take(15).Select(a =>
                 a.Nr + "  " + (a.KundeNr != null ? K.Stamm.Kunde(a.KundeNr)?.Anzeige : a.Name) +
@@ -142,7 +142,7 @@ namespace Kasse.App
 
         private async void Wertkarte(object sender, RoutedEventArgs e)
         {
-            if (!K.Darf(Recht.KorrekturStorno)) { Hilfen.Fehler(this, new System.UnauthorizedAccessException("Für Wertkarten fehlt die Berechtigung.")); return; }
+            if (!K.Darf(Recht.Gutscheine)) { Hilfen.Fehler(this, new System.UnauthorizedAccessException("Für Wertkarten fehlt die Berechtigung.")); return; }
             var f = Hilfen.Formular(this, "Wertkarte aufladen",
                 ("Kartennummer (scannen)", ""), ("Betrag in Euro", ""));
             if (f == null) return;
@@ -332,7 +332,7 @@ namespace Kasse.App
             // Gezählt wird nur die Menge der Artikelpositionen.
             var artikelMenge = vorgang == null ? 0m
                 : Kassiervorgang.SichtbarePositionen(vorgang)
-                    .Where(p => p.GvTyp == GvTyp.Keiner).Sum(p => p.Menge);
+                    .Where(p => p.GvTyp == GvTyp.Umsatz).Sum(p => p.Menge);
             ArtikelZaehler.Text = artikelMenge.ToString("0.###", De) + " Art.";
 
             var geparkt = _k.Geparkte().Count;

@@ -96,10 +96,10 @@ public sealed class KassenKontext : IDisposable
 
         Lizenz = new Lizenzverwaltung(
             datenordner,
-            Anwendungskennung: "",
-            GeraeteKennung: LizenzKonfiguration.GeraeteId(),
-            KlientFabrik: LizenzKonfiguration.Klient,
-            FruehererGebrauchsstart: Journal.Lesen().FirstOrDefault()?.ZeitUtc);
+            oeffentlicherSchluesselPem: LizenzKonfiguration.OeffentlicherSchluessel,
+            geraeteId: LizenzKonfiguration.GeraeteId(),
+            klient: LizenzKonfiguration.Klient,
+            fruehesteBuchung: Journal.Lesen().FirstOrDefault()?.ZeitUtc);
     }
 
     /// <summary>Was beim Start aus einer Sicherung zurückgespielt

@@ -25,24 +25,24 @@ public partial class KassiererFenster : Window
     private static readonly (Recht Wert, string Text)[] Rechte =
     [
         (Recht.Verkaufen, "Verkaufen"),
-        (Recht.Zeilenstorno, "Zeilenstorno"),
+        (Recht.Sofortstorno, "Zeilenstorno"),
         (Recht.Bonabbruch, "Bonabbruch"),
-        (Recht.BelegStornieren, "Beleg nachträglich stornieren"),
+        (Recht.Nachstorno, "Beleg nachträglich stornieren"),
         (Recht.Rabatt, "Rabatt geben"),
         (Recht.PreisAendern, "Preis ändern"),
-        (Recht.Rueckgabe, "Rückgabe"),
-        (Recht.Schublade, "Schublade ohne Verkauf öffnen"),
+        (Recht.Retoure, "Rückgabe"),
+        (Recht.SchubladeOhneVerkauf, "Schublade ohne Verkauf öffnen"),
         (Recht.EinlageEntnahme, "Einlage / Entnahme"),
         (Recht.XBericht, "X-Bericht"),
-        (Recht.Tagesabschluss, "Tagesabschluss (Z)"),
-        (Recht.Gutschein, "Gutscheine"),
-        (Recht.Kundenstamm, "Kundendaten"),
-        (Recht.Trainingsmodus, "Trainingsmodus"),
+        (Recht.ZAbschluss, "Tagesabschluss (Z)"),
+        (Recht.Gutscheine, "Gutscheine"),
+        (Recht.Kundendaten, "Kundendaten"),
+        (Recht.Training, "Trainingsmodus"),
         (Recht.Stammdaten, "Stammdaten pflegen"),
-        (Recht.TastenfeldBearbeiten, "Tastenfeld einrichten"),
+        (Recht.Tastenfeld, "Tastenfeld einrichten"),
         (Recht.Einstellungen, "Einstellungen"),
-        (Recht.Auswertungen, "Auswertungen"),
-        (Recht.Datenpruefung, "Daten für Betriebsprüfung"),
+        (Recht.Berichte, "Auswertungen"),
+        (Recht.Betriebspruefung, "Daten für Betriebsprüfung"),
     ];
 
     public KassiererFenster()
@@ -89,7 +89,7 @@ public partial class KassiererFenster : Window
         NrFeld.Text = b.Nr.ToString();
         AnredeHerr.IsChecked = b.Anrede == Anrede.Herr;
         AnredeFrau.IsChecked = b.Anrede == Anrede.Frau;
-        AnredePerson.IsChecked = b.Anrede == Anrede.Keine;
+        AnredePerson.IsChecked = b.Anrede == Anrede.Person;
         NameFeld.Text = b.Name;
         VornameFeld.Text = b.Vorname;
         StrasseFeld.Text = b.Strasse;
@@ -176,7 +176,7 @@ public partial class KassiererFenster : Window
                 Nr = nr,
                 Anrede = AnredeHerr.IsChecked == true ? Anrede.Herr
                        : AnredeFrau.IsChecked == true ? Anrede.Frau
-                       : Anrede.Keine,
+                       : Anrede.Person,
                 Name = NameFeld.Text.Trim(),
                 Vorname = VornameFeld.Text.Trim(),
                 Strasse = StrasseFeld.Text.Trim(),
@@ -254,15 +254,15 @@ public partial class KassiererFenster : Window
     }
 
     private void VorlageKassierer(object sender, RoutedEventArgs e)
-        => RechteSetzen(Recht.Verkaufen | Recht.Zeilenstorno | Recht.Bonabbruch
-                        | Recht.XBericht | Recht.Trainingsmodus);
+        => RechteSetzen(Recht.Verkaufen | Recht.Sofortstorno | Recht.Bonabbruch
+                        | Recht.XBericht | Recht.Training);
 
     private void VorlageSchichtleiter(object sender, RoutedEventArgs e)
-        => RechteSetzen(Recht.Verkaufen | Recht.Zeilenstorno | Recht.Bonabbruch
-                        | Recht.BelegStornieren | Recht.Rabatt | Recht.PreisAendern
-                        | Recht.Rueckgabe | Recht.EinlageEntnahme | Recht.XBericht
-                        | Recht.Tagesabschluss | Recht.Gutschein | Recht.Kundenstamm
-                        | Recht.Trainingsmodus);
+        => RechteSetzen(Recht.Verkaufen | Recht.Sofortstorno | Recht.Bonabbruch
+                        | Recht.Nachstorno | Recht.Rabatt | Recht.PreisAendern
+                        | Recht.Retoure | Recht.EinlageEntnahme | Recht.XBericht
+                        | Recht.ZAbschluss | Recht.Gutscheine | Recht.Kundendaten
+                        | Recht.Training);
 
     /// <summary>
     /// Chef gets every right listed in the table.

@@ -33,7 +33,7 @@ internal static class LagerListen
         UniformGrid tasten = new() { Columns = 1 };
         // The first button is the default one, so Enter picks the count list without the stock
         // column.
-        tasten.Children.Add(Dialog.Taste("Zählliste (ohne Bestand)", (_, _) => { mitSoll = false; fenster.Close(); }, beginnen: true));
+        tasten.Children.Add(Dialog.Taste("Zählliste (ohne Bestand)", (_, _) => { mitSoll = false; fenster.Close(); }, haupt: true));
         tasten.Children.Add(Dialog.Taste("Bestandsliste (mit Bestand)", (_, _) => { mitSoll = true; fenster.Close(); }));
         Button abbrechen = Dialog.Taste("Abbrechen", (_, _) => fenster.Close());
         abbrechen.IsCancel = true;

@@ -83,7 +83,7 @@ public sealed class GutscheinFenster : ListenFenster
             if (Tabelle.SelectedItem is not Zeile z) return;
             // The permission check sits inside Versuchen, so a missing right surfaces as that
             // helper's error handling instead of crashing the window.
-            if (!K.Darf(Recht.Artikelverwaltung)) throw new UnauthorizedAccessException("Für Gutscheine fehlt die Berechtigung.");
+            if (!K.Darf(Recht.Gutscheine)) throw new UnauthorizedAccessException("Für Gutscheine fehlt die Berechtigung.");
             // Toggles the block flag: the row's current state is inverted, and the list is
             // reloaded so the row reflects the stored value.
             K.Stamm.GutscheinSperren(z.Nummer, !z.G.Gesperrt, K.Angemeldet);

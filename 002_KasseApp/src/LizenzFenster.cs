@@ -92,11 +92,12 @@ public sealed class LizenzFenster : Window
         _pruefen.IsEnabled = K.Lizenz.Aktiv && zustand.Lizenz is not null;
     }
 
-    private async Task Online(Func<Task<string>> aktion, string erfolg, string ereignis)
+    private async Task Online(Func<Task<string?>> aktion, string erfolg, string ereignis)
     {
         try
         {
-            await aktion();
+            // Der Server antwortet mit seinem Ablehnungstext statt null.
+            if (await aktion() is { } ablehnung) throw new LizenzException(ablehnung);
             // The event is confirmed only after the action succeeded; a failure skips the
             // confirmation and the refresh.
             AnkerBestaetigung.Antworten.Bestaetigt(ereignis);

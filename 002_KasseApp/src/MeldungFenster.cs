@@ -149,7 +149,7 @@ public sealed class MeldungFenster : Window
         var offen = _m.Offen();
         var fehlend = _m.Fehlend();
         _stand.Text = (_m.ZuletztGemeldet is { } letzte ? $"Zuletzt gemeldet am {letzte:dd.MM.yyyy}. " : "Noch nicht gemeldet. ")
-                    + (offen.Count == 0 ? "Keine offenen Meldungen." : "Offen: " + string.Join("; ", offen.Select(o => $"{o.Grund} (Frist {o.Frist:dd.MM.yyyy})")))
+                    + (offen.Count == 0 ? "Keine offenen Meldungen." : "Offen: " + string.Join("; ", offen.Select(o => $"{o.Was} (Frist {o.Bis:dd.MM.yyyy})")))
                     + (fehlend.Count > 0 ? "\nEs fehlt noch: " + string.Join(", ", fehlend) : "");
         // Shown in red as soon as anything is either due or missing, otherwise green.
         _stand.Foreground = (Brush)FindResource(offen.Count > 0 || fehlend.Count > 0 ? "Schlecht" : "Gut");

@@ -85,7 +85,7 @@ internal static class BestellEmpfang
         var fenster = Application.Current.MainWindow;
         // Only automatically booked orders with a transaction get a receipt here; the printer must
         // be configured and the order received within the last minute.
-        if (b.Status == EingangsStatus.AutomatischGebucht && b.VorgangId is { } id)
+        if (b.Status == EingangsStatus.Gebucht && b.VorgangId is { } id)
         {
             // Nur gerade eingetroffene Bestellungen – beim Wiederholen des Eingangs wird kein zweiter Bon gedruckt.
             if (K.Bestellungen.Einstellungen().BonDrucken && !string.IsNullOrWhiteSpace(K.Stamm.BelegEinstellungen().DruckerName)
@@ -94,7 +94,7 @@ internal static class BestellEmpfang
                 Bondrucker.Drucken(fenster, vorgang, false, true);
         }
         // Orders still waiting for the cashier play a sound and open or refresh the orders window.
-        if (b.Status is EingangsStatus.ZuKassieren or EingangsStatus.ZuPruefen)
+        if (b.Status is EingangsStatus.Kassieren or EingangsStatus.Pruefen)
         {
             SystemSounds.Asterisk.Play();
             OnlineBestellungenFenster.Zeigen();
@@ -132,7 +132,7 @@ public sealed class OnlineBestellungenFenster : ListenFenster
         Spalte("Stand", nameof(Zeile.Stand), 320);
 
         Knopf("Bar kassiert", () => Kassieren(Zahlart.Bar));
-        Knopf("Karte kassiert", () => Kassieren(Zahlart.Karte));
+        Knopf("Karte kassiert", () => Kassieren(Zahlart.ECKarte));
         Knopf("Wie bestellt buchen", () => Kassieren(null));
         Knopf("Verwerfen", Verwerfen);
         Knopf("Bon zeigen", () =>
@@ -158,12 +158,12 @@ public sealed class OnlineBestellungenFenster : ListenFenster
     {
         var alle = K.Bestellungen.Alle();
         // The waiting count always covers all orders, even when the list shows only some of them.
-        var offen = alle.Count(b => b.Status is EingangsStatus.ZuKassieren or EingangsStatus.ZuPruefen);
+        var offen = alle.Count(b => b.Status is EingangsStatus.Kassieren or EingangsStatus.Pruefen);
         // With the option set the list holds at most the first 500 orders; otherwise only the
         // waiting ones.
         var zeigen = AlleZeigen.IsChecked == true
             ? alle.Take(500)
-            : alle.Where(b => b.Status is EingangsStatus.ZuKassieren or EingangsStatus.ZuPruefen);
+            : alle.Where(b => b.Status is EingangsStatus.Kassieren or EingangsStatus.Pruefen);
         Tabelle.ItemsSource = zeigen.Select(b => new Zeile(b)).ToList();
         if (Tabelle.Items.Count > 0 && Tabelle.SelectedIndex < 0) Tabelle.SelectedIndex = 0;
 
@@ -173,7 +173,7 @@ public sealed class OnlineBestellungenFenster : ListenFenster
         var heute = TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, K.Zeitzone).Date;
         // Today is taken in the till's time zone, so orders received shortly after local midnight
         // count for the new day.
-        var gebucht = alle.Count(b => b.Status == EingangsStatus.AutomatischGebucht && TimeZoneInfo.ConvertTime(b.EmpfangenUtc, K.Zeitzone).Date == heute);
+        var gebucht = alle.Count(b => b.Status == EingangsStatus.Gebucht && TimeZoneInfo.ConvertTime(b.EmpfangenUtc, K.Zeitzone).Date == heute);
         _kopf.Text += $"\nHeute gebucht: {gebucht} Online-Bestellung(en).";
         _kopf.Foreground = (Brush)FindResource(offen == 0 ? "Text" : "Schlecht");
 
@@ -184,9 +184,9 @@ public sealed class OnlineBestellungenFenster : ListenFenster
     private async void Kassieren(Zahlart? zahlart)
     {
         if (Tabelle.SelectedItem is not Zeile z) { Hilfen.Fehler(this, new InvalidOperationException("Bitte zuerst eine Bestellung auswählen.")); return; }
-        if (!K.Darf(Recht.Kassieren)) { Hilfen.Fehler(this, new UnauthorizedAccessException("Zum Kassieren bitte als Kassierer anmelden.")); return; }
+        if (!K.Darf(Recht.Verkaufen)) { Hilfen.Fehler(this, new UnauthorizedAccessException("Zum Kassieren bitte als Kassierer anmelden.")); return; }
         // An order to check is booked only after an explicit yes; any other answer cancels.
-        if (z.B.Status == EingangsStatus.ZuPruefen && System.Windows.MessageBox.Show(this,
+        if (z.B.Status == EingangsStatus.Pruefen && System.Windows.MessageBox.Show(this,
                 $"Bei Bestellung {z.Nummer} passt etwas nicht:\n{z.B.Hinweis}\n\nTrotzdem so buchen, wie die Positionen übermittelt wurden?", "Bitte prüfen",
                 MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
         try
@@ -224,9 +224,9 @@ public sealed class OnlineBestellungenFenster : ListenFenster
         };
         public string Stand => B.Status switch
         {
-            EingangsStatus.AutomatischGebucht => $"gebucht, Bon {B.BonNr}",
-            EingangsStatus.ZuKassieren => "bitte kassieren",
-            EingangsStatus.ZuPruefen => "bitte prüfen: " + B.Hinweis,
+            EingangsStatus.Gebucht => $"gebucht, Bon {B.BonNr}",
+            EingangsStatus.Kassieren => "bitte kassieren",
+            EingangsStatus.Pruefen => "bitte prüfen: " + B.Hinweis,
             _ => "verworfen: " + B.Hinweis,
         };
     }

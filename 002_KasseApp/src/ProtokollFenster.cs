@@ -33,7 +33,7 @@ public sealed class ProtokollFenster : Window
         public string Text => Z.Text;
     }
 
-    public ProtokollFenster(ProtokollArt start = ProtokollArt.Tag)
+    public ProtokollFenster(ProtokollArt start = ProtokollArt.Alles)
     {
         Title = "Protokolle";
         Width = 1150; Height = 700;

@@ -1,3 +1,4 @@
+using System.Windows;
 using System.Windows.Threading;
 using Kasse.Core.Stammdaten;
 

@@ -103,8 +103,8 @@ internal static class TastenAuswahl
         // PAD0 is left out because the PAD entry above already covers page 0 through its "0 = A–Z"
         // prompt.
         eintraege.AddRange(TastenBefehl.Bekannt
-            .Where(b => b.befehl != "PAD0")
-            .Select(b => new Zeile(b.anzeige + "   (" + b.befehl + ")", b.befehl)));
+            .Where(b => b.Wort != "PAD0")
+            .Select(b => new Zeile(b.Beschreibung + "   (" + b.Wort + ")", b.Wort)));
 
         var wahl = Liste(besitzer, "Kommando wählen",
             _ => eintraege, mitSuche: false) as string;
@@ -148,11 +148,11 @@ internal static class TastenAuswahl
 
         // Every entry that survives the checks above came from TastenBefehl.Bekannt, so First
         // cannot fail unless that list changes while the dialog is open.
-        var bekannt = TastenBefehl.Bekannt.First(b => b.befehl == wahl);
+        var bekannt = TastenBefehl.Bekannt.First(b => b.Wort == wahl);
         // A command code ending in a colon expects a value after it, which is asked for next; any
         // other code is returned as is.
-        if (!wahl.EndsWith(':')) return (wahl, bekannt.anzeige);
-        var wert = Hilfen.Abfragen(besitzer, "Wert", bekannt.anzeige, "");
+        if (!wahl.EndsWith(':')) return (wahl, bekannt.Beschreibung);
+        var wert = Hilfen.Abfragen(besitzer, "Wert", bekannt.Beschreibung, "");
         return string.IsNullOrWhiteSpace(wert)
             ? null : (wahl + wert.Trim(), wahl.TrimEnd(':').Replace('_', ' ') + " " + wert.Trim());
     }

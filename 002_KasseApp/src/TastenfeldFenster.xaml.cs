@@ -178,7 +178,7 @@ public partial class TastenfeldFenster : Window
             catch (Exception ex) when (ex is IOException or NotSupportedException or UriFormatException) { }
         // The arrow marks only pure jump commands; a key holding an article never gets it.
         var sprung = t.ArtikelNr == null
-            && TastenBefehl.Deuten(t.Kommando)?.Art == BefehlArt.Sprung;
+            && TastenBefehl.Deuten(t.Kommando)?.Art == BefehlArt.Seite;
         stapel.Children.Add(new TextBlock
         {
             Text = (sprung ? "➜ " : "") + t.Beschriftung,
@@ -263,7 +263,7 @@ public partial class TastenfeldFenster : Window
             if (ab < 0 || ab >= _feld.TastenJeSeite)
                 throw new ArgumentException($"„ab Taste“: 1 bis {_feld.TastenJeSeite}.");
             var (belegt, letzte) = _feld.AutomatischBelegenMitSeiten(_seite, ab, K.Stamm.Artikel(),
-                ziel.G, Sortierung.NachText, false);
+                ziel.G, Sortierung.Bezeichnung, false);
             // If the articles went past the current page, the message names the last page filled.
             Geaendert(letzte > _seite
                 ? $"{belegt} Artikel auf Seite {_seite} bis {letzte} belegt (blättern mit „vor“)."
@@ -383,17 +383,17 @@ public partial class TastenfeldFenster : Window
         var befehl = TastenBefehl.Deuten(inhalt);
         return befehl?.Art switch
         {
-            BefehlArt.Sprung => befehl.Seite == 0 ? "Sprung auf Seite 0 (A–Z)" : $"Sprung auf Seite {befehl.Seite}",
+            BefehlArt.Seite => befehl.Seite == 0 ? "Sprung auf Seite 0 (A–Z)" : $"Sprung auf Seite {befehl.Seite}",
             BefehlArt.Makro => "Mehrere Artikel mit einem Tastendruck: "
                                + string.Join(", ", befehl.Liste.Select(n => K.Stamm.Artikel(n)?.Bezeichnung ?? n + " (unbekannt!)")),
-            BefehlArt.Suchliste => befehl.Wort == "ARTGRP"
+            BefehlArt.Suche => befehl.Wort == "ARTGRP"
                 ? "Suchliste: alle Artikel der Warengruppe " + befehl.Wert
                 : befehl.Wort == "ARTBEZ"
                     ? "Suchliste: Bezeichnung enthält „" + befehl.Wert + "“"
                     : "Suchliste: Artikelnummer enthält „" + befehl.Wert + "“",
-            BefehlArt.Seite => "Eine Seite weiter",
-            BefehlArt.Seite0 => "Eine Seite zurück",
-            BefehlArt.Funktion => TastenBefehl.Bekannt.FirstOrDefault(k => k.Kommando == befehl.Wort).Beschreibung
+            BefehlArt.EbeneVor => "Eine Seite weiter",
+            BefehlArt.EbeneZurueck => "Eine Seite zurück",
+            BefehlArt.Funktion => TastenBefehl.Bekannt.FirstOrDefault(k => k.Wort == befehl.Wort).Beschreibung
                                   is { } b ? "Funktion: " + b
                                   : "Funktion " + befehl.Wort + " (folgt mit Meilenstein 3)",
             _ => "Unbekannt: weder Artikelnummer noch Kommando",
@@ -494,7 +494,7 @@ public partial class TastenfeldFenster : Window
                 if (befehl.Liste.Select(n => K.Stamm.Artikel(n)).FirstOrDefault(x => x?.PreiseingabeAnKasse == true) is { } mitPreis)
                     throw new ArgumentException($"„{mitPreis.Bezeichnung}“ verlangt eine Preiseingabe und kann nicht in einem Makro liegen.");
             }
-            if (befehl.Art == BefehlArt.Sprung && befehl.Seite > _feld.Parameter.MaxSeiten)
+            if (befehl.Art == BefehlArt.Seite && befehl.Seite > _feld.Parameter.MaxSeiten)
                 throw new ArgumentException($"Seite {befehl.Seite} gibt es nicht (Höchstzahl {_feld.Parameter.MaxSeiten}).");
             // Function commands are stored as keyword plus value as TastenBefehl parsed them;
             // every other command keeps the input text unchanged.
@@ -653,7 +653,7 @@ public partial class TastenfeldFenster : Window
             {
                 // The page is filled from key 0; unlike SeiteAutomatisch this call does not run on
                 // to following pages.
-                _feld.AutomatischBelegen(freieSeite, 0, K.Stamm.Artikel(), ziel.G, Sortierung.NachText, false);
+                _feld.AutomatischBelegen(freieSeite, 0, K.Stamm.Artikel(), ziel.G, Sortierung.Bezeichnung, false);
                 GrpSeite.Text = freieSeite.ToString();
                 Geaendert($"Seite {freieSeite} mit {ziel.G.Bezeichnung} belegt.");
                 RasterZeichnen();
@@ -785,7 +785,7 @@ public partial class TastenfeldFenster : Window
             MessageBox.Show(this, "Die bisherige Belegung (Artikeltasten und Gruppentasten) wird komplett ersetzt. Fortfahren?",
                 "Automatische Belegung", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
         var auto = new AutoBelegung(AutoDrei.IsChecked == true, AutoObenTastenfeld.IsChecked == true,
-            SortNr.IsChecked == true ? Sortierung.NachNummer : SortPreis.IsChecked == true ? Sortierung.NachPreis : Sortierung.NachText,
+            SortNr.IsChecked == true ? Sortierung.Artikelnummer : SortPreis.IsChecked == true ? Sortierung.Preis : Sortierung.Bezeichnung,
             AutoSeite1.IsChecked == true, AutoBild.IsChecked == true);
         _feld = TastenfeldVorlage.Erzeugen(K.Stamm.Hauptwarengruppen(), K.Stamm.Warengruppen(),
             K.Stamm.Artikel(), auto, _feld.Parameter);

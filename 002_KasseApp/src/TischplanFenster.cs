@@ -321,7 +321,7 @@ public sealed class TischplanFenster : Window
     /// Zeilen wieder auf den Tisch, der danach geöffnet wird.
     private async void TischRetten()
     {
-        if (!K.Darf(Kasse.Core.Stammdaten.Recht.Storno))
+        if (!K.Darf(Kasse.Core.Stammdaten.Recht.Nachstorno))
         { Hilfen.Fehler(this, new UnauthorizedAccessException("Tisch retten storniert den letzten Beleg. Dafür fehlt die Berechtigung (Schichtleiter oder Chef).")); return; }
         // A number already typed on the keypad is used directly; otherwise the staff are asked,
         // and cancelling that prompt returns null and ends here.
@@ -337,7 +337,7 @@ public sealed class TischplanFenster : Window
             var kette = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
             // The table has to be open in the sale chain before its last receipt can be reversed
             // onto it.
-            kette.TischOeffnen(nr, K.Angemeldet.Anzeige, umbuchen: false, schnell: true);
+            kette.TischOeffnen(nr, K.Angemeldet.Anzeige, zuordnungPruefen: false, alleTische: true);
             var beleg = K.Vorgaenge.LetzterBelegDesTisches(nr)
                 ?? throw new InvalidOperationException(
                     $"Für {E.Tischname(nr)} gibt es keinen abgerechneten Beleg.");
@@ -390,10 +390,10 @@ public sealed class TischplanFenster : Window
             // The overview is closed first because the till window opens as its own modal dialog.
             dlg.Close();
             TischOeffnen(nr);
-        }, haupt: true, groesse: 18));
+        }, haupt: true, schrift: 18));
         reihe.Children.Add(Dialog.Taste("Alle bar abrechnen", async (_, _) =>
         {
-            if (!K.Darf(Kasse.Core.Stammdaten.Recht.KassenAbschluss))
+            if (!K.Darf(Kasse.Core.Stammdaten.Recht.ZAbschluss))
             { Hilfen.Fehler(dlg, new UnauthorizedAccessException("Dafür fehlt die Berechtigung (Kassenabschluss)."));
                 return; }
             // The snapshot taken here is what gets settled, even if the list changes during the
@@ -410,7 +410,7 @@ public sealed class TischplanFenster : Window
                     var kette = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
                     // A fresh sale chain per table keeps the state of one table from leaking into
                     // the next.
-                    kette.TischOeffnen(v.TischNr!.Value, K.Angemeldet!.Anzeige, umbuchen: false, schnell: true);
+                    kette.TischOeffnen(v.TischNr!.Value, K.Angemeldet!.Anzeige, zuordnungPruefen: false, alleTische: true);
                     // A table that cannot be loaded is skipped and the rest are still settled.
                     if (kette.Aktuell == null) continue;
                     // Nothing is paid in cash when nothing is open, or when payments already
@@ -423,8 +423,8 @@ public sealed class TischplanFenster : Window
             catch (Exception ex) { Hilfen.Fehler(dlg, ex); }
             Fuellen();
             K.StatusMelden();
-        }, groesse: 18));
-        reihe.Children.Add(Dialog.Taste("Schließen", (_, _) => dlg.Close(), groesse: 18));
+        }, schrift: 18));
+        reihe.Children.Add(Dialog.Taste("Schließen", (_, _) => dlg.Close(), schrift: 18));
         panel.Children.Add(reihe);
         dlg.ShowDialog();
         Aktualisieren();
@@ -445,7 +445,7 @@ public sealed class TischplanFenster : Window
             .Where(v => v.Status == VorgangStatus.Abgeschlossen && !v.Training && v.AbgeschlossenUtc >= von).ToList();
         string text = Kasse.Core.Abschluss.Auswertungen.Kellnerbericht(abgeschlossene,
             K.Vorgaenge.OffeneTische(), kellner, von, TimeZoneInfo.ConvertTime(DateTimeOffset.UtcNow, K.Zeitzone));
-        Hilfen.TextZeigen(this, "Kellnerbericht", text, w => Bondrucker.TextDrucken(w, text, schublade: false));
+        Hilfen.TextZeigen(this, "Kellnerbericht", text, w => Bondrucker.TextDrucken(w, text, false));
     }
 
     /// Bewirtungsbeleg für den zuletzt abgerechneten Beleg: eine Kopie des Bons
@@ -462,9 +462,9 @@ public sealed class TischplanFenster : Window
                 "Bewirtungsbeleg", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)
             return;
         var e = K.Stamm.BelegEinstellungen();
-        var zeilen = Kasse.Core.Beleg.Belegdruck.Zeilen(letzter, e.Firma, K.Zeitzone, umsatzsteuerGesehen: true, e).ToList();
+        var zeilen = Kasse.Core.Beleg.Belegdruck.Zeilen(letzter, e.Firma, K.Zeitzone, simulatorTse: true, e).ToList();
         // The copy marker goes first so it heads the printed receipt.
-        zeilen.Insert(0, new Kasse.Core.Beleg.DruckZeile(Kasse.Core.Beleg.DruckArt.Zentriert, "*** KOPIE ***"));
+        zeilen.Insert(0, new Kasse.Core.Beleg.DruckZeile(Kasse.Core.Beleg.DruckArt.Mittig, "*** KOPIE ***"));
         zeilen.AddRange(Kasse.Core.Beleg.Belegdruck.Bewirtungsformular(e.Zeichen));
         Bondrucker.ZeilenDrucken(this, zeilen, "Bewirtungsbeleg");
     }
@@ -492,7 +492,7 @@ public sealed class TischplanFenster : Window
                 // send.
                 try { KuechenDruck.Nachricht(dlg, nr, text, int.TryParse(_nummer.Text, out int tx) ? tx : null, K.Angemeldet?.Anzeige); dlg.Close(); }
                 catch (Exception ex) { Hilfen.Fehler(dlg, ex); }
-            }, groesse: 18).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
+            }, schrift: 18).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
         }
         dlg.ShowDialog();
     }

@@ -52,10 +52,10 @@ public partial class WarengruppenFenster : Window
     {
         Steuerkategorie.Allgemein => "allgemein (19 %)",
         Steuerkategorie.Ermaessigt => "ermäßigt (7 %, auch Speisen)",
-        Steuerkategorie.NichtSteuerbar => "0 % / nicht steuerbar",
+        Steuerkategorie.NullOderNichtSteuerbar => "0 % / nicht steuerbar",
         Steuerkategorie.Steuerfrei => "steuerfrei (z. B. Ausfuhr)",
-        Steuerkategorie.Durchschnittssatz24_3 => "Durchschnittssatz § 24 Nr. 3",
-        Steuerkategorie.Durchschnittssatz24_1 => "Durchschnittssatz § 24 Nr. 1",
+        Steuerkategorie.DurchschnittssatzA => "Durchschnittssatz § 24 Nr. 3",
+        Steuerkategorie.DurchschnittssatzB => "Durchschnittssatz § 24 Nr. 1",
         _ => k.ToString(),
     };
 

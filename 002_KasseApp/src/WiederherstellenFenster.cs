@@ -228,7 +228,7 @@ internal sealed class WiederherstellenFenster : Window
             }
 
             // 3) Vormerken. Eingesetzt wird die Sicherung beim Neustart.
-            Wiederherstellung.Vormerken(KassenKontext.Datenordner, "dalvorio.db", db);
+            Wiederherstellung.Vormerken(KassenKontext.Datenordner, KassenKontext.DatenbankDatei, db);
             // Only passwords of at least 10 characters are kept; a failure to store one is ignored
             // because the restore is already scheduled.
             if (kennwort.Length >= 10)

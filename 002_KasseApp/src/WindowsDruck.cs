@@ -92,15 +92,15 @@ internal static class WindowsDruck
             var absatz = new System.Windows.Documents.Paragraph { Margin = new System.Windows.Thickness(0), LineHeight = 14, TextAlignment = System.Windows.TextAlignment.Left };
             switch (zeile.Art)
             {
-                case DruckArt.Groß:
+                case DruckArt.Gross:
                     absatz.Inlines.Add(new System.Windows.Documents.Run(zeile.Text.Trim()) { FontSize = 16, FontWeight = System.Windows.FontWeights.Bold });
                     absatz.LineHeight = 22;
                     break;
-                case DruckArt.Zentriert:
+                case DruckArt.Mittig:
                     absatz.Inlines.Add(new System.Windows.Documents.Run(zeile.Text.Trim()));
                     absatz.TextAlignment = System.Windows.TextAlignment.Center;
                     break;
-                case DruckArt.Bild:
+                case DruckArt.QrCode:
                     feld.Blocks.Add(new System.Windows.Documents.BlockUIContainer(new System.Windows.Controls.Image
                     {
                         Source = EBonKasse.Bild(zeile.Text), Width = 132, Height = 132,
@@ -109,7 +109,7 @@ internal static class WindowsDruck
                     }) { Margin = new System.Windows.Thickness(0, 6, 0, 6) });
                     // The image is added as its own block, so the empty paragraph is skipped.
                     continue;
-                case DruckArt.NurInSeiteninfo:
+                case DruckArt.Barcode:
                     absatz.Inlines.Add(new System.Windows.Documents.Run("Barcode: " + zeile.Text));
                     break;
                 case DruckArt.SchnittOhneText:

@@ -52,7 +52,7 @@ public sealed class ZAbschluesseFenster : ListenFenster
         /// A closing with no cash-difference entry counts as zero, so it is dropped by the filter
         /// and shows a blank cell.
         /// </summary>
-        public long DifferenzCent => Z.JeGvTyp.TryGetValue(Kasse.Core.Vorgaenge.GvTyp.Kassendifferenz, out long d) ? d : 0;
+        public long DifferenzCent => Z.JeGvTyp.TryGetValue(Kasse.Core.Vorgaenge.GvTyp.DifferenzSollIst, out long d) ? d : 0;
         public string Differenz => DifferenzCent != 0 ? Hilfen.Euro(DifferenzCent) : "";
     }
 }

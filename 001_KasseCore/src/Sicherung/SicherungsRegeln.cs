@@ -186,6 +186,9 @@ public static class SicherungsRegeln
         };
     }
 
+    /// <summary>Womit jeder Name einer fertigen Sicherung beginnt.</summary>
+    public const string DateiPraefix = "kassova-";
+
     /// <summary>
     /// Name der fertigen Datei. Nur Buchstaben, Zahlen, Bindestrich — die Seriennummer ist frei eingebbar und muss
     /// als Windows-Dateiname taugen. Zeitstempel in Ortszeit.
@@ -199,6 +202,6 @@ public static class SicherungsRegeln
         if (sicher.Length > 40) sicher = sicher[..40];
         // The timestamp is formatted from local time, matching the comment above, with seconds so
         // names only collide within the same second.
-        return $"kassova-{sicher}-{zeit.LocalDateTime:yyyyMMdd-HHmmss}.ksv";
+        return $"{DateiPraefix}{sicher}-{zeit.LocalDateTime:yyyyMMdd-HHmmss}.ksv";
     }
 }

@@ -100,7 +100,7 @@ public static class UsbSicherung
             // Old backups are pruned only after the new copy is in place. Newest first by write
             // time, ties by name descending, and at least one file is always kept even if behalten
             // is 0 or negative.
-            foreach (string alt in Directory.GetFiles(ordner, "dalvorio-*" + SicherungsDatei.Endung)
+            foreach (string alt in Directory.GetFiles(ordner, SicherungsRegeln.DateiPraefix + "*" + SicherungsDatei.Endung)
                          .OrderByDescending(File.GetLastWriteTimeUtc)
                          .ThenByDescending(f => f)
                          .Skip(Math.Max(1, behalten)))
