@@ -142,7 +142,7 @@ public partial class KassenFenster : Window
             Tag = tag,
             MinWidth = 0,            // kleine Felder dürfen enger werden als Feld-Breite/Spaltenzahl
         };
-        b.Click += KachelGeklickt;
+        b.Click += ArtikelGiriliwadi;
         return b;
     }
 
@@ -445,7 +445,7 @@ public partial class KassenFenster : Window
         // Enter in an empty search field with typed digits searches for the typed input with
         // multiplying turned on.
         if (Suchfeld.Text.Trim().Length == 0 && _eingabe.Length > 0)
-            await SucheAusfuehren(_eingabe, multiplizieren: true);
+            await SucheAusfuehren(_eingabe, ausZiffernblock: true);
         else
             await SucheAusfuehren(Suchfeld.Text);
     }

@@ -424,7 +424,7 @@ namespace Kasse.App
                 _letzterBon = null;
                 // Each chosen line is booked as its own return, in the order the dialog gives.
                 foreach (var (nr, menge) in eintraege)
-                    await _k.RueckgabeBuchen(bon, nr, menge, K.Angemeldet?.Anzeige);
+                    await _k.RueckgabeBuchenAsync(bon, nr, menge, K.Angemeldet?.Anzeige);
             });
         }
 

@@ -77,7 +77,7 @@ public partial class KassenFenster : Window
             // Welche Zeilen: alle, die eines Gastes, oder frei zu wählende.
             var zeilen = art switch
             {
-                "zeilen" => ZeilenWaehlen("Zeilen umsetzen", $"Diese Zeilen kommen auf {Tischname(nach)}.")
+                "zeilen" => ZeilenWaehlen("Zeilen umsetzen", $"Diese Zeilen kommen auf {GE.Tischname(nach)}.")
                             ?? throw new OperationCanceledException(),
                 "gast" => _k.ZeilenDesGastes(_k.AktuellerGast).Where(_k.Stornierbar).Select(p => p.PosNr).ToList(),
                 _ => null,
@@ -90,7 +90,7 @@ public partial class KassenFenster : Window
             if (_k.Aktuell is null)
             {
                 // Der Tisch ging mit: raus damit, ihn gibt es nicht mehr.
-                SummeZusatz.Text = "Alles auf " + Tischname(nach) + " umgesetzt.";
+                SummeZusatz.Text = "Alles auf " + GE.Tischname(nach) + " umgesetzt.";
                 // Set before TischVerlassen so the closing handler can tell the table is being
                 // left on purpose.
                 _verlassen = true;
@@ -100,4 +100,7 @@ public partial class KassenFenster : Window
         }
         catch (Exception ex) { Meldung("Umsetzen", ex.Message); }
     }
+
+    /// <summary>Ein Hinweis als Meldungsfenster.</summary>
+    private void Meldung(string titel, string text) => MessageBox.Show(this, text, titel);
 }

@@ -30,7 +30,7 @@ public partial class KassenFenster : Window
     private Ansicht _ansicht;
     private string? _listenFarbe;
     private int _listenSeite;
-    private (Ansicht, int, List<ArtikelStamm>?, string?) _vorSuche;
+    private (Ansicht Ansicht, int Seite, List<ArtikelStamm>? Liste, string? Farbe) _vorSuche;
     private decimal? _menge;
     private bool _rueckgabe;
     private Vorgang? _letzterBon;
@@ -111,14 +111,14 @@ public partial class KassenFenster : Window
         FunktionsLeiste.Children.Add(Funktionstaste("Zeile → Gast", (_, _) => _ = Ausfuehren(GastZuordnen)));
         FunktionsLeiste.Children.Add(Funktionstaste("Zeile aufteilen", (_, _) => _ = Ausfuehren(ZeileAufteilen)));
         FunktionsLeiste.Children.Add(Funktionstaste("Trinkgeld", (_, _) => _ = Ausfuehren(() => Trinkgeld(null))));
-        FunktionsLeiste.Children.Add(Funktionstaste("Einzeln abrechnen", (_, _) => _ = Ausfuehren(EinzelabrechnungStarten)));
-        FunktionsLeiste.Children.Add(Funktionstaste("Umsetzen", (_, _) => _ = Ausfuehren(TischUmsetzen)));
-        FunktionsLeiste.Children.Add(Funktionstaste("Außer Haus", (_, _) => _ = Ausfuehren(AussenHausSetzen)));
+        FunktionsLeiste.Children.Add(Funktionstaste("Einzeln abrechnen", (_, _) => _ = Ausfuehren(EinzelnAbrechnen)));
+        FunktionsLeiste.Children.Add(Funktionstaste("Umsetzen", (_, _) => _ = Ausfuehren(Umsetzen)));
+        FunktionsLeiste.Children.Add(Funktionstaste("Außer Haus", (_, _) => _ = Ausfuehren(ZeileAusserHaus)));
         FunktionsLeiste.Children.Add(Funktionstaste("Storno", Storno));
         FunktionsLeiste.Children.Add(Funktionstaste("Rabatt Position", RabattPosition));
         FunktionsLeiste.Children.Add(Funktionstaste("Rabatt Bon", RabattBon));
         FunktionsLeiste.Children.Add(Funktionstaste("Sonderartikel", Sonderartikel));
-        FunktionsLeiste.Children.Add(Funktionstaste("Tisch übergeben", (_, _) => _ = Ausfuehren(TischUebergeben)));
+        FunktionsLeiste.Children.Add(Funktionstaste("Tisch übergeben", (_, _) => _ = Ausfuehren(Uebergeben)));
         FunktionsLeisteVerdichten();
         Anzeigen();
 

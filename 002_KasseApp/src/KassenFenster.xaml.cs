@@ -297,7 +297,7 @@ namespace Kasse.App
             var vorgang = _k.Aktuell;
             Positionen.ItemsSource = vorgang == null
                 ? null
-                : AnzeigeZeilen(vorgang).Select(p => new Zeile(p)).ToList();
+                : AnzeigeZeilen(vorgang).Select(p => new Zeile(p, false)).ToList();
             if (Positionen.Items.Count > 0)
                 Positionen.ScrollIntoView(Positionen.Items[^1]);
 

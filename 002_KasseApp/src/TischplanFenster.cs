@@ -276,7 +276,7 @@ public sealed class TischplanFenster : Window
             };
             if (o != null)
                 b.Background = (System.Windows.Media.Brush)FindResource(
-                    o.TischKellner == kellner ? "AkzentHell" : "Summe");
+                    o.TischKellner == kellner ? "AkzentHell" : "Rand");
             int tisch = nr;
             b.Click += (_, _) => TischOeffnen(tisch);
             _tische.Children.Add(b);
@@ -417,7 +417,7 @@ public sealed class TischplanFenster : Window
                     // exceed the total; such tables are only left.
                     if (kette.OffenCent == 0 || (kette.Aktuell.Zahlungen.Count > 0 && kette.OffenCent < 0))
                         await kette.TischVerlassen();   // nichts offen: nur den Tisch verlassen
-                    else { await kette.Bar(); await kette.TischVerlassen(); }
+                    else { await kette.Bar(null); await kette.TischVerlassen(); }
                 }
             }
             catch (Exception ex) { Hilfen.Fehler(dlg, ex); }

@@ -229,6 +229,9 @@ public sealed partial class Kassiervorgang
     public IReadOnlyList<Position> ZeilenDesGastes(int gast) => Aktuell is null ? [] :
         SichtbarePositionen(Aktuell).Where(p => gast == 0 || p.Gast == gast).ToList();
 
+    /// <summary>Wählt den aktuellen Gast; die Nummer bleibt zwischen 0 (alle Gäste) und 99.</summary>
+    public void GastWaehlen(int gast) => AktuellerGast = Math.Clamp(gast, 0, 99);
+
     /// <summary>
     /// Die am Tisch vergebenen Gastnummern, sortiert.
     /// </summary>
