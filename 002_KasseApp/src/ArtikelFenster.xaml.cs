@@ -136,45 +136,45 @@ public partial class ArtikelFenster : Window
             Nummer2 = Leer(Nummer2Feld.Text),
             Bezeichnung = BezeichnungFeld.Text.Trim(),
             Bezeichnung2 = Leer(Bezeichnung2Feld.Text),
-        };
-        a.WarengruppeNr = gruppe.Nr;
-        a.VkBruttoCent = Hilfen.CentLesen(VkFeld.Text, "VK-Preis");
-        a.Vk2BruttoCent = string.IsNullOrWhiteSpace(Vk2Feld.Text) ? null : Hilfen.CentLesen(Vk2Feld.Text, "VK 2");
-        a.Lagerfuehrung = LagerFeld.IsChecked == true;
-        a.Mindestbestand = Dezimal(MindestFeld.Text, "Mindestbestand");
-        a.Sollbestand = Dezimal(SollFeld.Text, "Sollbestand");
-        a.Lagerort = Leer(LagerortFeld.Text);
-        a.Stueckliste = StuecklisteLesen(StuecklisteFeld.Text);
-        a.Staffel = StaffelLesen(StaffelFeld.Text);
-        // An empty unit is saved as "Stk".
-        a.Einheit = string.IsNullOrWhiteSpace(EinheitFeld.Text) ? "Stk" : EinheitFeld.Text.Trim();
-        a.Steuerkategorie = WarengruppenFenster.SteuerAusIndex(SteuerFeld.SelectedIndex);
-        // This undoes the +1 offset used in Anzeigen. Index 0, or no selection, stores null.
-        a.SteuerkategorieAusserHaus = SteuerAusserHausFeld.SelectedIndex <= 0 ? null :
-            WarengruppenFenster.SteuerAusIndex(SteuerAusserHausFeld.SelectedIndex - 1);
-        a.KombiAnteilProzent = string.IsNullOrWhiteSpace(KombiProzentFeld.Text) ? null :
+            WarengruppeNr = gruppe.Nr,
+            VkBruttoCent = Hilfen.CentLesen(VkFeld.Text, "VK-Preis"),
+            Vk2BruttoCent = string.IsNullOrWhiteSpace(Vk2Feld.Text) ? null : Hilfen.CentLesen(Vk2Feld.Text, "VK 2"),
+            Lagerfuehrung = LagerFeld.IsChecked == true,
+            Mindestbestand = Dezimal(MindestFeld.Text, "Mindestbestand"),
+            Sollbestand = Dezimal(SollFeld.Text, "Sollbestand"),
+            Lagerort = Leer(LagerortFeld.Text),
+            Stueckliste = StuecklisteLesen(StuecklisteFeld.Text),
+            Staffel = StaffelLesen(StaffelFeld.Text),
+            // An empty unit is saved as "Stk".
+            Einheit = string.IsNullOrWhiteSpace(EinheitFeld.Text) ? "Stk" : EinheitFeld.Text.Trim(),
+            Steuerkategorie = WarengruppenFenster.SteuerAusIndex(SteuerFeld.SelectedIndex),
+            // This undoes the +1 offset used in Anzeigen. Index 0, or no selection, stores null.
+            SteuerkategorieAusserHaus = SteuerAusserHausFeld.SelectedIndex <= 0 ? null :
+            WarengruppenFenster.SteuerAusIndex(SteuerAusserHausFeld.SelectedIndex - 1),
+            KombiAnteilProzent = string.IsNullOrWhiteSpace(KombiProzentFeld.Text) ? null :
             decimal.TryParse(KombiProzentFeld.Text.Replace(',', '.'),
                 System.Globalization.NumberStyles.Number, System.Globalization.CultureInfo.InvariantCulture, out var kp)
-                ? kp : throw new ArgumentException("Kombi-Anteil bitte als Zahl in Prozent, z. B. 25.");
-        a.KombiSteuerkategorie = WarengruppenFenster.SteuerAusIndex(KombiSteuerFeld.SelectedIndex);
-        a.KombiText = Leer(KombiTextFeld.Text);
-        a.PfandCent = Hilfen.CentLesen(PfandFeld.Text, "Pfandbetrag");
-        a.PfandBonDrucken = PfandBonFeld.IsChecked == true;
-        // Barcodes may be separated by comma, semicolon or space.
-        a.Barcodes = BarcodesFeld.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        a.Rabattfaehig = RabattFeld.IsChecked == true;
-        a.PreiseingabeAnKasse = PreiseingabeFeld.IsChecked == true;
-        a.ZusatztextErforderlich = ZusatztextFeld.IsChecked == true;
-        a.Mindestalter = AlterFeld.SelectedIndex switch { 1 => 16, 2 => 18, _ => 0 };
-        // An unparseable base quantity is silently stored as null.
-        a.Basismenge = decimal.TryParse(BasismengeFeld.Text, out var bm) ? bm : null;
-        a.EinheitBasismenge = Leer(BasiseinheitFeld.Text);
-        a.LieferantNr = Leer(LieferantFeld.Text);
-        a.LieferantenArtikelNr = Leer(LieferantenNrFeld.Text);
-        a.EkNettoCent = Hilfen.CentLesen(EkFeld.Text, "EK-Preis");
-        a.Bild = _bild;
-        // Saving always marks the item active, so saving a deactivated item makes it active again.
-        a.Aktiv = true;
+                ? kp : throw new ArgumentException("Kombi-Anteil bitte als Zahl in Prozent, z. B. 25."),
+            KombiSteuerkategorie = WarengruppenFenster.SteuerAusIndex(KombiSteuerFeld.SelectedIndex),
+            KombiText = Leer(KombiTextFeld.Text),
+            PfandCent = Hilfen.CentLesen(PfandFeld.Text, "Pfandbetrag"),
+            PfandBonDrucken = PfandBonFeld.IsChecked == true,
+            // Barcodes may be separated by comma, semicolon or space.
+            Barcodes = BarcodesFeld.Text.Split(new[] { ',', ';', ' ' }, StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries),
+            Rabattfaehig = RabattFeld.IsChecked == true,
+            PreiseingabeAnKasse = PreiseingabeFeld.IsChecked == true,
+            ZusatztextErforderlich = ZusatztextFeld.IsChecked == true,
+            Mindestalter = AlterFeld.SelectedIndex switch { 1 => 16, 2 => 18, _ => 0 },
+            // An unparseable base quantity is silently stored as null.
+            Basismenge = decimal.TryParse(BasismengeFeld.Text, out var bm) ? bm : null,
+            EinheitBasismenge = Leer(BasiseinheitFeld.Text),
+            LieferantNr = Leer(LieferantFeld.Text),
+            LieferantenArtikelNr = Leer(LieferantenNrFeld.Text),
+            EkNettoCent = Hilfen.CentLesen(EkFeld.Text, "EK-Preis"),
+            Bild = _bild,
+            // Saving always marks the item active, so saving a deactivated item makes it active again.
+            Aktiv = true,
+        };
         return a;
     }
 

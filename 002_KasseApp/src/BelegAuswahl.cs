@@ -40,10 +40,10 @@ internal sealed class BelegAuswahl
         var einstellungen = KassenKontext.Aktuell.Stamm.BelegEinstellungen();
         bool ebonFertig = KassenKontext.Aktuell.Stamm.EBonEinstellungen().Einsatzbereit;
         bool druckerFest = !string.IsNullOrWhiteSpace(einstellungen.DruckerName);
-        // Direct print mode, or no printer name set, preselects Sichtpruefung, a value with no
+        // Printing every receipt, or no printer name set, preselects Standard, a value with no
         // button, so no button starts highlighted.
-        Wahl = einstellungen.Modus == Kasse.Core.Beleg.DruckModus.Direkt || !druckerFest
-            ? BelegWahl.Sichtpruefung : BelegWahl.Papier;
+        Wahl = einstellungen.Modus == Kasse.Core.Beleg.DruckModus.Immer || !druckerFest
+            ? BelegWahl.Standard : BelegWahl.Papier;
 
         var richtige = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
         richtige.Children.Add(new TextBlock { Text = "Beleg für den Kunden", FontSize = 15 });

@@ -118,8 +118,7 @@ internal static class BonHistorie
         /// </summary>
         public string Art => V.Status == VorgangStatus.Abgebrochen
             ? "Abbruch"
-            : V.Positionen.Any(p => p.GvTyp is GvTyp.Umsatz or GvTyp.Umsatz or GvTyp.Geldtransit or GvTyp.Umsatz
-                or GvTyp.InternerBon or GvTyp.Reservierung)
+            : V.Positionen.Any(p => p.GvTyp is GvTyp.Umsatz or GvTyp.Geldtransit)
                 ? "Verkauf" : "Geldbewegung";
 
         public string Summe => Hilfen.Euro(V.SummeCent);
