@@ -8,5 +8,7 @@ public enum AuswertungArt
 {
     Artikel, Warengruppen, Kassierer, Stunden, Wochentage, Tage, Zahlarten, Kunden, Barbewegungen,
     // Gastro-Auswertungen
-    Tische, Kellner, Gaeste, Wochen, Monate
+    Tische, Kellner, Gaeste, Wochen, Monate,
+    // Steuersätze, Rabatte, Stornos, Renner und Penner
+    Steuersaetze, Rabatte, Stornos, Renner
 }

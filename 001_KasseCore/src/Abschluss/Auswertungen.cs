@@ -32,6 +32,10 @@ public static class Auswertungen
         AuswertungArt.Kellner => "Gastro: Umsatz je Kellner",
         AuswertungArt.Zahlarten => "Zahlarten",
         AuswertungArt.Gaeste => "Gastro: Gäste-Analyse je Tag",
+        AuswertungArt.Steuersaetze => "Umsatz nach Steuersätzen",
+        AuswertungArt.Rabatte => "Rabatte",
+        AuswertungArt.Stornos => "Stornos (Sofort- und Nachstornos)",
+        AuswertungArt.Renner => "Renner und Penner (nach Menge)",
         _ => "Barbewegungen (Ein-/Auszahlungen, Differenzen)",
     };
 
@@ -217,6 +221,48 @@ public static class Auswertungen
                 // Weeks and months are handled in Verlauf so that the requested period can add
                 // blocks without sales.
                 return Verlauf(umsatz, art == AuswertungArt.Monate, v => TimeZoneInfo.ConvertTime(v.AbgeschlossenUtc!.Value, zone), stamm, von, bis);
+
+            case AuswertungArt.Steuersaetze:
+                // Wie im Kassenbericht: je Kennzeichen und Satz, die Steuer je Bon aus dessen Brutto herausgerechnet.
+                return umsatz.GroupBy(x => (x.p.SteuerKennzeichen, x.p.SatzBasispunkte))
+                    .Select(g =>
+                    {
+                        var brutto = g.Sum(x => x.p.BruttoCent);
+                        var steuer = g.GroupBy(x => x.v.Id).Sum(b => Steuerberechnung.SteuerAusBrutto(b.Sum(x => x.p.BruttoCent), g.Key.SatzBasispunkte));
+                        return new AuswertungsZeile(g.Key.SteuerKennzeichen,
+                            $"{g.Key.SteuerKennzeichen} ({g.Key.SatzBasispunkte / 100m:0.##} %)  Steuer {Betrag.AlsAnzeige(steuer)} €  netto {Betrag.AlsAnzeige(brutto - steuer)} €",
+                            Menge: 0, UmsatzCent: brutto, RohertragCent: null, Anzahl: g.Select(x => x.v.Id).Distinct().Count());
+                    })
+                    .OrderBy(z => z.Schluessel, StringComparer.Ordinal).ToList();
+
+            case AuswertungArt.Rabatte:
+                // Rabattposten samt ihren Stornozeilen, je Rabattsatz; Betragsrabatte bilden eine Zeile.
+                return umsatz.Where(x => x.p.GvTyp == GvTyp.Rabatt)
+                    .GroupBy(x => x.p.RabattProzent)
+                    .Select(g => new AuswertungsZeile(g.Key?.ToString("0.##", CultureInfo.InvariantCulture) ?? "",
+                        g.Key is { } r ? $"Rabatt {r:0.##} %" : "Rabatt als Betrag",
+                        Menge: 0, UmsatzCent: g.Sum(x => x.p.BruttoCent), RohertragCent: null,
+                        Anzahl: g.Select(x => x.v.Id).Distinct().Count()))
+                    .Where(z => z.UmsatzCent != 0).OrderBy(z => z.UmsatzCent).ToList();
+
+            case AuswertungArt.Stornos:
+                // Wie im Kassenbericht: Sofortstornos sind die Zeilen ohne positiven Betrag mit Bezug auf
+                // eine stornierte Zeile; ein Nachstorno-Beleg zählt als eine Zeile.
+                return bons.OrderBy(v => v.AbgeschlossenUtc)
+                    .SelectMany(v => v.ReferenzVorgangId is not null
+                        ? new[] { new AuswertungsZeile(v.BonNr?.ToString() ?? "", $"{Lokal(v):dd.MM.yyyy HH:mm}  Nachstorno  ({v.BedienerId})", 0, v.SummeCent, null, 1) }
+                        : v.Positionen.Where(p => p.StorniertPosNr is not null && p.BruttoCent <= 0)
+                            .Select(p => new AuswertungsZeile(v.BonNr?.ToString() ?? "", $"{Lokal(v):dd.MM.yyyy HH:mm}  {p.Text}  ({v.BedienerId})", 0, p.BruttoCent, null, 1)))
+                    .ToList();
+
+            case AuswertungArt.Renner:
+            {
+                // Die Artikel-Hitliste nach Menge; mit Stammdaten folgen die aktiven Artikel ohne Verkauf.
+                var verkauft = Erstellen(bons, AuswertungArt.Artikel, zone, stamm);
+                var ohne = stamm?.Artikel().Where(a => a.Aktiv && verkauft.All(z => z.Schluessel != a.Nummer))
+                    .Select(a => new AuswertungsZeile(a.Nummer, a.Bezeichnung, 0, 0, null, 0)) ?? [];
+                return [.. verkauft.OrderByDescending(z => z.Menge).ThenByDescending(z => z.UmsatzCent), .. ohne];
+            }
 
             default:
                 // Barbewegungen: alles, was nicht aus dem Warenverkauf kommt – Ein-/Auszahlungen,

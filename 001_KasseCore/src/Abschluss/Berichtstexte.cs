@@ -116,7 +116,7 @@ public static class Berichtstexte
         var sb = new StringBuilder();
         Kopf(sb, Auswertungen.Name(art), Zeitraum(von, bis), erstellt, firma);
         var gesamt = zeilen.Sum(z => z.UmsatzCent);
-        var mitMenge = art == AuswertungArt.Artikel || art == AuswertungArt.Warengruppen || art == AuswertungArt.Gaeste;
+        var mitMenge = art is AuswertungArt.Artikel or AuswertungArt.Warengruppen or AuswertungArt.Gaeste or AuswertungArt.Renner;
         // Guest counts and cash movements get no percentage share.
         var mitBonanteil = art != AuswertungArt.Barbewegungen && art != AuswertungArt.Gaeste;
 
@@ -127,7 +127,7 @@ public static class Berichtstexte
         {
             rang++;
             // Kopfzeile mit Rangnummer (bei Ranglisten) oder der reinen Bezeichnung.
-            var kopfZeile = art is AuswertungArt.Artikel or AuswertungArt.Warengruppen or AuswertungArt.Zahlarten or AuswertungArt.Kunden or AuswertungArt.Kellner
+            var kopfZeile = art is AuswertungArt.Artikel or AuswertungArt.Warengruppen or AuswertungArt.Zahlarten or AuswertungArt.Kunden or AuswertungArt.Kellner or AuswertungArt.Renner
                 ? $"{rang}. {z.Text}"
                 : z.Text;
             foreach (var t in Zeile(kopfZeile, Euro(z.UmsatzCent), einzug: 3))
