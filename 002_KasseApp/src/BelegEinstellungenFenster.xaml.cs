@@ -23,14 +23,56 @@ public partial class BelegEinstellungenFenster : Window
 
     private static KassenKontext K => KassenKontext.Aktuell;
 
+    public BelegEinstellungenFenster()
+    {
+        InitializeComponent();
+        var e = K.Stamm.BelegEinstellungen();
+        var k = K.Stamm.KassenEinstellungen();
+        foreach (var z in new[] { 32, 42, 48 }) Zeichen.Items.Add(z);
+        foreach (var m in Modi) Modus.Items.Add(m.Text);
+        foreach (var d in RawDrucker.Installierte()) Drucker.Items.Add(d);
+        // In der Reihenfolge von Startmodus: der Index ist der gespeicherte Wert.
+        foreach (var s in new[] { "beim Start fragen", "Büro", "Kasse" }) StartWahl.Items.Add(s);
+
+        FirmaName.Text = e.Firma.Name; Strasse.Text = e.Firma.Strasse; PlzOrt.Text = e.Firma.PlzOrt;
+        StNr.Text = e.Firma.Steuernummer ?? ""; UstId.Text = e.Firma.UstId ?? "";
+        StNrBeantragt.IsChecked = e.SteuernummerBeantragtSeit is not null;
+        _logo = e.Logo;
+        LogoZeigen();
+        Kopf.Text = e.Kopftext; Fuss.Text = e.Fusstext;
+        Zeichen.SelectedItem = e.Zeichen;
+        Qr.IsChecked = e.QrCodeDrucken; BonBarcode.IsChecked = e.BonNrBarcode;
+        Drucker.Text = e.DruckerName ?? "";
+        Modus.SelectedIndex = System.Array.FindIndex(Modi, m => m.Modus == e.Modus);
+        Schublade.IsChecked = e.SchubladeBeiBar;
+
+        BonlisteSchrift.Text = k.BonlisteSchrift.ToString();
+        (k.BetragInCent ? InCent : InEuro).IsChecked = true;
+        SperreVersuche.Text = k.PinSperreNachFehlversuchen.ToString(); SperreMinuten.Text = k.PinSperreMinuten.ToString();
+        WaagePreis.Text = k.WaagePreisPraefixe; WaageGewicht.Text = k.WaageGewichtPraefixe;
+        SicherungOrdner.Text = k.SicherungOrdner ?? ""; SicherungBehalten.Text = k.SicherungBehalten.ToString();
+        Display.IsChecked = k.Kundendisplay; DisplayTest.IsChecked = k.KundendisplayTestfenster; DisplayText.Text = k.KundendisplayText ?? "";
+        ZvtHost.Text = k.ZvtHost ?? ""; ZvtPort.Text = k.ZvtPort.ToString(); ZvtPasswort.Text = k.ZvtPasswort; ZvtBeleg.IsChecked = k.ZvtBelegUeberKasse;
+        Leergutsorten.Text = k.Leergutsorten;
+        StartWahl.SelectedIndex = (int)k.StartWirksam;
+        BonusPunkte.Text = k.BonusPunkteJeEuro.ToString(); BonusCent.Text = k.BonusCentJePunkt.ToString();
+        FTasten.Text = string.Join("\n", k.FTasten.Select(f => f.Key + "=" + f.Value));
+
+        var r = e.Rechnung;
+        Iban.Text = r.Iban ?? ""; Bic.Text = r.Bic ?? ""; Bank.Text = r.Bank ?? ""; Ansprechpartner.Text = r.Ansprechpartner ?? "";
+        RTelefon.Text = r.Telefon ?? ""; REmail.Text = r.Email ?? ""; GlaeubigerId.Text = r.GlaeubigerId ?? "";
+        RechnungA5.IsChecked = r.A5; Briefpapier.Text = r.BriefpapierRandOben.ToString(); Hinweis.Text = r.Hinweis ?? "";
+        _bereit = true;
+        VorschauAktualisieren();
+    }
+
     private static string? Leer(TextBox t) => string.IsNullOrWhiteSpace(t.Text) ? null : t.Text.Trim();
 
     // ---------- Das Formblatt aus den Eingaben ----------
     private BelegEinstellungen Lesen()
     {
-        // The with-copy keeps every stored field these inputs do not cover, while the assignments
-        // below change only the copy, not the stored settings.
-        var e = K.Stamm.BelegEinstellungen() with { };
+        // The with-copy keeps every stored field these inputs do not cover; only the copy is
+        // changed, not the stored settings.
         var r = new RechnungsAngaben
         {
             Iban = Leer(Iban)?.Replace(" ", "").ToUpperInvariant(),
@@ -46,31 +88,33 @@ public partial class BelegEinstellungenFenster : Window
                     : throw new System.ArgumentException("Briefpapier-Rand: 0 bis 120 mm.")),
             Hinweis = Hinweis.Text.Trim(),
         };
-        e.Rechnung = r;
-        e.Firma = new Unternehmer(FirmaName.Text.Trim(), Strasse.Text.Trim(), PlzOrt.Text.Trim(),
-            string.IsNullOrWhiteSpace(StNr.Text) ? null : StNr.Text.Trim(),
-            string.IsNullOrWhiteSpace(UstId.Text) ? null : UstId.Text.Trim());
-        // The "applied for" date is kept only while both tax fields are empty. An existing date is
-        // carried over so re-saving does not move it to today; typing a tax number clears it.
-        e.SteuernummerBeantragtSeit = StNrBeantragt.IsChecked == true
-                                      && string.IsNullOrWhiteSpace(StNr.Text)
-                                      && string.IsNullOrWhiteSpace(UstId.Text)
-            ? K.Stamm.BelegEinstellungen().SteuernummerBeantragtSeit ?? System.DateOnly.FromDateTime(System.DateTime.Today)
-            : null;
-        e.Kopftext = Kopf.Text;
-        e.Fusstext = Fuss.Text;
-        // Zeichen holds boxed ints, and a missing or non-int selection falls back to 42 characters
-        // per line.
-        e.Zeichen = Zeichen.SelectedItem is int z ? z : 42;
-        e.QrCodeDrucken = Qr.IsChecked == true;
-        e.BonNrBarcode = BonBarcode.IsChecked == true;
-        e.Logo = _logo;
-        e.DruckerName = string.IsNullOrWhiteSpace(Drucker.Text) ? null : Drucker.Text.Trim();
-        // Modi and the Modus combo share one index order, so a reordered array changes which mode
-        // is saved. With no selection the mode is Immer.
-        e.Modus = Modus.SelectedIndex >= 0 ? Modi[Modus.SelectedIndex].Modus : DruckModus.Immer;
-        e.SchubladeBeiBar = Schublade.IsChecked == true;
-        return e;
+        return K.Stamm.BelegEinstellungen() with
+        {
+            Rechnung = r,
+            Firma = new Unternehmer(FirmaName.Text.Trim(), Strasse.Text.Trim(), PlzOrt.Text.Trim(),
+                string.IsNullOrWhiteSpace(StNr.Text) ? null : StNr.Text.Trim(),
+                string.IsNullOrWhiteSpace(UstId.Text) ? null : UstId.Text.Trim()),
+            // The "applied for" date is kept only while both tax fields are empty. An existing date is
+            // carried over so re-saving does not move it to today; typing a tax number clears it.
+            SteuernummerBeantragtSeit = StNrBeantragt.IsChecked == true
+                                        && string.IsNullOrWhiteSpace(StNr.Text)
+                                        && string.IsNullOrWhiteSpace(UstId.Text)
+                ? K.Stamm.BelegEinstellungen().SteuernummerBeantragtSeit ?? System.DateOnly.FromDateTime(System.DateTime.Today)
+                : null,
+            Kopftext = Kopf.Text,
+            Fusstext = Fuss.Text,
+            // Zeichen holds boxed ints, and a missing or non-int selection falls back to 42 characters
+            // per line.
+            Zeichen = Zeichen.SelectedItem is int z ? z : 42,
+            QrCodeDrucken = Qr.IsChecked == true,
+            BonNrBarcode = BonBarcode.IsChecked == true,
+            Logo = _logo,
+            DruckerName = string.IsNullOrWhiteSpace(Drucker.Text) ? null : Drucker.Text.Trim(),
+            // Modi and the Modus combo share one index order, so a reordered array changes which mode
+            // is saved. With no selection the mode is Immer.
+            Modus = Modus.SelectedIndex >= 0 ? Modi[Modus.SelectedIndex].Modus : DruckModus.Immer,
+            SchubladeBeiBar = Schublade.IsChecked == true,
+        };
     }
 
     // ---------- Vorschau ----------
@@ -200,10 +244,10 @@ public partial class BelegEinstellungenFenster : Window
         kasse2.Pruefen();
         var beleg = Lesen();
         beleg.Pruefen();
-        // Only a switch into AufAnfrage asks for confirmation; a till already set to it saves
+        // Only a switch into Nie asks for confirmation; a till already set to it saves
         // without the prompt, and answering No returns before either settings set is written.
-        if (beleg.Modus == DruckModus.AufAnfrage
-            && K.Stamm.BelegEinstellungen().Modus != DruckModus.AufAnfrage
+        if (beleg.Modus == DruckModus.Nie
+            && K.Stamm.BelegEinstellungen().Modus != DruckModus.Nie
             && MessageBox.Show(this,
                 "Bon nur auf Kundenwunsch drucken:\n\nNach heutigem Recht (§ 146a Abs. 2 AO) muss zu jedem Verkauf ein Beleg ausgegeben werden – auf Papier oder, wenn der Kunde zustimmt, elektronisch. Ohne Befreiung durch das Finanzamt ist „nur auf Kundenwunsch“ daher nur zulässig, wenn der Beleg elektronisch angeboten wird. Die geplante Neuregelung (elektronischer Beleg, Papier auf Verlangen) ist noch nicht beschlossen und soll erst ab 2028 gelten.\n\nTrotzdem einstellen?",
                 "Belegausgabepflicht", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes)
@@ -224,8 +268,8 @@ public partial class BelegEinstellungenFenster : Window
     private static readonly (DruckModus Modus, string Text)[] Modi =
     {
         (DruckModus.Immer, "immer"),
-        (DruckModus.Nachfragen, "nachfragen"),
-        (DruckModus.AufAnfrage, "nur auf Kundenwunsch (Taste „Bon drucken“)"),
+        (DruckModus.Fragen, "nachfragen"),
+        (DruckModus.Nie, "nur auf Kundenwunsch (Taste „Bon drucken“)"),
     };
 
     /// <summary>Gleiches Laufwerk.</summary>
