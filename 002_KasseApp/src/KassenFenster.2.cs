@@ -288,7 +288,7 @@ public partial class KassenFenster : Window
                     && MessageBox.Show(this,
                            $"{gewaehlt.Anzeige} erhält {gewaehlt.RabattProzent:0.##} % Kundenrabatt.\n\nJetzt auf den Bon geben?",
                            "Kundenrabatt", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                    _k.RabattBon(gewaehlt.RabattProzent);
+                    _k.RabattBon(gewaehlt.RabattProzent, null);
             });
         else
             KundeAnzeigen();
