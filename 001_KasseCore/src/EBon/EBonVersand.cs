@@ -26,7 +26,7 @@ public sealed class EBonVersand
         _ordner = warteschlangenOrdner;
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
         _http.Timeout = TimeSpan.FromSeconds(20);
-        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("Kassova", SoftwareInfo.Version));
+        _http.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("Kasse", SoftwareInfo.Version));
     }
 
     /// <summary>Anzahl der E-Bons, die noch auf die Übertragung warten.</summary>
@@ -110,7 +110,7 @@ public sealed class EBonVersand
         if (!Uri.TryCreate((e.Server ?? "").Trim().TrimEnd('/') + pfad, UriKind.Absolute, out var adresse) ||
             adresse.Scheme != Uri.UriSchemeHttps)
         {
-            LetzterFehler = "Die Adresse des Kassova-Servers ist ungültig. Bitte unter Programm → E-Bon prüfen.";
+            LetzterFehler = "Die Adresse des E-Bon-Servers ist ungültig. Bitte unter Programm → E-Bon prüfen.";
             return null;
         }
         return new HttpRequestMessage(methode, adresse)
@@ -130,16 +130,16 @@ public sealed class EBonVersand
             LetzterFehler = status switch
             {
                 HttpStatusCode.Unauthorized or HttpStatusCode.Forbidden =>
-                    "Der Kassova-Server kennt den Zugangsschlüssel dieser Kasse nicht oder er ist gesperrt. " +
+                    "Der E-Bon-Server kennt den Zugangsschlüssel dieser Kasse nicht oder er ist gesperrt. " +
                     "Bitte unter Programm → E-Bon prüfen.",
-                _ => $"Der Kassova-Server hat den E-Bon nicht angenommen (Fehler {(int)status}).",
+                _ => $"Der E-Bon-Server hat den E-Bon nicht angenommen (Fehler {(int)status}).",
             };
             return (int)status >= 500 || status is HttpStatusCode.RequestTimeout or HttpStatusCode.TooManyRequests
                 ? EBonErgebnis.Warteschlange : EBonErgebnis.Abgelehnt;
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or IOException)
         {
-            LetzterFehler = "Der Kassova-Server ist gerade nicht erreichbar. Bitte die Internetverbindung prüfen.";
+            LetzterFehler = "Der E-Bon-Server ist gerade nicht erreichbar. Bitte die Internetverbindung prüfen.";
             return EBonErgebnis.Warteschlange;
         }
     }
