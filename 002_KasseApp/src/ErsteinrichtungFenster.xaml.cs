@@ -66,7 +66,7 @@ public partial class ErsteinrichtungFenster : Window
         schritte.Add(("Geräte einrichten", "Bondrucker, Schublade, Scanner, Kundendisplay (folgt)", false, false, null));
         schritte.Add(("TSE einrichten", "Swissbit-Stick anmelden (folgt, sobald das SDK vorliegt)", false, false, null));
         schritte.Add(("Bondruck einstellen", "Programm → Firmendaten, Beleg und Bondrucker",
-            stamm.BelegEinstellungen().DruckerName is not null, true,
+            !string.IsNullOrWhiteSpace(stamm.BelegEinstellungen().DruckerName), true,
             () => new BelegEinstellungenFenster()));
         if (gastro.IstGastro)
             schritte.Add(("Küchen- und Thekendrucker einstellen", "Programm → Gastronomie → Küchendrucker",

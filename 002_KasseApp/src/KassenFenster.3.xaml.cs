@@ -479,7 +479,7 @@ namespace Kasse.App
                 Hilfen.Fehler(this, new InvalidOperationException("Auszahlungen bitte bar vornehmen."));
                 return;
             }
-            var art = Zahlart.ECKarte;
+            var art = Zahlart.Kreditkarte;
             // With a zero balance no card type is asked and nothing runs through the terminal.
             if (_k.OffenCent > 0)
             {

@@ -90,7 +90,7 @@ public partial class KassenFenster : Window
     }
 
     /// <summary>Zahlart ist ZVT-gesteuert (Terminal statt Druckknopf): Karte oder Gutschein.</summary>
-    private static bool UeberTerminal(Zahlart art) => art is Zahlart.ECKarte or Zahlart.GuthabenKarte;
+    private static bool UeberTerminal(Zahlart art) => art is Zahlart.Kreditkarte or Zahlart.GuthabenKarte;
 
     /// <summary>Kartenzahlung: Betrag an das Terminal;
     /// abgelehnt → Bon offen.

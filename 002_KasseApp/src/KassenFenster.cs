@@ -22,6 +22,7 @@ public partial class KassenFenster : Window
     private int? _tisch;
     /// <summary>Tisch ist verlassen – das Fenster darf ohne weitere Rückfrage schließen.</summary>
     private bool _verlassen;
+    private IReadOnlyList<Position> _kuecheNachZahlung = [];
     private readonly Kassiervorgang _k;
     private Tastenfeld? _feld;
     private int _seite;
@@ -170,10 +171,11 @@ public partial class KassenFenster : Window
                 return false;
             await Ausfuehren(() => _k.GastFilterAbrechnen());
         }
-        // Kitchen lines still unsent are sent before paying, unless the setting prints them only
-        // after payment.
-        if (GE.KuechenbonDruck != KuechenbonDruck.NachBezahlung && _k.OffeneKuechenzeilen().Count > 0)
-            await Ausfuehren(KuechenbonDrucken);
+        // Kitchen lines still unsent are sent before paying; with the setting "after payment" they
+        // are only taken here and printed by GastroNachZahlung.
+        if (_k.OffeneKuechenzeilen().Count > 0)
+            await Ausfuehren(GE.KuechenbonDruck != KuechenbonDruck.NachBezahlung ? KuechenbonDrucken
+                : async () => _kuecheNachZahlung = await _k.KuechenbonErstellen());
         // false when the filter settlement or the kitchen ticket left no current transaction.
         // Payment must not go on then.
         return _k.Aktuell is not null;
@@ -182,6 +184,8 @@ public partial class KassenFenster : Window
     private void GastroNachZahlung(Vorgang v)
     {
         if (_tisch is null) return;
+        KuechenDruck.Drucken(this, _kuecheNachZahlung, v.TischNr ?? _tisch.Value, K.Angemeldet?.Anzeige);
+        _kuecheNachZahlung = [];
         TrinkgeldAuszahlenFragen(v);
         // Einzelabrechnung: am Tisch ist noch etwas offen, der Tisch läuft weiter
         if (_k.Aktuell is not null) return;

@@ -104,7 +104,7 @@ public partial class KassiererFenster : Window
         PinFeld.Clear();
         RechteSetzen(b.Rechte);
         AlleTischeFeld.IsChecked = b.AlleTische;
-        SchluesselInfo.Text = b.SchluesselHash == null ? "kein Schlüssel hinterlegt"
+        SchluesselInfo.Text = string.IsNullOrEmpty(b.SchluesselHash) ? "kein Schlüssel hinterlegt"
                                                        : "Schlüssel hinterlegt";
     }
 

@@ -65,7 +65,7 @@ internal static class Monatsbericht
         var kopf = $"MONATSBERICHT {monat.ToString("MMMM yyyy", De).ToUpper(De)}\n" +
                    $"Zeitraum {monat:dd.MM.yyyy} – {monat.AddMonths(1).AddDays(-1):dd.MM.yyyy}, erstellt {DateTime.Now:dd.MM.yyyy HH:mm}";
         return Berichte.Monatsbericht(K.Abschluss.Zeitraum(von, bis),
-            Auswertungen.Erstellen(bons, AuswertungArt.Tage, z, K.Stamm),
-            Auswertungen.Erstellen(bons, AuswertungArt.Warengruppen, z, K.Stamm), kopf);
+            Auswertungen.Erstellen(bons, AuswertungArt.Warengruppen, z, K.Stamm),
+            Auswertungen.Erstellen(bons, AuswertungArt.Tage, z, K.Stamm), kopf);
     }
 }

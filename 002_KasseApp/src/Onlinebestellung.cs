@@ -132,7 +132,7 @@ public sealed class OnlineBestellungenFenster : ListenFenster
         Spalte("Stand", nameof(Zeile.Stand), 320);
 
         Knopf("Bar kassiert", () => Kassieren(Zahlart.Bar));
-        Knopf("Karte kassiert", () => Kassieren(Zahlart.ECKarte));
+        Knopf("Karte kassiert", () => Kassieren(Zahlart.Kreditkarte));
         Knopf("Wie bestellt buchen", () => Kassieren(null));
         Knopf("Verwerfen", Verwerfen);
         Knopf("Bon zeigen", () =>

@@ -185,9 +185,9 @@ public sealed class TischplanFenster : Window
         string kellner = K.Angemeldet?.Anzeige ?? "—";
         _kellner.Text = "Kellner: " + kellner;
 
-        // Keyed by table number so every table button can look up its open order; the open list
-        // must hold at most one order per number, since a duplicate key makes ToDictionary throw.
-        var offene = K.Vorgaenge.OffeneTische().ToDictionary(v => v.TischNr!.Value, v => v);
+        // Keyed by table number so every table button can look up its open order; while a guest
+        // pays separately a table has two, and like OffenerTisch the first opened one is taken.
+        var offene = K.Vorgaenge.OffeneTische().GroupBy(v => v.TischNr!.Value).ToDictionary(g => g.Key, g => g.First());
         _info.Text = offene.Count == 0
             ? "keine offenen Tische"
             : $"{offene.Count} offene Tische, zusammen {Hilfen.Euro(offene.Values.Sum(v => v.SummeCent))} €";

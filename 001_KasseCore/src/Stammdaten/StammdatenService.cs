@@ -50,8 +50,8 @@ public sealed class StammdatenService
         Pruefe(ausfuehrend, Recht.Stammdaten);
         if (string.IsNullOrWhiteSpace(b.Name)) throw new ArgumentException("Name fehlt.");
         if (neuePin is not null) b = b with { PinHash = Pin.Hashen(neuePin) };
-        else if (b.PinHash is null) b = b with { PinHash = Bediener(b.Nr)?.PinHash };
-        if (b.PinHash is null) throw new ArgumentException("Bitte eine PIN vergeben.");
+        else if (string.IsNullOrEmpty(b.PinHash)) b = b with { PinHash = Bediener(b.Nr)?.PinHash };
+        if (string.IsNullOrEmpty(b.PinHash)) throw new ArgumentException("Bitte eine PIN vergeben.");
         // Der Schlüsselcode bleibt unberührt — er ändert sich nur über KellnerschluesselSetzen.
         b = b with { SchluesselHash = Bediener(b.Nr)?.SchluesselHash };
         // Uniqueness is only checked when a new PIN is given, and only against active operators,
@@ -137,7 +137,7 @@ public sealed class StammdatenService
         {
             _gesperrtBis = jetzt.AddMinutes(ein.PinSperreMinuten);
             _fehlversuche = 0;
-            _journal.Schreiben(AnmeldungGesperrt, new { _gesperrtBis });
+            _journal.Schreiben(AnmeldungGesperrt, new { Bis = _gesperrtBis });
             throw new UnauthorizedAccessException($"Zu viele falsche PINs. Die Anmeldung ist für {ein.PinSperreMinuten} Min. gesperrt.");
         }
         return null;
@@ -323,7 +323,7 @@ public sealed class StammdatenService
         // key hash never reach the journal; the new state comes from the masked copy the caller
         // passes.
         if (typ == TypBediener && altObj is not null) altObj = "(Bediener, PIN ausgeblendet)";
-        _journal.Schreiben(Ereignis, new { typ, schluessel, vorher = altObj, nachher = protokollierbar ?? (object)neu }, von?.Nr.ToString());
+        _journal.Schreiben(Ereignis, new { Typ = typ, Schluessel = schluessel, Alt = altObj, Neu = protokollierbar ?? (object)neu }, von?.Nr.ToString());
         Gespeichert?.Invoke(typ, true);
     }
 

@@ -267,7 +267,7 @@ public sealed partial class Kassiervorgang
     }
 
     /// <summary>Anzahlung auf einen offenen Auftrag buchen, aufgeteilt nach den Steuerkategorien
-    /// der Auftragsartikel; je Kategorie eine Position mit der Auftragsnummer als Zusatztext.</summary>
+    /// der Auftragsartikel; je Kategorie eine Position mit der Auftragsnummer als Herkunft und Zusatztext.</summary>
     public async Task<IReadOnlyList<Position>> AnzahlungBuchen(long auftragNr, long betragCent, string bediener,
         CancellationToken ct = default)
     {
@@ -282,7 +282,7 @@ public sealed partial class Kassiervorgang
         foreach (var (kat, anteil) in Aufteilen(betragCent, AuftragJeKategorie(auftrag)))
             positionen.Add(_vorgaenge.PositionBuchen(Aktuell,
                 new Artikel(AnzahlungNummer, $"Anzahlung Auftrag {auftragNr}", anteil, kat, "", GvTyp.Anzahlungseinstellung),
-                zusatztext: auftragNr.ToString()));
+                herkunft: auftragNr.ToString(), zusatztext: auftragNr.ToString()));
         return positionen;
     }
 
