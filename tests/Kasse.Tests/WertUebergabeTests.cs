@@ -4,6 +4,7 @@ using Kasse.Core.Abschluss;
 using Kasse.Core.Journal;
 using Kasse.Core.Lizenz;
 using Kasse.Core.Sicherung;
+using Kasse.Core.Stammdaten;
 
 namespace Kasse.Tests;
 
@@ -76,6 +77,38 @@ public class WertUebergabeTests
 
         var zeilen = Auswertungen.Erstellen([v], AuswertungArt.Warengruppen, TimeZoneInfo.Utc, kasse.Stamm);
         Assert.Equal([("Backwaren", 700L), ("Getränke", 420L)], zeilen.Select(z => (z.Text, z.UmsatzCent)));
+    }
+
+    [Fact]
+    public async Task Kundenbestellung_Anzahlung_wird_angerechnet_und_Abholung_kassiert_den_Rest()
+    {
+        using var kasse = new Testkasse();
+        var k = kasse.Kasse();
+        await k.Buchen(kasse.Artikel("1", "Torte", 6500), 1, null, "1");
+        var auftrag = await k.AlsAuftragAblegen("Meier", null, null);
+        await k.AnzahlungBuchen(auftrag.Nr, 2000, "1");
+        await k.Bar(null);
+
+        Assert.Equal(2000, kasse.Stamm.Auftrag(auftrag.Nr)!.AnzahlungCent);
+        await Assert.ThrowsAsync<ArgumentException>(() => k.AnzahlungBuchen(auftrag.Nr, 5000, "1"));
+        await k.Abbrechen("Test");
+        await k.AuftragUebernehmen(auftrag.Nr, "1");
+        Assert.Equal(4500, k.SummeCent);
+        await k.Bar(null);
+        Assert.Equal(AuftragStatus.Abgeholt, kasse.Stamm.Auftrag(auftrag.Nr)!.Status);
+    }
+
+    [Fact]
+    public void Protokolle_zeigen_Preis_Konfiguration_und_Bediener_Aenderungen()
+    {
+        using var kasse = new Testkasse();
+        var brot = kasse.Artikel("1", "Brot", 350);
+        kasse.Stamm.ArtikelSpeichern(brot with { VkBruttoCent = 399 }, kasse.Chef);
+
+        string[] Zeilen(ProtokollArt art) => Protokolle.Erstellen(kasse.Journal.Lesen(), art).Select(z => z.Text).ToArray();
+        Assert.Contains("Artikel 1 Brot: VK: 3,50 € → 3,99 €", Zeilen(ProtokollArt.Preisaenderungen));
+        Assert.Contains("Warengruppe 1: angelegt", Zeilen(ProtokollArt.Konfiguration));
+        Assert.Contains(Zeilen(ProtokollArt.Benutzer), z => z.StartsWith("Bediener 1 Chef: angelegt"));
     }
 
     [Fact]
