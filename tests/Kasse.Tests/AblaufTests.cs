@@ -99,8 +99,9 @@ public class AblaufTests
     {
         using var kasse = new Testkasse();
         kasse.Gruppe(3, "Obst");
-        var csv = "Art.-Nr.;Bezeichnung;Warengruppe;MwSt;VK-Preis\r\n100;Apfel;3;7;1,99\r\n101;Wein;3;19 %;1.234,50\r\n102;Kaputt;3;19;zwei Euro\r\n";
+        var csv = "Art.-Nr.;Bezeichnung;Warengruppe;MwSt;VK-Preis;Basismenge\r\n100;Apfel;3;7;1,99;0.5\r\n101;Wein;3;19 %;1.234,50;0,75\r\n102;Kaputt;3;19;zwei Euro\r\n";
         var spalten = CsvImport.SpaltenErmitteln("Art.-Nr.;Bezeichnung;Warengruppe;MwSt;VK-Preis", ';');
+        spalten[ImportFeld.Basismenge] = 6;
 
         var ergebnis = CsvImport.Importieren(csv, new ImportDefinition("Definition 1", spalten), kasse.Stamm, kasse.Chef, kasse.Steuern, DateTimeOffset.UtcNow);
 
@@ -108,6 +109,7 @@ public class AblaufTests
         var apfel = kasse.Stamm.Artikel("100")!;
         Assert.Equal(("Apfel", 199L, 3, Steuerkategorie.Ermaessigt), (apfel.Bezeichnung, apfel.VkBruttoCent, apfel.WarengruppeNr, apfel.Steuerkategorie));
         Assert.Equal((123450L, Steuerkategorie.Allgemein), (kasse.Stamm.Artikel("101")!.VkBruttoCent, kasse.Stamm.Artikel("101")!.Steuerkategorie));
+        Assert.Equal((0.5m, 0.75m), (apfel.Basismenge, kasse.Stamm.Artikel("101")!.Basismenge));
         var fehler = Assert.Single(ergebnis.Fehler);
         Assert.Equal(4, fehler.Zeile);
         Assert.Contains("zwei Euro", fehler.Meldung);

@@ -107,7 +107,8 @@ public static class CsvImport
                     VkBruttoCent = Wert(ImportFeld.VkBrutto) is { } vk ? Cent(vk) : basis.VkBruttoCent,
                     Einheit = Wert(ImportFeld.Einheit) ?? basis.Einheit,
                     Basismenge = Wert(ImportFeld.Basismenge) is { } bm
-                        ? decimal.Parse(bm, De) : basis.Basismenge,
+                        ? decimal.Parse(bm.Contains(',') ? bm.Replace(".", "").Replace(',', '.') : bm,
+                            NumberStyles.Number, CultureInfo.InvariantCulture) : basis.Basismenge,
                     EinheitBasismenge = Wert(ImportFeld.EinheitBasismenge) ?? basis.EinheitBasismenge,
                     PfandCent = Wert(ImportFeld.Pfandbetrag) is { } pf ? Cent(pf) : basis.PfandCent,
                     Barcodes = barcodes.Count > 0 ? barcodes : basis.Barcodes,
