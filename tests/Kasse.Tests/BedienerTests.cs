@@ -68,6 +68,9 @@ public class BedienerTests
         kasse.Stamm.BedienerSpeichern(neu, "5678", kasse.Chef);
         var meyer = kasse.Stamm.Anmelden("5678");
         Assert.Equal((2, "2 - Jana Meyer", Recht.Kassierer), (meyer?.Nr, meyer?.Anzeige, meyer?.Rechte));
+        kasse.Stamm.KellnerschluesselSetzen(2, "K-0815", kasse.Chef);
+        kasse.Stamm.BedienerSpeichern(kasse.Stamm.Bediener(2)! with { Vorname = "Jana M." }, null, kasse.Chef);
+        Assert.DoesNotContain(kasse.Journal.Lesen(), j => j.NutzdatenJson.Contains(kasse.Stamm.Bediener(2)!.SchluesselHash));
 
         var verboten = Assert.Throws<UnauthorizedAccessException>(() =>
             kasse.Stamm.BedienerSpeichern(new Bediener { Nr = 3, Name = "Schulz" }, "2468", meyer!));

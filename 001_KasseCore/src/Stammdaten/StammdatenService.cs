@@ -59,9 +59,9 @@ public sealed class StammdatenService
         // make the login pick whichever sorts first by number.
         if (neuePin is not null && Bediener().Any(x => x.Nr != b.Nr && x.Aktiv && Pin.Pruefen(neuePin, x.PinHash)))
             throw new ArgumentException("Diese PIN ist bereits vergeben.");
-        // The journal gets a copy with the PIN masked. The key hash is not masked here, but it is
-        // unchanged from the stored value.
-        Speichern(TypBediener, Schl(b.Nr), b, ausfuehrend, b with { PinHash = "***" });
+        // The journal gets a copy with the PIN and the key hash masked.
+        Speichern(TypBediener, Schl(b.Nr), b, ausfuehrend,
+            b with { PinHash = "***", SchluesselHash = string.IsNullOrEmpty(b.SchluesselHash) ? b.SchluesselHash : "***" });
     }
 
     /// <summary>Legt einem Bediener seinen Schlüsselcode fest — oder löscht ihn mit leerem Code.</summary>
