@@ -43,6 +43,7 @@ public static class TastenfeldCsv
         // GRP or ART lines. If several LAY lines appear, the last one wins.
         foreach (var zeilentext in text.Replace("\r", "").Split('\n'))
         {
+            zeile++;
             // LAY zuerst, damit die Maße vor den Gruppen und Tasten feststehen.
             var spalte = zeilentext.Split(';');
             if (spalte.Length >= 8 && spalte[0].Trim().Equals("LAY", StringComparison.OrdinalIgnoreCase))
@@ -50,13 +51,22 @@ public static class TastenfeldCsv
                 // Columns are reordered for the constructor: column 2 comes before column 1, and
                 // column 6 before columns 4 and 3. The group count in column 5 is clamped to 1 to
                 // 8.
-                feld.Parameter = new TastenfeldParameter(
-                    Zahl(spalte[2]), Zahl(spalte[1]), Zahl(spalte[6]), Zahl(spalte[4]), Zahl(spalte[3]), Math.Clamp(Zahl(spalte[5]), 1, 8), Zahl(spalte[7]));
-                // This runs outside the try block, so a failing check or a bad number in a LAY
-                // line stops the whole read instead of giving a line hint.
-                feld.Parameter.Pruefen();
+                try
+                {
+                    var parameter = new TastenfeldParameter(
+                        Zahl(spalte[2]), Zahl(spalte[1]), Zahl(spalte[6]), Zahl(spalte[4]), Zahl(spalte[3]), Math.Clamp(Zahl(spalte[5]), 1, 8), Zahl(spalte[7]));
+                    // A failing check or a bad number in a LAY line gives a line hint and keeps
+                    // the previous dimensions.
+                    parameter.Pruefen();
+                    feld.Parameter = parameter;
+                }
+                catch (Exception e) when (e is FormatException or ArgumentException)
+                {
+                    hinweise.Add($"Zeile {zeile}: {e.Message}");
+                }
             }
         }
+        zeile = 0;
         foreach (var h in text.Replace("\r", "").Split('\n'))
         {
             // The counter counts empty lines too, so hint numbers match the lines in the file.
