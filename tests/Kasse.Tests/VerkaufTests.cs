@@ -41,6 +41,7 @@ public class VerkaufTests
         k.RabattPosition(wein.PosNr, 20, null);
         var neu = await k.MengeAendern(brot.PosNr, 3);
         k.RabattBon(10, null);   // Grundbetrag 800 (19 %) und 900 (7 %), Rabatt 170
+        Assert.Throws<ArgumentException>(() => k.RabattBon(150, null));   // der gültige Bon-Rabatt bleibt
 
         Assert.Equal((3m, 300L, 900L), (neu.Menge, neu.EinzelpreisCent, neu.BruttoCent));
         var sichtbar = Kassiervorgang.SichtbarePositionen(k.Aktuell!);

@@ -33,6 +33,8 @@ public sealed partial class Kassiervorgang
         // line itself is checked to be positive above.
         var gesamt = basis.Sum(t => t.BruttoCent);
         var rabatt = RabattBetrag(gesamt, prozent, betragCent);
+        if (rabatt == 0)
+            throw new ArgumentException("Der Rabatt ergibt weniger als einen Cent.");
 
         // Ein Rabatt je Bezugsposten (und je Zusatz).
         foreach (var p in basis)
@@ -61,8 +63,8 @@ public sealed partial class Kassiervorgang
                 bezugPosNr: t.PosNr, rabattProzent: prozent, steuersatzId: t.SteuersatzId);
             if (i == 0) erste = letzte; // der Hauptposten trägt den Rabatt
         }
-        // If the main line's share is zero, the last booked add-on discount is returned instead.
-        // If no share is booked at all, the result is null despite the null-forgiving operator.
+        // If the main line's share is zero, the last booked add-on discount is returned instead;
+        // a discount above zero always books at least one share.
         return erste ?? letzte!;
     }
 
@@ -71,9 +73,6 @@ public sealed partial class Kassiervorgang
     public IReadOnlyList<Position> RabattBon(decimal? prozent, long? betragCent)
     {
         var bon = Aktuell ?? throw new InvalidOperationException("Kein offener Bon.");
-        // vorhandene Bon-Rabatte weichen (ein Rabatt je Art)
-        foreach (var r in AktiveBonRabatte(bon))
-            _vorgaenge.Sofortstorno(bon, r.PosNr);
         var basis = SichtbarePositionen(bon)
             .Where(p => p.GvTyp == GvTyp.Umsatz && p.Rabattfaehig && p.BruttoCent > 0)
             .GroupBy(p => p.Steuerkategorie)
@@ -87,6 +86,11 @@ public sealed partial class Kassiervorgang
         if (gesamt <= 0)
             throw new InvalidOperationException("Auf diesem Bon ist nichts rabattfähig.");
         var rabatt = RabattBetrag(gesamt, prozent, betragCent);
+        if (rabatt == 0)
+            throw new ArgumentException("Der Rabatt ergibt weniger als einen Cent.");
+        // vorhandene Bon-Rabatte weichen (ein Rabatt je Art)
+        foreach (var r in AktiveBonRabatte(bon))
+            _vorgaenge.Sofortstorno(bon, r.PosNr);
         // anteilig je Kategorie, Rundungsrest auf die größte
         var anteile = basis.Select(x => (x.Kategorie,
             Betrag: (long)Math.Round((decimal)rabatt * x.Wert / gesamt, MidpointRounding.AwayFromZero))).ToList();

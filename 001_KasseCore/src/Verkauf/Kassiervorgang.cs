@@ -205,7 +205,11 @@ public sealed partial class Kassiervorgang
         // The Single lookup expects the target PosNr to exist exactly once.
         var neu = Aktuell!.Positionen.Single(p => p.PosNr == zielPosNr);
         if (r.RabattProzent is { } prozent)
-            RabattPosition(zielPosNr, prozent, null);
+        {
+            // A percentage that gives less than a cent on the new line is not carried over.
+            try { RabattPosition(zielPosNr, prozent, null); }
+            catch (ArgumentException) { }
+        }
         else
             RabattPosition(zielPosNr, null, Math.Min(-r.BruttoCent,
                 Math.Abs(neu.BruttoCent + Anhaenge(Aktuell, neu).Where(a => a.GvTyp == GvTyp.Umsatz)
