@@ -22,6 +22,10 @@ public sealed partial class Kassiervorgang
         if (aktuell != null && SichtbarePositionen(aktuell)
             .Any(p => p.GvTyp == GvTyp.Anzahlungsaufloesung && p.Herkunft == auftragNr.ToString()))
             throw new InvalidOperationException("Der Auftrag ist schon auf dem Bon.");
+        // Every article of the order must still exist before anything is booked onto the receipt.
+        foreach (AuftragPosition pruef in auftrag.Positionen)
+            if (_stamm.Artikel(pruef.ArtikelNr) is null)
+                throw new InvalidOperationException($"Artikel {pruef.ArtikelNr} gibt es nicht mehr.");
         if (auftrag.KundeNr != null) await KundeSetzen(auftrag.KundeNr, bediener, ct);
         foreach (AuftragPosition ap in auftrag.Positionen)
         {
