@@ -68,6 +68,7 @@ public class VerkaufTests
         Assert.Equal(("Brot", 2m), (Assert.Single(zurueck.Positionen).Text, zurueck.Positionen[0].Menge));
         Assert.Empty(k.Geparkte());
 
+        await Assert.ThrowsAsync<InvalidOperationException>(() => k.Bar(0));   // nichts gegeben: keine Zahlung
         var abgebrochen = await k.Abbrechen("Abbruch durch Bediener");
         Assert.Null(k.Aktuell);
         Assert.Equal(VorgangStatus.Abgebrochen, kasse.Vorgaenge.Laden(geparkt.Id)!.Status);

@@ -171,7 +171,7 @@ public sealed partial class Kassiervorgang
         if (gemeldet && Math.Abs(neueMenge) > Math.Abs(alt.Menge))
         {
             var durch = await ZeileKopieren(v, alt, anhaenge, neueMenge - alt.Menge, gemeldet: false, ct);
-            foreach (var r in hauptRabatte.Where(r => r.RabattProzent is null))
+            foreach (var r in hauptRabatte.Where(r => r.RabattProzent is not null))
                 RabattNachkopieren(r, durch.PosNr);
             return durch;
         }
@@ -342,8 +342,8 @@ public sealed partial class Kassiervorgang
                 && betrag != v.OffenCent)
                 throw new InvalidOperationException("Bei einer Auszahlung wird genau der offene Betrag ausgezahlt.");
             // Too little cash is refused unless it is a partial payment. Overpayment passes
-            // through, and so does an amount of zero or less.
-            if (art is Zahlart.Bar && rest > 0 && rest < v.OffenCent && !teilzahlung)
+            // through. An amount of zero or less is always refused while an amount is open.
+            if (art is Zahlart.Bar && rest < v.OffenCent && (rest <= 0 || !teilzahlung))
                     throw new InvalidOperationException(
                     $"Gegeben {Betrag.AlsAnzeige(rest)} € ist weniger als {Betrag.AlsAnzeige(v.OffenCent)} €.");
             _vorgaenge.ZahlungErfassen(v, art, rest);
