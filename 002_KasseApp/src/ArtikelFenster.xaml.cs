@@ -302,7 +302,8 @@ public partial class ArtikelFenster : Window
                           $"{Hilfen.Euro(a.VkBruttoCent)};{Hilfen.Euro(a.EkNettoCent)};{a.Einheit};{string.Join(",", a.Barcodes)}\r\n");
         }
         // UTF-8 with a byte order mark lets spreadsheet programs detect the encoding of umlauts.
-        File.WriteAllText(dlg.FileName, zeilen.ToString(), new System.Text.UTF8Encoding(true));
+        Hilfen.Versuchen(this, () =>
+            File.WriteAllText(dlg.FileName, zeilen.ToString(), new System.Text.UTF8Encoding(true)));
     }
 
     // --- Bild -------------------------------------------------------------------------
