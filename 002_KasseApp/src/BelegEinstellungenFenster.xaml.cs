@@ -122,7 +122,10 @@ public partial class BelegEinstellungenFenster : Window
     {
         // Vor dem Start feuern die Auswahländerungen, während die Felder noch roh sind.
         if (!_bereit) return;
-        var e = Lesen();
+        BelegEinstellungen e;
+        // Eine halbfertige Eingabe lässt die bisherige Vorschau stehen; das Speichern meldet den Fehler.
+        try { e = Lesen(); }
+        catch (System.ArgumentException) { return; }
         // With no completed sale yet, a fixed sample sale fills the preview so it is never empty.
         var v = K.Vorgaenge.LetzterAbgeschlossener() ?? Beispiel();
         var zeilen = Belegdruck.Zeilen(v, e.Firma, K.Zeitzone, true, e);
