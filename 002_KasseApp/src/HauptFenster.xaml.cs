@@ -364,7 +364,8 @@ public partial class HauptFenster : Window
                 Hinweis(warnung.Titel, warnung.Text, "Jetzt auf Stick sichern",
                     () =>
                     {
-                        if (SicherungAusserHaus.UsbNachholen()) Rueckmeldung.Zeigen(this, true);
+                        try { if (SicherungAusserHaus.UsbNachholen()) Rueckmeldung.Zeigen(this, true); }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { }
                         HinweiseAktualisieren();
                     });
             else
@@ -376,10 +377,11 @@ public partial class HauptFenster : Window
     private void Beenden(object sender, RoutedEventArgs e) => Close();
 
     private void Ersteinrichtung(object sender, RoutedEventArgs e)
-    {
-        new ErsteinrichtungFenster { Owner = this }.ShowDialog();
-        HinweiseAktualisieren();
-    }
+        => MitRecht(Recht.Einstellungen, () =>
+        {
+            new ErsteinrichtungFenster { Owner = this }.ShowDialog();
+            HinweiseAktualisieren();
+        });
 
     private void Kassierer(object sender, RoutedEventArgs e)
         => MitRecht(Recht.Stammdaten, () =>
