@@ -270,7 +270,9 @@ public partial class KassenFenster : Window
     }
 
     /// <summary>Kunde über die Kundenmaske auswählen; hat er Rabatt, wird der Kundenrabatt angeboten.</summary>
-    private async void KundeWaehlen(object sender, RoutedEventArgs e)
+    private async void KundeWaehlen(object sender, RoutedEventArgs e) => await KundeWaehlenAufgabe();
+
+    private async Task KundeWaehlenAufgabe()
     {
         // Any cancel or missing choice just refreshes the customer line, so the display matches
         // the receipt even when nothing changed.
@@ -340,7 +342,7 @@ public partial class KassenFenster : Window
         if (_k.Aktuell is null || _beschaeftigt) return;
         if (_k.Kunde is null)
             // Kundenauswahl zuerst
-            KundeWaehlen(sender, e);
+            await KundeWaehlenAufgabe();
         if (_k.Kunde is null) return;
         if (MessageBox.Show(this, $"{Hilfen.Euro(_k.OffenCent)} € auf Rechnung an {_k.Kunde.Anzeige}?", "Rechnung",
                 MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes)

@@ -23,7 +23,7 @@ namespace Kasse.App
             {
                 // After choosing a customer the debit continues only if one was really selected;
                 // cancelling the choice ends it.
-                KundeWaehlen(sender, e);
+                await KundeWaehlenAufgabe();
                 if (_k.Kunde == null) return;
             }
             var frage = MessageBox.Show(this,
