@@ -154,7 +154,7 @@ public partial class KassenFenster : Window
             if (_seite == 0) { if (richtung > 0) SeiteZeigen(1); return; }
             // Key pages run from 1 to the last used page; page 0 is the A–Z sheet, reached only by
             // paging back from page 1 or by a group command.
-            SeiteZeigen(Math.Clamp(_seite + richtung, 1, Math.Max(1, _feld.LetzteBelegteSeite)));
+            SeiteZeigen(Math.Clamp(_seite + richtung, 0, Math.Max(1, _feld.LetzteBelegteSeite)));
         }
         else
         {
