@@ -236,8 +236,9 @@ public sealed class MeldungFenster : Window
             ("Anschaffung (TT.MM.JJJJ)", k.Angeschafft.ToString("dd.MM.yyyy")),
             ("Außerbetriebnahme (leer = in Betrieb)", k.AusserBetrieb?.ToString("dd.MM.yyyy") ?? ""),
             ("Grund der Außerbetriebnahme", k.Grund ?? ""));
-        // Cancel still calls Neu, so that an entry just appended by KasseNeu appears in the grid.
-        if (werte is null) { Neu(); return; }
+        // Neu runs first, also on cancel or a bad date, so that an entry just appended by KasseNeu appears in the grid.
+        Neu();
+        if (werte is null) return;
         var neu = new MeldeKasse
         {
             Seriennummer = werte[0].Trim(), Art = werte[1].Trim(), Hersteller = werte[2].Trim(),
