@@ -56,7 +56,9 @@ internal static class BerichtDruck
     /// <summary>Zeitpunkt des Tagesbeginns (00:00 Uhr in der Zeitzone der Kasse) in UTC.</summary>
     public static DateTimeOffset TagesbeginnUtc(DateTime tag)
     {
-        var lokal = tag.Date;
+        // The kind is dropped: a local date (DateTime.Today) with the till's offset would throw
+        // when the till's time zone differs from the machine's.
+        var lokal = DateTime.SpecifyKind(tag.Date, DateTimeKind.Unspecified);
         // The offset is looked up for the local midnight itself, so on a day when daylight saving
         // changes the result follows the offset in force at 00:00, not at the time of the call.
         return new DateTimeOffset(lokal, K.Zeitzone.GetUtcOffset(lokal)).ToUniversalTime();

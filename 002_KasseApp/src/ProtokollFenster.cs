@@ -105,8 +105,7 @@ public sealed class ProtokollFenster : Window
     }
 
     /// <summary>Lokaler Tagesbeginn in UTC.</summary>
-    private DateTimeOffset? Utc(DateTime? tag) => tag is null ? null
-        : new DateTimeOffset((DateTime)tag, K.Zeitzone.GetUtcOffset((DateTime)tag)).ToUniversalTime();
+    private DateTimeOffset? Utc(DateTime? tag) => tag is null ? null : BerichtDruck.TagesbeginnUtc(tag.Value);
 
     private void Laden()
     {
