@@ -206,7 +206,8 @@ internal static class SicherungAusserHaus
             // background after Sichern returns.
             var online = OnlineNachholen();
             if (onlineAbwarten)
-                onlineFehler = await online ? null : Status.OnlineFehler;
+                onlineFehler = await online ? null
+                    : Status.OnlineFehler ?? "Es läuft bereits ein Online-Versand. Die Sicherung bleibt ausstehend und wird nachgeholt.";
         }
 
         return new Ergebnis(lokal, usbFehler, onlineFehler, e.OnlineAktiv && !onlineAbwarten);
