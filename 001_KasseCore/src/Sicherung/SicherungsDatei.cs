@@ -155,10 +155,10 @@ public static class SicherungsDatei
         {
             try
             {
-                using var pringer = new GZipStream(blockEin, CompressionMode.Decompress);
+                using var entpacker = new GZipStream(blockEin, CompressionMode.Decompress);
                 // A wrong password shows up here as a SicherungFehler from the first block, not as
                 // InvalidDataException.
-                pringer.CopyTo(aus);
+                entpacker.CopyTo(aus);
             }
             catch (InvalidDataException)
             {
