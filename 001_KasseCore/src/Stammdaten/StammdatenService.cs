@@ -413,10 +413,10 @@ public sealed class StammdatenService
         // Example: with existing numbers 42 and 10500 the result is "10501"; with none above 10000
         // it is "10001". Non-numeric numbers are ignored.
         const long KundennummerAb = 10000;
-        long summax = 0;
+        long hoechste = 0;
         foreach (var k in Kunden())
-            if (long.TryParse(k.Nummer, out var n) && n > summax) summax = n;
-        return (Math.Max(summax, KundennummerAb) + 1).ToString();
+            if (long.TryParse(k.Nummer, out var n) && n > hoechste) hoechste = n;
+        return (Math.Max(hoechste, KundennummerAb) + 1).ToString();
     }
     public IReadOnlyList<Gutschein> Gutscheine() =>
         [.. Alle<Gutschein>(TypGutschein).OrderByDescending(g => g.AusgegebenUtc)];
