@@ -142,7 +142,7 @@ public partial class KassenFenster : Window
             Tag = tag,
             MinWidth = 0,            // kleine Felder dürfen enger werden als Feld-Breite/Spaltenzahl
         };
-        b.Click += ArtikelGiriliwadi;
+        b.Click += KachelGetippt;
         return b;
     }
 

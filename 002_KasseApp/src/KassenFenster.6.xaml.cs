@@ -23,7 +23,7 @@ public partial class KassenFenster : Window
     /// A button's Tag is either a plain item number or a Taste carrying an item number or a
     /// command; a Taste with neither, or any other Tag, does nothing.
     /// </summary>
-    private async void ArtikelGiriliwadi(object sender, RoutedEventArgs e)
+    private async void KachelGetippt(object sender, RoutedEventArgs e)
     {
         switch ((sender as Button)?.Tag)
         {
