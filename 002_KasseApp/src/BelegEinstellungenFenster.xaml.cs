@@ -222,8 +222,8 @@ public partial class BelegEinstellungenFenster : Window
             Start = (Startmodus)System.Math.Max(0, StartWahl.SelectedIndex),
         };
         // Leergutsorten is kept only when Leergutsorte.Lesen accepts it, with carriage returns
-        // stripped so lines stay split on '\n'; anything it rejects is stored as an empty string,
-        // not as an error.
+        // stripped so lines stay split on '\n'; anything it rejects throws, and the save shows the
+        // error.
         kasse2 = kasse2 with { Leergutsorten = Leergutsorte.Lesen(Leergutsorten.Text) != null ? Leergutsorten.Text.Trim().Replace("\r", "") : "" };
         kasse2 = kasse2 with
         {

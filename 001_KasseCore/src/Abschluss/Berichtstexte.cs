@@ -6,7 +6,7 @@ using Kasse.Core.Stammdaten;
 
 namespace Kasse.Core.Abschluss;
 
-/// <summary>Berichtstexte für den 40-Zeichen-Bonndrucker (DEP): Auswertungen, Liste der Barbewegungen.</summary>
+/// <summary>Berichtstexte für den 42-Zeichen-Bondrucker (DEP): Auswertungen, Liste der Barbewegungen.</summary>
 public static class Berichtstexte
 {
     /// <summary>
