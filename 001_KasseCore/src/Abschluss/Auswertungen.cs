@@ -126,12 +126,12 @@ public static class Auswertungen
 
             case AuswertungArt.Wochentage:
             {
-                var hours = new System.Globalization.CultureInfo("de-DE");
+                var deutsch = new System.Globalization.CultureInfo("de-DE");
                 // DayOfWeek counts Sunday as 0. Adding 6 modulo 7 moves Monday to 0 and Sunday to
                 // 6, so the sorted rows start on Monday. DayNames is Sunday-based, so (key + 1) %
                 // 7 maps back. For example, key 6 gives index 0, Sunday.
                 return umsatz.GroupBy(x => ((int)Lokal(x.v).DayOfWeek + 6) % 7)   // 0 = Montag
-                    .Select(g => new AuswertungsZeile(g.Key.ToString(), hours.DateTimeFormat.DayNames[(g.Key + 1) % 7],
+                    .Select(g => new AuswertungsZeile(g.Key.ToString(), deutsch.DateTimeFormat.DayNames[(g.Key + 1) % 7],
                         Menge: g.Where(x => x.p.GvTyp == GvTyp.Umsatz).Sum(x => x.p.Menge),
                         UmsatzCent: g.Sum(x => x.p.BruttoCent),
                         RohertragCent: null,
@@ -313,14 +313,14 @@ public static class Auswertungen
         var gruppen = umsatz.GroupBy(x => Block(DateOnly.FromDateTime(lokal(x.v).DateTime))).ToDictionary(g => g.Key, g => g.ToList());
         // The SortedSet keeps the blocks in date order and removes duplicates between blocks that
         // have sales and blocks that were filled in.
-        var starten = new SortedSet<DateOnly>(gruppen.Keys);
+        var blockBeginne = new SortedSet<DateOnly>(gruppen.Keys);
         // Empty weeks or months are added only when both bounds are given and von is not after
         // bis. Filling starts at the block containing von, so a partial first week or month is
         // included. It stops once a block starts after bis.
         if (von is { } v0 && bis is { } b0 && v0 <= b0)
-            for (var d = Block(v0); d <= b0; d = Nachfolger(d)) starten.Add(d);
+            for (var d = Block(v0); d <= b0; d = Nachfolger(d)) blockBeginne.Add(d);
 
-        return starten.Select(d =>
+        return blockBeginne.Select(d =>
         {
             // A filled-in block with no positions gives a row of zeros. Its Rohertrag is 0, not
             // null, as long as master data was passed.
@@ -343,7 +343,7 @@ public static class Auswertungen
     {
         // Attributes a bon to the table waiter, otherwise to the operator. This must match the
         // Kellner report case.
-        var ich = bons.Where(v => (v.TischKellner ?? v.BedienerId) == kellner).ToList();
+        var eigeneBons = bons.Where(v => (v.TischKellner ?? v.BedienerId) == kellner).ToList();
         var s = new System.Text.StringBuilder();
         s.AppendLine("KELLNERBERICHT");
         s.AppendLine(kellner);
@@ -351,18 +351,18 @@ public static class Auswertungen
         s.AppendLine(new string('-', 40));
 
         // Turnover includes discounts, consistent with the reports above.
-        var umsatzCent = ich.Sum(v => v.Positionen.Where(p => p.GvTyp is GvTyp.Umsatz or GvTyp.Rabatt).Sum(p => p.BruttoCent));
-        s.AppendLine($"{"Bons",-28}{ich.Count,12}");
-        s.AppendLine($"{"Gäste",-28}{ich.Sum(v => v.Gaeste ?? 0),12}");
+        var umsatzCent = eigeneBons.Sum(v => v.Positionen.Where(p => p.GvTyp is GvTyp.Umsatz or GvTyp.Rabatt).Sum(p => p.BruttoCent));
+        s.AppendLine($"{"Bons",-28}{eigeneBons.Count,12}");
+        s.AppendLine($"{"Gäste",-28}{eigeneBons.Sum(v => v.Gaeste ?? 0),12}");
         s.AppendLine($"{"Umsatz",-28}{Betrag.AlsAnzeige(umsatzCent),12}");
         s.AppendLine();
         // Nach Zahlungsart aufgeteilt, damit beim Abliefern am Tagesende auch die Kartenumsätze dastehen.
-        foreach (var g in ich.SelectMany(v => v.Zahlungen).GroupBy(z => z.Bezeichnung ?? Beleg.Belegdruck.ZahlartText(z.Zahlart)).OrderBy(g => g.Key))
+        foreach (var g in eigeneBons.SelectMany(v => v.Zahlungen).GroupBy(z => z.Bezeichnung ?? Beleg.Belegdruck.ZahlartText(z.Zahlart)).OrderBy(g => g.Key))
             s.AppendLine($"{g.Key,-28}{Betrag.AlsAnzeige(g.Sum(z => z.BetragCent)),12}");
 
         // Trinkgeld in beide Richtungen aus den Trinkgeld-Positionen: positive Beträge erhalten,
         // negative bar ausgezahlt.
-        var trinkgeld = ich.SelectMany(Kassiervorgang.SichtbarePositionen).Where(p => p.GvTyp == GvTyp.TrinkgeldAN).ToList();
+        var trinkgeld = eigeneBons.SelectMany(Kassiervorgang.SichtbarePositionen).Where(p => p.GvTyp == GvTyp.TrinkgeldAN).ToList();
         // Received tips are the positive amounts. Paid-out tips are the negative amounts, negated
         // so they print as a positive total.
         var erhalten = trinkgeld.Where(p => p.BruttoCent > 0).Sum(p => p.BruttoCent);
@@ -372,7 +372,7 @@ public static class Auswertungen
 
         // Only cash payments count toward the cash to hand in. Card and other payments appear
         // above for information only.
-        var bar = ich.SelectMany(v => v.Zahlungen).Where(z => z.Zahlart == Zahlart.Bar).Sum(z => z.BetragCent);
+        var bar = eigeneBons.SelectMany(v => v.Zahlungen).Where(z => z.Zahlart == Zahlart.Bar).Sum(z => z.BetragCent);
         s.AppendLine(new string('-', 40));
         s.AppendLine($"{"Abzurechnen bar",-28}{Betrag.AlsAnzeige(bar),12}");
 

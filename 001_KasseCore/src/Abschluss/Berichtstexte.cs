@@ -118,7 +118,7 @@ public static class Berichtstexte
         var gesamt = zeilen.Sum(z => z.UmsatzCent);
         var mitMenge = art is AuswertungArt.Artikel or AuswertungArt.Warengruppen or AuswertungArt.Gaeste or AuswertungArt.Renner;
         // Guest counts and cash movements get no percentage share.
-        var mitBonanteil = art != AuswertungArt.Barbewegungen && art != AuswertungArt.Gaeste;
+        var mitUmsatzanteil = art != AuswertungArt.Barbewegungen && art != AuswertungArt.Gaeste;
 
         if (zeilen.Count == 0) sb.AppendLine("Im gewählten Zeitraum gibt es keine Umsätze.");
         // The rank follows the order of zeilen as passed; this method does no sorting.
@@ -139,7 +139,7 @@ public static class Berichtstexte
             // Cash movements never show a bon count, neither per row nor in the totals.
             if (art != AuswertungArt.Barbewegungen && z.Anzahl > 0)
                 zusatz.Add($"{z.Anzahl} Bons");
-            if (mitBonanteil && gesamt != 0)
+            if (mitUmsatzanteil && gesamt != 0)
                 zusatz.Add($"{100m * z.UmsatzCent / gesamt:0.0} %");
             if (z.RohertragCent is { } rr) zusatz.Add($"Rohertr. {Euro(rr)}");
             if (zusatz.Count > 0)

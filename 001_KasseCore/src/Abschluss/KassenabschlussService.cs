@@ -173,7 +173,7 @@ public sealed partial class KassenabschlussService
             bonnummern.Count > 0 ? bonnummern.Max() : null,
             echt.Count,
             alle.Count(v => v.Status == VorgangStatus.Abgebrochen),
-            echt.Count(IstSonderfall),
+            echt.Count(IstNachstorno),
             stornos.Count,
             stornos.Sum(p => p.BruttoCent),
             umsatz,
@@ -188,5 +188,5 @@ public sealed partial class KassenabschlussService
     }
 
     /// <summary>Nachstorno: der Vorgang verweist auf den stornierten Ursprungsbeleg.</summary>
-    private static bool IstSonderfall(Vorgang v) => v.ReferenzVorgangId is not null;
+    private static bool IstNachstorno(Vorgang v) => v.ReferenzVorgangId is not null;
 }

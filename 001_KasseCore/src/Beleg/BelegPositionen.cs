@@ -23,9 +23,9 @@ public static class BelegPositionen
     public static IReadOnlyList<BelegPosition> Zusammenfassen(IEnumerable<Position> positionen,
             IEnumerable<Position> alleSichtbaren)
     {
-        // Positions that a visible return with positive quantity refers to by number; these must
-        // stay separate lines so the reference remains identifiable.
-        var formBezug = alleSichtbaren
+        // Positions that a visible discount line with positive quantity refers to by number; these
+        // must stay separate lines so the reference remains identifiable.
+        var rabattBezuege = alleSichtbaren
             .Where(p => p.GvTyp == GvTyp.Rabatt && p.Menge > 0 && p.BezugPosNr is not null)
             .Select(p => p.BezugPosNr!.Value).ToHashSet();
         var belegt = new List<BelegPosition>();
@@ -36,9 +36,9 @@ public static class BelegPositionen
         {
             var beleg = new BelegPosition(p.ArtikelNr, p.Text, p.Menge, p.Einheit, p.EinzelpreisCent, p.BruttoCent,
                 p.SteuerKennzeichen, p.GvTyp, p.Zusatztext, p.AusserHaus);
-            // Lines outside the mergeable types, with extra text, referenced by a return, or with
+            // Lines outside the mergeable types, with extra text, referenced by a discount, or with
             // fractional quantity such as 1.5 are emitted unchanged.
-            if (!Zusammenfassbar.Contains(p.GvTyp) || p.Zusatztext != null || formBezug.Contains(p.PosNr)
+            if (!Zusammenfassbar.Contains(p.GvTyp) || p.Zusatztext != null || rabattBezuege.Contains(p.PosNr)
                 || p.Menge != decimal.Truncate(p.Menge))
             {
                 belegt.Add(beleg);

@@ -127,21 +127,21 @@ public static class Belegdruck
         if (v.TischNr is { } tischNr)
         {
             // Table number 0 stands for take-away, not a real table.
-            var zwischenbon = tischNr == 0 ? "Außer Haus" : "Tisch " + tischNr;
-            zwischenbon += v.Gaeste is { } gaeste ? $"   Gäste: {gaeste}" : "";
-            Zeile(zwischenbon);
+            var tischZeile = tischNr == 0 ? "Außer Haus" : "Tisch " + tischNr;
+            tischZeile += v.Gaeste is { } gaeste ? $"   Gäste: {gaeste}" : "";
+            Zeile(tischZeile);
         }
         Zeile(new string('-', breite));
 
         var positionen = Kassiervorgang.SichtbarePositionen(v);
         // Positions that create a claim are listed as payments below the total instead of as
         // items, and their amount is taken out of the total.
-        var depots = positionen
+        var forderungen = positionen
             .Where(p => p.GvTyp == GvTyp.Forderungsentstehung)
             .ToList();
-        // All visible positions go in as the second argument even though the depots are removed
+        // All visible positions go in as the second argument even though the claims are removed
         // from the first.
-        foreach (var zeile in BelegPositionen.Zusammenfassen(positionen.Except(depots), positionen))
+        foreach (var zeile in BelegPositionen.Zusammenfassen(positionen.Except(forderungen), positionen))
         {
             Lr(zeile.Text, zeile.BruttoCent.AlsAnzeige() + " " + zeile.SteuerKennzeichen);
             if (zeile.Menge != 1m && zeile.GvTyp is not (GvTyp.Rabatt))
@@ -154,12 +154,12 @@ public static class Belegdruck
         }
         Zeile(new string('-', breite));
         liste.Add(new DruckZeile(DruckArt.Gross,
-            "SUMME EUR " + (v.SummeCent - depots.Sum(p => p.BruttoCent)).AlsAnzeige()));
+            "SUMME EUR " + (v.SummeCent - forderungen.Sum(p => p.BruttoCent)).AlsAnzeige()));
 
         foreach (var z in v.Zahlungen)
             Lr(z.Bezeichnung ?? ZahlartText(z.Zahlart), (z.GegebenCent ?? z.BetragCent).AlsAnzeige());
-        foreach (var depot in depots)
-            Lr(depot.Text, (-depot.BruttoCent).AlsAnzeige());
+        foreach (var forderung in forderungen)
+            Lr(forderung.Text, (-forderung.BruttoCent).AlsAnzeige());
         if (v.RueckgeldCent != 0)
             Lr("Rückgeld", v.RueckgeldCent.AlsAnzeige());
 
@@ -266,7 +266,7 @@ public static class Belegdruck
         Zeile(new string('-', breite));
 
         var positionen = Kassiervorgang.SichtbarePositionen(v);
-        // On the interim bill depots are not separated, so they count as ordinary items and in the
+        // On the interim bill claims are not separated, so they count as ordinary items and in the
         // total.
         foreach (var zeile in BelegPositionen.Zusammenfassen(positionen, positionen))
         {

@@ -192,7 +192,7 @@ public static class Rechnungsdokument
         // PayableRoundingAmount so that PayableAmount still equals BetragCent minus BezahltCent.
         // Net is gross minus tax per line, while tax is recalculated here from each group's net
         // sum, so the two totals can drift apart by a few cents.
-        var betragOhneSonder = op.BetragCent - (summeNetto + summeSteuer);
+        var rundungCent = op.BetragCent - (summeNetto + summeSteuer);
         // Child elements are added in the order of the UBL schema sequence; moving one breaks
         // schema validation.
         var xml = new XElement(Ubl + "Invoice",
@@ -228,7 +228,7 @@ public static class Rechnungsdokument
                 BetragElement("LineExtensionAmount", summeNetto), BetragElement("TaxExclusiveAmount", summeNetto),
                 BetragElement("TaxInclusiveAmount", summeNetto + summeSteuer),
                 op.BezahltCent > 0 ? BetragElement("PrepaidAmount", op.BezahltCent) : null,
-                betragOhneSonder != 0 ? BetragElement("PayableRoundingAmount", betragOhneSonder) : null,
+                rundungCent != 0 ? BetragElement("PayableRoundingAmount", rundungCent) : null,
                 BetragElement("PayableAmount", op.BetragCent - op.BezahltCent)),
             zeilen.Select((z, i) =>
             {

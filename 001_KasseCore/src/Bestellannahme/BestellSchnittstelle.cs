@@ -28,14 +28,14 @@ public static class BestellSchnittstelle
 
         HttpAntwort KoppelnAb(HttpAnfrage anfrage)
         {
-            KoppelAnfrage? ant;
-            try { ant = JsonSerializer.Deserialize<KoppelAnfrage>(anfrage.Inhalt, OnlineBestellung.Json); }
+            KoppelAnfrage? koppelAnfrage;
+            try { koppelAnfrage = JsonSerializer.Deserialize<KoppelAnfrage>(anfrage.Inhalt, OnlineBestellung.Json); }
             catch (JsonException) { return BestellServer.Fehler(400, "Ungültige Kopplungsanfrage."); }
             // A JSON body of "null" deserializes to null and is refused like malformed JSON.
-            if (ant is null) return BestellServer.Fehler(400, "Ungültige Kopplungsanfrage.");
+            if (koppelAnfrage is null) return BestellServer.Fehler(400, "Ungültige Kopplungsanfrage.");
             // Missing code or device name are passed on as empty strings; Koppeln decides whether
             // they are accepted.
-            try { return Ok(new { schluessel = eingang.Koppeln(ant.Code ?? "", ant.Geraet ?? "") }); }
+            try { return Ok(new { schluessel = eingang.Koppeln(koppelAnfrage.Code ?? "", koppelAnfrage.Geraet ?? "") }); }
             catch (UnauthorizedAccessException e) { return BestellServer.Fehler(401, e.Message); }
         }
     }

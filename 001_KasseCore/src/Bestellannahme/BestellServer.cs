@@ -160,14 +160,14 @@ public sealed class BestellServer : IDisposable
                 // Chunk extensions after a semicolon are dropped; the size is hex, for example
                 // "1A" gives 26 bytes.
                 if (!int.TryParse(kopf.Split(';')[0].Trim(),
-                        System.Globalization.NumberStyles.HexNumber, null, out int biss) || biss < 0)
+                        System.Globalization.NumberStyles.HexNumber, null, out int stueckLaenge) || stueckLaenge < 0)
                     return null;
                 // A zero-size chunk ends the body; any trailer lines after it are not read.
-                if (biss == 0) break;
+                if (stueckLaenge == 0) break;
                 // The limit is checked before the chunk is read, so an oversized chunk is refused
                 // without allocating its buffer.
-                if (gesammelt.Length + biss > MaxInhalt) return null;
-                var stueck = await leser.Bytes(biss, ct);
+                if (gesammelt.Length + stueckLaenge > MaxInhalt) return null;
+                var stueck = await leser.Bytes(stueckLaenge, ct);
                 if (stueck is null) return null;
                 gesammelt.Write(stueck);
                 // Consumes the CRLF that follows every chunk's data.
@@ -232,10 +232,10 @@ public sealed class BestellServer : IDisposable
             var ziel = new byte[anzahl];
             // Takes as much as possible from the already-read bytes; only the remainder comes from
             // the stream.
-            int vom = Math.Min(anzahl, _vorrat.Length - _pos);
-            Array.Copy(_vorrat, _pos, ziel, 0, vom);
-            _pos += vom;
-            int gelesen = vom;
+            int ausVorrat = Math.Min(anzahl, _vorrat.Length - _pos);
+            Array.Copy(_vorrat, _pos, ziel, 0, ausVorrat);
+            _pos += ausVorrat;
+            int gelesen = ausVorrat;
             while (gelesen < anzahl)
             {
                 int k = await _strom.ReadAsync(ziel.AsMemory(gelesen), ct);

@@ -61,8 +61,8 @@ public sealed class SqliteVorgangSpeicher : IVorgangSpeicher
     /// </summary>
     public IReadOnlyList<Vorgang> Referenzierend(Guid ursprungId)
     {
-        var hinweis = $"\"ReferenzVorgangId\":\"{ursprungId}\"";
-        return Lesen("SELECT daten FROM vorgang WHERE status<>'Offen' AND instr(daten, $p) > 0 ORDER BY bon_nr", hinweis)
+        var suchtext = $"\"ReferenzVorgangId\":\"{ursprungId}\"";
+        return Lesen("SELECT daten FROM vorgang WHERE status<>'Offen' AND instr(daten, $p) > 0 ORDER BY bon_nr", suchtext)
             .Where(v => v.ReferenzVorgangId == ursprungId).ToList();   // Felder sind autoritativ
     }
 

@@ -20,7 +20,7 @@ namespace Kasse.Core.Export;
 public static class SepaLastschrift
 {
     /// <summary>
-    /// All elements are built through Amt in this namespace, so every node in the document carries
+    /// All elements are built through Element in this namespace, so every node in the document carries
     /// the pain.008.001.02 namespace and nothing lands unqualified.
     /// </summary>
     private static readonly XNamespace N =
@@ -100,61 +100,61 @@ public static class SepaLastschrift
 
         // Ohne BIC wird der Platzhalter "NOTPROVIDED" eingesetzt.
         var bic = string.IsNullOrWhiteSpace(e.Rechnung.Bic)
-            ? Amt("Othr", Amt("Id", "NOTPROVIDED"))
-            : Amt("BIC", e.Rechnung.Bic);
+            ? Element("Othr", Element("Id", "NOTPROVIDED"))
+            : Element("BIC", e.Rechnung.Bic);
 
         // Transactions are placed after CdtrSchmeId inside the single PmtInf, so NbOfTxs and
         // CtrlSum count all entries in one block.
         var doc = new XDocument(
             new XDeclaration("1.0", "UTF-8", null),
-            Amt("Document",
-                Amt("CstmrDrctDbtInitn",
-                    Amt("GrpHdr",
-                        Amt("MsgId", msgId),
-                        Amt("CreDtTm", jetzt.ToString("yyyy-MM-ddTHH:mm:ss",
+            Element("Document",
+                Element("CstmrDrctDbtInitn",
+                    Element("GrpHdr",
+                        Element("MsgId", msgId),
+                        Element("CreDtTm", jetzt.ToString("yyyy-MM-ddTHH:mm:ss",
                             CultureInfo.InvariantCulture)),
-                        Amt("NbOfTxs", posten.Count),
-                        Amt("CtrlSum", Cent(summeCent)),
-                        Amt("InitgPty", Amt("Nm", Kuerzen(e.Firma.Name, 70)))),
-                    Amt("PmtInf",
-                        Amt("PmtInfId", msgId + "-1"),
-                        Amt("PmtMtd", "DD"),
-                        Amt("NbOfTxs", posten.Count),
-                        Amt("CtrlSum", Cent(summeCent)),
-                        Amt("PmtTpInf",
-                            Amt("SvcLvl", Amt("Cd", "SEPA")),
-                            Amt("LclInstrm", Amt("Cd", "CORE")),
-                            Amt("SeqTp", "RCUR")),
-                        Amt("ReqdColltnDt", faellig.ToString("yyyy-MM-dd",
+                        Element("NbOfTxs", posten.Count),
+                        Element("CtrlSum", Cent(summeCent)),
+                        Element("InitgPty", Element("Nm", Kuerzen(e.Firma.Name, 70)))),
+                    Element("PmtInf",
+                        Element("PmtInfId", msgId + "-1"),
+                        Element("PmtMtd", "DD"),
+                        Element("NbOfTxs", posten.Count),
+                        Element("CtrlSum", Cent(summeCent)),
+                        Element("PmtTpInf",
+                            Element("SvcLvl", Element("Cd", "SEPA")),
+                            Element("LclInstrm", Element("Cd", "CORE")),
+                            Element("SeqTp", "RCUR")),
+                        Element("ReqdColltnDt", faellig.ToString("yyyy-MM-dd",
                             CultureInfo.InvariantCulture)),
-                        Amt("Cdtr", Amt("Nm", Kuerzen(e.Firma.Name, 70))),
-                        Amt("CdtrAcct", Amt("Id",
-                            Amt("IBAN", e.Rechnung.Iban.Replace(" ", "")))),
-                        Amt("CdtrAgt", Amt("FinInstnId", bic)),
-                        Amt("ChrgBr", "SLEV"),
-                        Amt("CdtrSchmeId", Amt("Id", Amt("PrvtId",
-                            Amt("Othr",
-                                Amt("Id", e.Rechnung.GlaeubigerId),
-                                Amt("SchmeNm", Amt("Prtry", "SEPA")))))),
+                        Element("Cdtr", Element("Nm", Kuerzen(e.Firma.Name, 70))),
+                        Element("CdtrAcct", Element("Id",
+                            Element("IBAN", e.Rechnung.Iban.Replace(" ", "")))),
+                        Element("CdtrAgt", Element("FinInstnId", bic)),
+                        Element("ChrgBr", "SLEV"),
+                        Element("CdtrSchmeId", Element("Id", Element("PrvtId",
+                            Element("Othr",
+                                Element("Id", e.Rechnung.GlaeubigerId),
+                                Element("SchmeNm", Element("Prtry", "SEPA")))))),
                         posten.Select(p =>
-                            Amt("DrctDbtTxInf",
-                                Amt("PmtId",
-                                    Amt("EndToEndId", Kuerzen(p.EndToEndId, 35))),
+                            Element("DrctDbtTxInf",
+                                Element("PmtId",
+                                    Element("EndToEndId", Kuerzen(p.EndToEndId, 35))),
                                 new XElement(N + "InstdAmt",
                                     new XAttribute("Ccy", "EUR"),
                                     Cent(p.BetragCent)),
-                                Amt("DrctDbtTx",
-                                    Amt("MndtRltdInf",
-                                        Amt("MndtId", Kuerzen(p.Mandat, 35)),
-                                        Amt("DtOfSgntr",
+                                Element("DrctDbtTx",
+                                    Element("MndtRltdInf",
+                                        Element("MndtId", Kuerzen(p.Mandat, 35)),
+                                        Element("DtOfSgntr",
                                             p.MandatDatum.ToString("yyyy-MM-dd",
                                                 CultureInfo.InvariantCulture)))),
-                                Amt("DbtrAgt", Amt("FinInstnId",
-                                    Amt("Othr", Amt("Id", "NOTPROVIDED")))),
-                                Amt("Dbtr", Amt("Nm", Kuerzen(p.Name, 70))),
-                                Amt("DbtrAcct", Amt("Id",
-                                    Amt("IBAN", p.Iban.Replace(" ", "")))),
-                                Amt("RmtInf", Amt("Ustrd",
+                                Element("DbtrAgt", Element("FinInstnId",
+                                    Element("Othr", Element("Id", "NOTPROVIDED")))),
+                                Element("Dbtr", Element("Nm", Kuerzen(p.Name, 70))),
+                                Element("DbtrAcct", Element("Id",
+                                    Element("IBAN", p.Iban.Replace(" ", "")))),
+                                Element("RmtInf", Element("Ustrd",
                                     Kuerzen(p.Verwendungszweck, 140)))))))));
 
         // Saving through a plain StringWriter would declare UTF-16; this writer makes the
@@ -183,7 +183,7 @@ public static class SepaLastschrift
     /// Content items pass straight to XElement, so numbers such as posten.Count become text and an
     /// IEnumerable of elements is expanded into children.
     /// </summary>
-    internal static XElement Amt(string name, params object[] inhalt) =>
+    internal static XElement Element(string name, params object[] inhalt) =>
         new(N + name, inhalt);
 
     /// <summary>StringWriter, der UTF-8 ohne BOM meldet — damit die XML-Deklaration UTF-8 nennt.</summary>

@@ -289,9 +289,9 @@ public static class SicherungsDatei
 
             // Block frame on disk: 4-byte big-endian plaintext length, ciphertext of the same
             // length, 16-byte tag.
-            Span<byte> iInlineSpacer = stackalloc byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(iInlineSpacer, _fuellung);
-            _aus.Write(iInlineSpacer);
+            Span<byte> laengenPraefix = stackalloc byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(laengenPraefix, _fuellung);
+            _aus.Write(laengenPraefix);
             _aus.Write(ziel);
             _aus.Write(tag);
             // The counter must advance per block in step with BlockLeser._nr, or the nonce and AAD
