@@ -111,7 +111,7 @@ public sealed class StammdatenService
     /// einer Serie wird gesperrt — pro Sitzung, im einstellbaren Umfang.</summary>
     public Bediener? Anmelden(string pin)
     {
-        var ein = KassenEinstellungen();
+        var einstellungen = KassenEinstellungen();
         var jetzt = _zeit.JetztUtc;
         // The lockout is held in this instance's fields only, so a new service instance, for
         // example after a restart, starts unlocked with zero failures.
@@ -133,12 +133,12 @@ public sealed class StammdatenService
         // A setting of 0 or less disables locking, and failures are then only journaled. Example:
         // with 3 attempts and 5 minutes, the third wrong entry locks until now plus 5 minutes and
         // resets the counter to 0.
-        if (ein.PinSperreNachFehlversuchen > 0 && _fehlversuche >= ein.PinSperreNachFehlversuchen)
+        if (einstellungen.PinSperreNachFehlversuchen > 0 && _fehlversuche >= einstellungen.PinSperreNachFehlversuchen)
         {
-            _gesperrtBis = jetzt.AddMinutes(ein.PinSperreMinuten);
+            _gesperrtBis = jetzt.AddMinutes(einstellungen.PinSperreMinuten);
             _fehlversuche = 0;
             _journal.Schreiben(AnmeldungGesperrt, new { Bis = _gesperrtBis });
-            throw new UnauthorizedAccessException($"Zu viele falsche PINs. Die Anmeldung ist für {ein.PinSperreMinuten} Min. gesperrt.");
+            throw new UnauthorizedAccessException($"Zu viele falsche PINs. Die Anmeldung ist für {einstellungen.PinSperreMinuten} Min. gesperrt.");
         }
         return null;
     }

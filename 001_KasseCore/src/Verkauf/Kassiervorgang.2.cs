@@ -99,14 +99,14 @@ public sealed partial class Kassiervorgang
         var rest = rabatt - anteile.Sum(a => a.Betrag);
         anteile[0] = (anteile[0].Kategorie, anteile[0].Betrag + rest);
         var text = prozent.HasValue ? $"Bon-Rabatt {prozent:0.##} %" : "Bon-Rabatt";
-        var erste = new List<Position>();
+        var rabattPositionen = new List<Position>();
         // Categories whose share rounds to zero or below get no posting, so the list returned can
         // be shorter than the number of categories.
         foreach (var (kategorie, betrag) in anteile.Where(a => a.Betrag > 0))
-            erste.Add(_vorgaenge.PositionBuchen(bon,
+            rabattPositionen.Add(_vorgaenge.PositionBuchen(bon,
                 new Artikel(RabattNummer, text, -betrag, kategorie, "", GvTyp.Rabatt, false),
                 rabattProzent: prozent));
-        return erste;
+        return rabattPositionen;
     }
 
     /// <summary>Setzt den Zusatztext einer Zeile (höchstens 200 Zeichen).</summary>

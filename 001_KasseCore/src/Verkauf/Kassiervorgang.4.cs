@@ -374,7 +374,7 @@ public sealed partial class Kassiervorgang
     {
         var v = Aktuell ?? throw new InvalidOperationException("Kein offener Bon.");
         var alt = SichtbarePositionen(v).SingleOrDefault(p => p.PosNr == posNr) ?? throw new InvalidOperationException("Zeile nicht gefunden.");
-        var artikel = alt.ArtikelNr is { } ska ? _stamm.Artikel(ska) : null;
+        var artikel = alt.ArtikelNr is { } artikelNr ? _stamm.Artikel(artikelNr) : null;
         var vk2 = artikel?.Vk2BruttoCent
             ?? throw new InvalidOperationException($"Für „{alt.Text}“ ist kein zweiter Preis hinterlegt.");
         // Only plain, non-derived lines that may be reversed get the second price.

@@ -35,10 +35,9 @@ public sealed partial class Kassiervorgang
             // The note is attached to the position just booked, by its position number.
             if (ap.Zusatztext != null) _vorgaenge.ZusatztextSetzen(Aktuell, neu.PosNr, ap.Zusatztext);
         }
-        Vorgang vorg;
         // With no items taken over there may be no current receipt yet, and the deposit position
         // needs one.
-        if (Aktuell == null) Aktuell = vorg = await NeuerVorgang(bediener, ct);
+        if (Aktuell == null) Aktuell = await NeuerVorgang(bediener, ct);
         // When per-category deposits are recorded, or the total is zero, they are booked as stored
         // and zero entries are dropped; otherwise the total is split by the order's per-category
         // amounts.
@@ -89,8 +88,7 @@ public sealed partial class Kassiervorgang
                 _ =>
                     auftrag with { Status = AuftragStatus.Offen, AbholBonNr = null },
             };
-            auftrag = neu;
-            _stamm.AuftragSpeichern(auftrag, null);
+            _stamm.AuftragSpeichern(neu, null);
         }
     }
 

@@ -170,10 +170,10 @@ public sealed partial class Kassiervorgang
         // Bei einer gemeldeten Zeile wird eine Mehrmenge als eigene Zeile nachgebucht.
         if (gemeldet && Math.Abs(neueMenge) > Math.Abs(alt.Menge))
         {
-            var durch = await ZeileKopieren(v, alt, anhaenge, neueMenge - alt.Menge, gemeldet: false, ct);
+            var nachbuchung = await ZeileKopieren(v, alt, anhaenge, neueMenge - alt.Menge, gemeldet: false, ct);
             foreach (var r in hauptRabatte.Where(r => r.RabattProzent is not null))
-                RabattNachkopieren(r, durch.PosNr);
-            return durch;
+                RabattNachkopieren(r, nachbuchung.PosNr);
+            return nachbuchung;
         }
         // Order matters here. First the discounts are voided, then the main line, then its
         // attachments. This way no active discount is left pointing at a voided line.
@@ -233,11 +233,11 @@ public sealed partial class Kassiervorgang
         GastroKopieren(v, alt, neu, gemeldet);
         foreach (var a in anhaenge)
         {
-            var summand = _vorgaenge.PositionBuchen(
+            var anhangKopie = _vorgaenge.PositionBuchen(
                 v, new Artikel(a.ArtikelNr, a.Text, a.EinzelpreisCent, a.Steuerkategorie,
                     a.Einheit, a.GvTyp, a.Rabattfaehig),
                 menge, a.EinzelpreisCent, null, null, null, null, a.SteuersatzId);
-            GastroKopieren(v, a, summand, gemeldet);
+            GastroKopieren(v, a, anhangKopie, gemeldet);
         }
         return Task.FromResult(neu);
     }
@@ -389,10 +389,10 @@ public sealed partial class Kassiervorgang
     }
 
     private static List<Position> AktiveRabatte(Vorgang v, int posNr)
-        => v.Positionen.Where(p => { var ziel = p; return p.GvTyp == GvTyp.Rabatt && p.BezugPosNr == posNr && SichtbarePositionen(v).Contains(ziel); })
+        => v.Positionen.Where(p => p.GvTyp == GvTyp.Rabatt && p.BezugPosNr == posNr && SichtbarePositionen(v).Contains(p))
             .ToList();
 
     private static List<Position> AktiveBonRabatte(Vorgang v)
-        => v.Positionen.Where(p => { var ziel = p; return p.GvTyp == GvTyp.Rabatt && p.BezugPosNr is null && SichtbarePositionen(v).Contains(ziel); })
+        => v.Positionen.Where(p => p.GvTyp == GvTyp.Rabatt && p.BezugPosNr is null && SichtbarePositionen(v).Contains(p))
             .ToList();
 }

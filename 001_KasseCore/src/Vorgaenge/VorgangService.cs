@@ -408,8 +408,8 @@ public sealed partial class VorgangService
         // the TSE. Only TSE transactions with no matching open receipt are orphans. This set is
         // read after the cancellations, so receipts cancelled above count as orphans only if the
         // TSE still lists them as open.
-        var offeneMitZahlung = _speicher.Offene().Select(v => v.TseClientTxId).ToHashSet();
-        foreach (var tx in offene.Where(t => !offeneMitZahlung.Contains(t.ClientTxId)))
+        var offeneTxIds = _speicher.Offene().Select(v => v.TseClientTxId).ToHashSet();
+        foreach (var tx in offene.Where(t => !offeneTxIds.Contains(t.ClientTxId)))
         {
             // Verwaiste Transaktion (z. B. nach Kassenabsturz):
             // nachträglich beenden, eigener Bon ohne Zahlungen.
@@ -820,11 +820,11 @@ public sealed partial class VorgangService
             .Except(gewaehlt).Distinct().ToList();
         // Copying in ascending position order means a parent is copied before its attachments, so
         // the BezugPosNr lookup in the mapping finds the new number.
-        var zu = gewaehlt.Concat(rest).OrderBy(p => p.PosNr).ToList();
-        if (zu.Count == 0) throw new InvalidOperationException("Keine Zeilen gewählt.");
+        var umzubuchen = gewaehlt.Concat(rest).OrderBy(p => p.PosNr).ToList();
+        if (umzubuchen.Count == 0) throw new InvalidOperationException("Keine Zeilen gewählt.");
 
         var zuordnung = new Dictionary<int, int>();
-        foreach (var p in zu)
+        foreach (var p in umzubuchen)
         {
             // `neueSteuer` bestimmt auf Wunsch eine neue Steuerkategorie je Zeile.
             var kategorie = neueSteuer?.Invoke(p) ?? p.Steuerkategorie;
@@ -855,7 +855,7 @@ public sealed partial class VorgangService
         // Attachments are cancelled before their parents. Once a parent has been cancelled,
         // Sofortstorno would still accept its attachments, but the order keeps the cancellation
         // lines grouped sensibly.
-        foreach (var p in zu.OrderByDescending(p => p.BezugPosNr is not null).ToList()) // Anhänge zuerst
+        foreach (var p in umzubuchen.OrderByDescending(p => p.BezugPosNr is not null).ToList()) // Anhänge zuerst
         {
             var storno = Sofortstorno(quelle, p.PosNr);
             // The cancellation lines in the source are marked as reported and signed, so they
