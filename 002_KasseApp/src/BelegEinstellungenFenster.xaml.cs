@@ -105,7 +105,7 @@ public partial class BelegEinstellungenFenster : Window
             Fusstext = Fuss.Text,
             // Zeichen holds boxed ints, and a missing or non-int selection falls back to 42 characters
             // per line.
-            Zeichen = Zeichen.SelectedItem is int z ? z : 42,
+            Zeichen = Zeichen.SelectedItem is int z ? z : Belegdruck.Breite,
             QrCodeDrucken = Qr.IsChecked == true,
             BonNrBarcode = BonBarcode.IsChecked == true,
             Logo = _logo,

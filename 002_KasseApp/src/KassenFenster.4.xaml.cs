@@ -22,7 +22,7 @@ public partial class KassenFenster : Window
         /// <summary>
         /// Deposit lines, whose article number starts with "PFAND:", show an empty article number.
         /// </summary>
-        public string ArtikelNr => P.ArtikelNr is { } nr && nr.StartsWith("PFAND:", StringComparison.Ordinal) ? "" : P.ArtikelNr;
+        public string ArtikelNr => P.ArtikelNr is { } nr && nr.StartsWith(Kassiervorgang.PfandPrefix, StringComparison.Ordinal) ? "" : P.ArtikelNr;
         public string Text      => P.Text + (P.Zusatztext == null ? "" : "\n   " + P.Zusatztext)
                                          + (P.Kuecheninfo == null ? "" : "\n   >> " + P.Kuecheninfo)
                                          + (P.AusserHaus ? "   (außer Haus)" : "");

@@ -176,7 +176,7 @@ internal static class SicherungAusserHaus
         var ksv = Path.Combine(VerschluesseltOrdner, SicherungsRegeln.Dateiname(K.Seriennummer, jetzt));
 
         // Encryption runs on the thread pool so the window stays responsive.
-        await Task.Run(() => SicherungsDatei.Verschluesseln(lokal, ksv, kennwort, 600000));
+        await Task.Run(() => SicherungsDatei.Verschluesseln(lokal, ksv, kennwort, SicherungsDatei.StandardIterationen));
 
         // Only the newest encrypted file is kept. A file that cannot be deleted (for example,
         // still open) is left for a later run.

@@ -338,7 +338,7 @@ public partial class TastenfeldFenster : Window
         // An automatic font colour (null) is passed to the colour picker as an empty string.
         TastenFarben.Farbe = ZielSchrift.IsChecked == true ? _schrift ?? "" : _hg;
         BildText.Text = _bild == null ? "kein Bild"
-            : _bild == "auto" ? "auto (Bild zur Artikelnummer)" : Path.GetFileName(_bild);
+            : _bild == Taste.BildAuto ? "auto (Bild zur Artikelnummer)" : Path.GetFileName(_bild);
     }
 
     private void TastenFarbeGewaehlt(string farbe)
@@ -370,7 +370,7 @@ public partial class TastenfeldFenster : Window
         if (dialog.ShowDialog(this) == true) { _bild = dialog.FileName; FarbenZeigen(); }
     }
 
-    private void BildAuto(object sender, RoutedEventArgs e) { _bild = "auto"; FarbenZeigen(); }
+    private void BildAuto(object sender, RoutedEventArgs e) { _bild = Taste.BildAuto; FarbenZeigen(); }
     private void BildEntfernen(object sender, RoutedEventArgs e) { _bild = null; FarbenZeigen(); }
 
     private static string Beschreibung(string inhalt)

@@ -84,10 +84,10 @@ public sealed class Bestelleingang
     /// <returns>Den Klartext-Schlüssel; danach wird nur sein Hash gespeichert.</returns>
     public string Koppeln(string code, string geraet)
     {
-        var jetzt = AktuellerCode ?? throw new UnauthorizedAccessException("Es gibt keinen gültigen Kopplungscode. Bitte in Kassova unter Programm → Online-Bestellungen einen neuen Code erzeugen.");
+        var gueltigerCode = AktuellerCode ?? throw new UnauthorizedAccessException("Es gibt keinen gültigen Kopplungscode. Bitte in Kassova unter Programm → Online-Bestellungen einen neuen Code erzeugen.");
         // Constant-time comparison of the trimmed input with the valid code; a null input counts
         // as empty.
-        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes((code ?? "").Trim()), Encoding.ASCII.GetBytes(jetzt)))
+        if (!CryptographicOperations.FixedTimeEquals(Encoding.ASCII.GetBytes((code ?? "").Trim()), Encoding.ASCII.GetBytes(gueltigerCode)))
         {
             _fehlversuche++;
             // After five wrong attempts the code is dropped and a new one has to be generated;
@@ -162,7 +162,7 @@ public sealed class Bestelleingang
     {
         if (string.IsNullOrWhiteSpace(daten.Id) || daten.Id.Length > 100) throw new ArgumentException("Die Bestellung hat keine gültige Kennung.");
         // Schon einmal dagewesen? Dann nicht doppelt in die Liste.
-        if (Laden(daten.Id) is { } alt) return new("bereits", alt.BonNr, alt.Status.ToString());
+        if (Laden(daten.Id) is { } alt) return new(EingangsErgebnis.Bereits, alt.BonNr, alt.Status.ToString());
 
         // The order is always planned again on the server from the received data; problems found
         // there send it to Pruefen, and without a known payment method it waits as Kassieren.
@@ -208,8 +208,8 @@ public sealed class Bestelleingang
         Speichern(b);
         Geaendert?.Invoke(b);
         return b.Status == EingangsStatus.Gebucht
-            ? new EingangsErgebnis("gebucht", b.BonNr, null)
-            : new EingangsErgebnis("wartet", null, b.Hinweis);
+            ? new EingangsErgebnis(EingangsErgebnis.Gebucht, b.BonNr, null)
+            : new EingangsErgebnis(EingangsErgebnis.Wartet, null, b.Hinweis);
     }
 
     /// <summary>Bestellung kassieren und damit buchen. Ohne angegebene Zahlart gilt die

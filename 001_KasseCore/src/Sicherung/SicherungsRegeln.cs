@@ -202,6 +202,6 @@ public static class SicherungsRegeln
         if (sicher.Length > 40) sicher = sicher[..40];
         // The timestamp is formatted from local time, matching the comment above, with seconds so
         // names only collide within the same second.
-        return $"{DateiPraefix}{sicher}-{zeit.LocalDateTime:yyyyMMdd-HHmmss}.ksv";
+        return $"{DateiPraefix}{sicher}-{zeit.LocalDateTime:yyyyMMdd-HHmmss}{SicherungsDatei.Endung}";
     }
 }

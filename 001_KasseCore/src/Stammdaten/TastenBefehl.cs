@@ -122,7 +122,7 @@ public sealed record TastenBefehl(BefehlArt Art, string Wort, int Seite = 0,
         // "PAD1000" and "PAD-1" fall through to later checks.
         if (u.StartsWith("PAD", StringComparison.Ordinal) &&
             int.TryParse(s[3..], System.Globalization.NumberStyles.None,
-                System.Globalization.CultureInfo.InvariantCulture, out int seite) && seite <= 999)
+                System.Globalization.CultureInfo.InvariantCulture, out int seite) && seite <= TastenfeldParameter.HoechsteSeite)
             return new TastenBefehl(BefehlArt.Seite, "PAD", seite);
         // For searches the keyword loses its '=': "artnr= 4711" gives Wort "ARTNR" and Wert
         // "4711".

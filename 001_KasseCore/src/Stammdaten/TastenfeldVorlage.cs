@@ -51,11 +51,11 @@ public static class TastenfeldVorlage
             .OrderBy(g => g.Nr).ToList();
         // With page 1 kept free, generated pages begin at 2, and the top level starts there too.
         int p0 = o.Seite1Freihalten ? 2 : 1;
-        int zeilenProSeite = t.TastenJeSeite;
+        int tastenJeSeite = t.TastenJeSeite;
         // Pages needed for n entries, rounded up and never less than 1, so an empty list still
         // reserves one page. With 35 keys per page, 36 entries need 2 pages.
         Func<int, int> belegteSeiten = anzahlEintraege =>
-            Math.Max(1, (anzahlEintraege + zeilenProSeite - 1) / zeilenProSeite);
+            Math.Max(1, (anzahlEintraege + tastenJeSeite - 1) / tastenJeSeite);
         var startSeiteArtikel = new Dictionary<int, int>();
 
         // The page counter is passed by ref so consecutive groups continue on the page after the
@@ -75,7 +75,7 @@ public static class TastenfeldVorlage
                 for (int j = 0; j < chunk.Count; j++)
                     t.Setzen(new Taste(seite, j, chunk[j].Nummer, null,
                         chunk[j].Bezeichnung, g.TastenFarbe, null,
-                        o.AutomatischesBild ? "auto" : chunk[j].Bild));
+                        o.AutomatischesBild ? Taste.BildAuto : chunk[j].Bild));
                 // Each chunk, including a partly filled last one, uses a whole page.
                 seite++;
             }
@@ -100,7 +100,7 @@ public static class TastenfeldVorlage
             else
             {
                 // At most 16 tabs are created; further entries are dropped silently.
-                for (int i = 0; i < Math.Min(eintraege.Count, 16); i++)
+                for (int i = 0; i < Math.Min(eintraege.Count, TastenfeldParameter.MaxGruppenTasten); i++)
                 {
                     var e = eintraege[i];
                     t.Gruppen.Add(new TastenGruppe(i, e.text, e.farbe, e.ziel, e.gruppenNr,

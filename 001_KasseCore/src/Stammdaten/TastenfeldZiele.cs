@@ -151,7 +151,7 @@ namespace Kasse.Core.Stammdaten
                     index = 0;
                 }
                 Setzen(new Taste(seite, index++, a.Nummer, null, a.Bezeichnung,
-                                 gruppe.TastenFarbe, null, autoBild ? "auto" : a.Bild));
+                                 gruppe.TastenFarbe, null, autoBild ? Taste.BildAuto : a.Bild));
                 belegt++;
             }
             // If no article matched, LetzteSeite is the starting page and Belegt is 0.
@@ -216,7 +216,7 @@ namespace Kasse.Core.Stammdaten
             int position = g.Position;
             // Valid positions are 0 to 15. This check runs before any existing group key is
             // replaced.
-            if (position is < 0 or >= 16)
+            if (position is < 0 or >= TastenfeldParameter.MaxGruppenTasten)
                 throw new ArgumentOutOfRangeException(nameof(g), "Es gibt 16 Gruppentasten.");
             // Unlike product keys, a group key may point at page 0.
             if (g.Seite < 0 || g.Seite > Parameter.MaxSeiten)
@@ -237,7 +237,7 @@ namespace Kasse.Core.Stammdaten
         {
             int ziel = position + richtung;
             // Moving off either end returns the old position and changes nothing.
-            if (ziel is < 0 or >= 16) return position;
+            if (ziel is < 0 or >= TastenfeldParameter.MaxGruppenTasten) return position;
             // Both keys are fetched before deletion so the swap also works when the target is
             // empty.
             var eine = Gruppe(position);
