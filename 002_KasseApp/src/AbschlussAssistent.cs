@@ -29,14 +29,14 @@ internal static class AbschlussAssistent
         var fenster = Dialog.Fenster(besitzer, "Kassenabschluss – Schritt 1 von 3: Bargeld zählen", inhalt, 600);
         inhalt.Children.Add(Dialog.Titel("Zählen Sie das gesamte Bargeld in der Kasse.", 20));
         inhalt.Children.Add(new TextBlock { Text = "Soll laut Kasse: " + Dialog.Euro(soll), FontSize = 18 });
-        var tFeld = Dialog.Feld("", 28);
-        inhalt.Children.Add(tFeld);
+        var gezaehltFeld = Dialog.Feld("", 28);
+        inhalt.Children.Add(gezaehltFeld);
         inhalt.Children.Add(Dialog.Taste("Zählhilfe (Scheine und Münzen) …", (_, _) =>
         {
             // The counting aid gets the target only to show it; a cancelled count leaves whatever
             // the user already typed in the field.
             var ergebnis = ZaehlhilfeDialog.Zeigen(fenster, soll);
-            if (ergebnis != null) tFeld.Text = Hilfen.Euro(ergebnis.Value);
+            if (ergebnis != null) gezaehltFeld.Text = Hilfen.Euro(ergebnis.Value);
         }, false, 18));
 
         // Stays null unless the amount could be parsed, so closing the window any other way ends
@@ -48,7 +48,7 @@ internal static class AbschlussAssistent
             {
                 // A parse error keeps the dialog open with a message instead of advancing;
                 // DialogResult is set only after a valid amount.
-                ist = Hilfen.CentLesen(tFeld.Text, "Gezählter Bestand");
+                ist = Hilfen.CentLesen(gezaehltFeld.Text, "Gezählter Bestand");
                 fenster.DialogResult = true;
             }
             catch (ArgumentException ex) { Hilfen.Fehler(fenster, ex); }
@@ -60,7 +60,7 @@ internal static class AbschlussAssistent
         leiste.Children.Add(abbruch);
         leiste.Children.Add(weiter);
         inhalt.Children.Add(leiste);
-        fenster.Loaded += (_, _) => tFeld.Focus();
+        fenster.Loaded += (_, _) => gezaehltFeld.Focus();
 
         // Both checks are needed: cancel yields false, and a count is only present after Weiter
         // succeeded.

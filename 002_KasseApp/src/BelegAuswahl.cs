@@ -45,8 +45,8 @@ internal sealed class BelegAuswahl
         Wahl = einstellungen.Modus == Kasse.Core.Beleg.DruckModus.Immer || !druckerFest
             ? BelegWahl.Standard : BelegWahl.Papier;
 
-        var richtige = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
-        richtige.Children.Add(new TextBlock { Text = "Beleg für den Kunden", FontSize = 15 });
+        var inhalt = new StackPanel { Margin = new Thickness(0, 8, 0, 0) };
+        inhalt.Children.Add(new TextBlock { Text = "Beleg für den Kunden", FontSize = 15 });
         var reihe = new UniformGrid { Rows = 1 };
         var tasten = new List<(Button Taste, BelegWahl Wert)>();
         void tasteHinzu(string text, BelegWahl wert, bool moeglich, string? warumNicht)
@@ -78,11 +78,11 @@ internal sealed class BelegAuswahl
         tasteHinzu("Ohne Bon", BelegWahl.OhneBon, true, null);
         tasteHinzu("Bon drucken", BelegWahl.Papier, true, null);
         tasteHinzu("E-Bon (QR)", BelegWahl.EBon, ebonFertig, "Der E-Bon ist noch nicht eingerichtet (Programm → E-Bon).");
-        richtige.Children.Add(reihe);
+        inhalt.Children.Add(reihe);
         // The first paint runs after all three buttons exist, since markieren walks the tasten
         // list.
         markieren();
-        Element = richtige;
+        Element = inhalt;
 
         void markieren()
         {

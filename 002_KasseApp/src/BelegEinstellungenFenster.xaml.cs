@@ -209,7 +209,7 @@ public partial class BelegEinstellungenFenster : Window
         var kasse = K.Stamm.KassenEinstellungen();
         // DirektInKasse is always written as false here, whatever was stored. A negative StartWahl
         // index (no selection) is clamped to 0.
-        var kasse2 = kasse with
+        var neueKasse = kasse with
         {
             BetragInCent = InCent.IsChecked == true,
             BonlisteSchrift = Hilfen.ZahlLesen(BonlisteSchrift.Text, "Schriftgröße der Bonliste"),
@@ -224,8 +224,8 @@ public partial class BelegEinstellungenFenster : Window
         // Leergutsorten is kept only when Leergutsorte.Lesen accepts it, with carriage returns
         // stripped so lines stay split on '\n'; anything it rejects throws, and the save shows the
         // error.
-        kasse2 = kasse2 with { Leergutsorten = Leergutsorte.Lesen(Leergutsorten.Text) != null ? Leergutsorten.Text.Trim().Replace("\r", "") : "" };
-        kasse2 = kasse2 with
+        neueKasse = neueKasse with { Leergutsorten = Leergutsorte.Lesen(Leergutsorten.Text) != null ? Leergutsorten.Text.Trim().Replace("\r", "") : "" };
+        neueKasse = neueKasse with
         {
             ZvtHost = string.IsNullOrWhiteSpace(ZvtHost.Text) ? null : ZvtHost.Text.Trim(),
             ZvtPort = int.TryParse(ZvtPort.Text, out var zport) && zport is > 0 and < 65536
@@ -244,7 +244,7 @@ public partial class BelegEinstellungenFenster : Window
         };
         // Both sets are checked before the confirmation prompt, so an invalid value aborts the
         // save before any question is asked.
-        kasse2.Pruefen();
+        neueKasse.Pruefen();
         var beleg = Lesen();
         beleg.Pruefen();
         // Only a switch into Nie asks for confirmation; a till already set to it saves
@@ -257,14 +257,14 @@ public partial class BelegEinstellungenFenster : Window
             return;
         // Sicherungsordner auf demselben Laufwerk wie die Kassendaten sichert gegen nichts – nur, wenn der Ordner neu auf diesen
         // Wert kommt.
-        if (kasse2.SicherungOrdner is { } ord && ord != kasse.SicherungOrdner && GleichesLaufwerk(ord, KassenKontext.Datenordner))
+        if (neueKasse.SicherungOrdner is { } ord && ord != kasse.SicherungOrdner && GleichesLaufwerk(ord, KassenKontext.Datenordner))
             MessageBox.Show(this,
                 "Der Sicherungsordner liegt auf demselben Laufwerk wie die Kassendaten. Fällt die Festplatte aus, sind beide verloren.\n\n" +
                 "Bitte zusätzlich auf einen USB-Stick, ein NAS oder ein anderes Laufwerk sichern (Aufbewahrungspflicht 10 Jahre).",
                 "Datensicherung", MessageBoxButton.OK, MessageBoxImage.Warning);
         // Erst wenn beide Sätze stimmig sind, wird geschrieben – nie nur eine von zwei zusammengehörigen Einstellungen.
         K.Stamm.BelegEinstellungenSpeichern(beleg, K.Angemeldet);
-        K.Stamm.KassenEinstellungenSpeichern(kasse2, K.Angemeldet);
+        K.Stamm.KassenEinstellungenSpeichern(neueKasse, K.Angemeldet);
         K.StatusMelden();
     });
 

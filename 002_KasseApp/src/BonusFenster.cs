@@ -35,7 +35,7 @@ public sealed class BonusFenster : ListenFenster
             var k = K.Stamm.Kunde(b.KundeNr);
             // With no postcode and no town, the trimmed join is empty, so the field is written as
             // "".
-            sb.Append($"{b.KundeNr};{Ro(b.Name)};{Ro(k?.Strasse)};{Ro((k?.Plz + " " + k?.Ort).Trim())};{Ro(k?.Email)};{b.Punkte};{Hilfen.Euro(b.Punkte * CentJePunkt)}\r\n");
+            sb.Append($"{b.KundeNr};{CsvFeld(b.Name)};{CsvFeld(k?.Strasse)};{CsvFeld((k?.Plz + " " + k?.Ort).Trim())};{CsvFeld(k?.Email)};{b.Punkte};{Hilfen.Euro(b.Punkte * CentJePunkt)}\r\n");
         }
         // UTF-8 with a byte order mark lets spreadsheet programs detect the encoding of umlauts.
         File.WriteAllText(dlg.FileName, sb.ToString(), new System.Text.UTF8Encoding(true));
@@ -46,7 +46,7 @@ public sealed class BonusFenster : ListenFenster
     /// Every field is quoted and inner quotes are doubled, so semicolons stay inside the field. For
     /// example, a"b becomes "a""b".
     /// </summary>
-    internal static string Ro(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
+    internal static string CsvFeld(string? s) => "\"" + (s ?? "").Replace("\"", "\"\"") + "\"";
 
     protected override void Laden()
     {

@@ -102,9 +102,9 @@ public sealed class CouponFenster : ListenFenster
 
     protected override void Laden()
     {
-        var zuZeigen = AlleZeigen.IsChecked == true;
+        var auchGesperrte = AlleZeigen.IsChecked == true;
         // Without the checkbox only active coupons are listed.
-        Tabelle.ItemsSource = K.Stamm.Rabattcoupons().Where(c => zuZeigen || c.Aktiv)
+        Tabelle.ItemsSource = K.Stamm.Rabattcoupons().Where(c => auchGesperrte || c.Aktiv)
                                      .Select(c => new Zeile(c)).ToList();
     }
 }

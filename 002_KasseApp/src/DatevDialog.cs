@@ -18,8 +18,8 @@ public static class DatevDialog
     public static void Zeigen(Window besitzer)
     {
         var k = K.Stamm.DatevKonten();
-        var ende = DateTime.Today;
-        var anfang = new DateTime(ende.Year, ende.Month, 1).AddMonths(-1);   // Vormonat
+        var heute = DateTime.Today;
+        var anfang = new DateTime(heute.Year, heute.Month, 1).AddMonths(-1);   // Vormonat
         var w = Hilfen.Formular(besitzer, "DATEV-Export", [
             ("Z-Abschlüsse vom (TT.MM.JJJJ)", anfang.ToString("dd.MM.yyyy")), ("bis", anfang.AddMonths(1).AddDays(-1).ToString("dd.MM.yyyy")),
             ("Beraternummer", k.Beraternummer.ToString()), ("Mandantennummer", k.Mandantennummer.ToString()),

@@ -66,12 +66,12 @@ internal sealed class EBonEinstellungenFenster : Window
         sp.Children.Add(hinweis);
 
         // Hängengebliebene Bons melden – sonst bleibt unklar, warum der Kunde keinen sieht
-        int noch = EBonKasse.Versand.Wartend;
+        int wartend = EBonKasse.Versand.Wartend;
         // The pending count is read once when the dialog opens and does not update while it stays
         // open.
-        if (noch > 0)
+        if (wartend > 0)
         {
-            hinweis.Text = $"{noch} E-Bon(s) warten noch auf die Übertragung. Dalvorio reicht sie automatisch nach.";
+            hinweis.Text = $"{wartend} E-Bon(s) warten noch auf die Übertragung. Dalvorio reicht sie automatisch nach.";
             hinweis.Foreground = (System.Windows.Media.Brush)FindResource("Schlecht");
         }
 

@@ -109,16 +109,16 @@ public static class EtikettenDruck {
             const double balkenBreite = 0.26 * Mm;
             // The barcode is set flush right with a 4 mm margin; its 95 modules × 0.26 mm are
             // about 24.7 mm wide.
-            double links = breite - 4 * Mm - 95 * balkenBreite, y = 15 * Mm, hoechst = 14 * Mm;
+            double links = breite - 4 * Mm - 95 * balkenBreite, y = 15 * Mm, balkenHoehe = 14 * Mm;
             for (var i = 0; i < muster.Length; i++)
                 if (muster[i] == '1') {
-                    var balken = new Rectangle { Width = balkenBreite, Height = hoechst, Fill = Brushes.Black };
+                    var balken = new Rectangle { Width = balkenBreite, Height = balkenHoehe, Fill = Brushes.Black };
                     Canvas.SetLeft(balken, links + i * balkenBreite);
                     Canvas.SetTop(balken, y);
                     c.Children.Add(balken);
                 }
             // The digits go straight under the bars, at the same width as the barcode.
-            Zeile(d.Ean, links, y + hoechst, 7, FontWeights.Normal, 95 * balkenBreite);
+            Zeile(d.Ean, links, y + balkenHoehe, 7, FontWeights.Normal, 95 * balkenBreite);
         }
         return c;
     }

@@ -19,10 +19,10 @@ internal static class BetriebsartDialog
 
         Button Wahlknopf(string titel, string text, Betriebsart b, bool haupt)
         {
-            var guete = new StackPanel();
-            guete.Children.Add(new TextBlock { Text = titel, FontSize = 24, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
-            guete.Children.Add(new TextBlock { Text = text, FontSize = 14, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 0) });
-            var knopf = new Button { Content = guete, Height = 150, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10) };
+            var inhalt = new StackPanel();
+            inhalt.Children.Add(new TextBlock { Text = titel, FontSize = 24, FontWeight = FontWeights.Bold, HorizontalAlignment = HorizontalAlignment.Center });
+            inhalt.Children.Add(new TextBlock { Text = text, FontSize = 14, TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center, Margin = new Thickness(0, 6, 0, 0) });
+            var knopf = new Button { Content = inhalt, Height = 150, Margin = new Thickness(0, 0, 8, 0), Padding = new Thickness(10) };
             if (haupt)
                 knopf.Style = (Style)Application.Current.FindResource("HauptTaste");
             knopf.Click += (_, _) =>

@@ -168,13 +168,13 @@ public partial class HauptFenster : Window
             minuten++;
             try
             {
-                var rest = SicherungAusserHaus.Status;
+                var status = SicherungAusserHaus.Status;
                 // The notices are redrawn only when the stick backup actually succeeded, so an
                 // idle minute does not rebuild the panel.
-                if (rest.UsbAusstehendSeit.HasValue && SicherungAusserHaus.UsbNachholen())
+                if (status.UsbAusstehendSeit.HasValue && SicherungAusserHaus.UsbNachholen())
                     HinweiseAktualisieren();
                 // Online nicht minütlich: alle halbe Stunde genügt.
-                if (rest.OnlineAusstehendSeit.HasValue && minuten % 30 == 0)
+                if (status.OnlineAusstehendSeit.HasValue && minuten % 30 == 0)
                     SicherungAusserHaus.OnlineNachholen();
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
@@ -644,17 +644,17 @@ public partial class HauptFenster : Window
         }
 
         // TSE-Anmeldung beim Finanzamt
-        var melden = K.Stamm.Meldedaten();
+        var meldedaten = K.Stamm.Meldedaten();
         // No till registered yet gives the "register new till" notice. Otherwise only open steps
         // are listed, each with its deadline.
-        if (melden.Kassen.Count == 0)
+        if (meldedaten.Kassen.Count == 0)
         {
             Hinweis("Neue Kasse: bitte innerhalb eines Monats anmelden",
                 "Jede Kasse mit TSE wird einmalig beim Finanzamt angemeldet, das ist reine Formsache. Kassova sammelt dafür alle Angaben und erstellt einen fertigen Meldebogen, den Sie Ihrem Steuerberater geben. Dafür haben Sie ab der Anschaffung einen Monat Zeit.",
                 "Meldebogen erstellen",
                 () => MeldungFinanzamt(this, new RoutedEventArgs()));
         }
-        else if (melden.Offen() is { Count: > 0 } offen)
+        else if (meldedaten.Offen() is { Count: > 0 } offen)
         {
             Hinweis("Kassenanmeldung noch nicht abgeschlossen",
                 "Für die Anmeldung beim Finanzamt fehlt noch ein Schritt. Erstellen Sie den Meldebogen und geben Sie ihn Ihrem Steuerberater:\n"

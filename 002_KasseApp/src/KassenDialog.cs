@@ -76,12 +76,10 @@ internal sealed class ZahlDialog
             schnell.Children.Add(passend);
             foreach (var betrag in e.SchnellBetraege)
             {
-                // Each key's handler uses its own copy of the amount.
-                var nr = betrag;
                 // Whole euro amounts drop ",00" on the key label, for example 5000 cent shows as
                 // "50".
-                schnell.Children.Add(Dialog.Taste(Hilfen.Euro(nr).Replace(",00", ""),
-                    (_, _) => { feld.Text = Hilfen.Euro(nr); Vorschau(); }, schrift: 18));
+                schnell.Children.Add(Dialog.Taste(Hilfen.Euro(betrag).Replace(",00", ""),
+                    (_, _) => { feld.Text = Hilfen.Euro(betrag); Vorschau(); }, schrift: 18));
             }
             inhalt.Children.Add(schnell);
             inhalt.Children.Add(rueckgeld);

@@ -50,7 +50,7 @@ public partial class KassenFenster : Window
         {
             // Each item's Tag holds the position number set when the list was filled, so the
             // result is position numbers, not list indexes.
-            ergebnis = liste.SelectedItems.Cast<ListBoxItem>().Select(i => (int)((FrameworkElement)i).Tag!).ToList();
+            ergebnis = liste.SelectedItems.Cast<ListBoxItem>().Select(i => (int)i.Tag!).ToList();
             fenster.Close();
         }, true));
         reihe.Children.Add(Dialog.Taste("Abbrechen", (_, _) => fenster.Close()));
@@ -63,7 +63,7 @@ public partial class KassenFenster : Window
 
     private async System.Threading.Tasks.Task EinzelnAbrechnen()
     {
-        // EGA: Aufteilung über die Zeilenauswahl wie beim Tisch. Die ausgewählten Zeilen sind der
+        // Einzelabrechnung: Aufteilung über die Zeilenauswahl wie beim Tisch. Die ausgewählten Zeilen sind der
         // Warenkorb dieser Person: vom Tisch weg, mit BAR oder KARTE kassieren, der Rest rutscht
         // an den Tisch.
         if (_k.InEinzelabrechnung)
@@ -355,24 +355,24 @@ public partial class KassenFenster : Window
             var bon = await _k.Rechnung();
             Abgeschlossen(bon);
             // The invoice number shown and passed to the e-invoice and A4 output comes from the
-            // first position of type Rechnung; First throws if the closed receipt has none.
-            var vorgang = bon.Positionen.First(p => p.GvTyp == GvTyp.Forderungsentstehung).Herkunft;
+            // first position of type Forderungsentstehung; First throws if the closed receipt has none.
+            var rechnungsNr = bon.Positionen.First(p => p.GvTyp == GvTyp.Forderungsentstehung).Herkunft;
             // Ab 2027/2028: ist der Kunde ein Unternehmen und liegt der Brutto-Betrag ueber
             // 250 EUR, so ist spaetestens dann eine E-Rechnung vorgeschrieben. Die Kasse bietet
             // hier die strukturierte Form direkt am Bon an - der Bediener entscheidet.
             if (!string.IsNullOrWhiteSpace(kunde.Firma) && bon.SummeCent > 25000)
             {
                 if (MessageBox.Show(this,
-                        $"Rechnung {vorgang} ist angelegt.\n\nDer Kunde ist ein Unternehmen und der Betrag liegt über 250 €. Hierfür ist (spätestens ab 2027/2028) eine E-Rechnung vorgeschrieben.\n\nJetzt als E-Rechnung (XRechnung) speichern?",
+                        $"Rechnung {rechnungsNr} ist angelegt.\n\nDer Kunde ist ein Unternehmen und der Betrag liegt über 250 €. Hierfür ist (spätestens ab 2027/2028) eine E-Rechnung vorgeschrieben.\n\nJetzt als E-Rechnung (XRechnung) speichern?",
                         "Rechnung", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.Yes) == MessageBoxResult.Yes)
-                    RechnungsAusgabe.XRechnungSpeichern(this, vorgang);
+                    RechnungsAusgabe.XRechnungSpeichern(this, rechnungsNr);
                 if (MessageBox.Show(this, "Zusätzlich als A4-Rechnung drucken?", "Rechnung",
                         MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                    RechnungsAusgabe.Drucken(this, vorgang);
+                    RechnungsAusgabe.Drucken(this, rechnungsNr);
             }
-            else if (MessageBox.Show(this, $"Rechnung {vorgang} ist angelegt.\n\nJetzt als A4-Rechnung drucken?",
+            else if (MessageBox.Show(this, $"Rechnung {rechnungsNr} ist angelegt.\n\nJetzt als A4-Rechnung drucken?",
                          "Rechnung", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
-                RechnungsAusgabe.Drucken(this, vorgang);
+                RechnungsAusgabe.Drucken(this, rechnungsNr);
         });
     }
 

@@ -275,12 +275,12 @@ public partial class KassenFenster : Window
                 if (_liste.Count == 0) Hilfen.Fehler(this, new ArgumentException("Die Suchliste ist leer."));
                 break;
             case BefehlArt.Makro:
-                foreach (string abNr in befehl.Liste)
+                foreach (string artikelNr in befehl.Liste)
                 {
-                    ArtikelStamm? folgeArtikel = K.Stamm.Artikel(abNr);
+                    ArtikelStamm? folgeArtikel = K.Stamm.Artikel(artikelNr);
                     if (folgeArtikel == null || !folgeArtikel.Aktiv)
                     {
-                        Hilfen.Fehler(this, new InvalidOperationException($"Artikel {abNr} aus dieser Taste gibt es nicht mehr."));
+                        Hilfen.Fehler(this, new InvalidOperationException($"Artikel {artikelNr} aus dieser Taste gibt es nicht mehr."));
                         // The break leaves the loop at the first missing or inactive item; items
                         // before it stay booked.
                         break;
@@ -328,8 +328,7 @@ public partial class KassenFenster : Window
                         await RabattFest(befehl.Wert, true, false); break;
                     case "RABEUR:":
                         // Only the part before the first semicolon is passed on.
-                        string beleg = befehl.Wert.Split(';')[0];
-                        await RabattFest(beleg, false, true); break;
+                        await RabattFest(befehl.Wert.Split(';')[0], false, true); break;
                     case "ZUSATZTEXT": Zusatztext(this, leer); break;
                     case "ZUSATZTEXT:": await ZusatztextSetzen(befehl.Wert); break;
                     case "BONPARKEN": BonParken(this, leer); break;

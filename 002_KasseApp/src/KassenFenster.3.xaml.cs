@@ -492,8 +492,8 @@ namespace Kasse.App
             }
             // A failed or cancelled terminal payment stops here, so the sale is not closed as paid
             // by card.
-            var terminal = _k.OffenCent > 0 && UeberTerminal(art) && !await TerminalZahlen(_k.OffenCent);
-            if (terminal)
+            var terminalAbgelehnt = _k.OffenCent > 0 && UeberTerminal(art) && !await TerminalZahlen(_k.OffenCent);
+            if (terminalAbgelehnt)
             {
                 Suchfeld.Focus();
                 return;

@@ -49,24 +49,24 @@ public partial class KassenFenster : Window
             stapel.Children.Add(new TextBlock { Text = "Auf welchen Tisch?" });
             var ziel = Dialog.Feld("", 24);
             stapel.Children.Add(ziel);
-            var fensterZ = Dialog.Fenster(this, "Umsetzen", stapel, 520);
+            var fenster = Dialog.Fenster(this, "Umsetzen", stapel, 520);
             string? art = null;
 
             stapel.Children.Add(Dialog.Taste("Ganzen Tisch umsetzen", (_, _) =>
-                { art = "ganz"; fensterZ.Close(); }, true).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
+                { art = "ganz"; fenster.Close(); }, true).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
             stapel.Children.Add(Dialog.Taste("Zeilen auswählen …", (_, _) =>
-                { art = "zeilen"; fensterZ.Close(); }).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
+                { art = "zeilen"; fenster.Close(); }).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
             if (_k.AktuellerGast > 0)
             {
                 stapel.Children.Add(Dialog.Taste($"Gast {_k.AktuellerGast} umsetzen",
-                    (_, _) => { art = "gast"; fensterZ.Close(); })
+                    (_, _) => { art = "gast"; fenster.Close(); })
                     .Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
             }
             stapel.Children.Add(Dialog.Taste("Abbrechen", (_, _) =>
-                { fensterZ.Close(); }).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
+                { fenster.Close(); }).Mit(b => b.Margin = new Thickness(0, 4, 0, 0)));
 
-            fensterZ.Loaded += (_, _) => ziel.Focus();
-            fensterZ.ShowDialog();
+            fenster.Loaded += (_, _) => ziel.Focus();
+            fenster.ShowDialog();
             // Only the Cancel button and closing the window leave art null, so both end here
             // without reading the table number.
             if (art is null) return;

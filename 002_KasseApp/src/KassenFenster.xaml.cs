@@ -131,9 +131,9 @@ namespace Kasse.App
         {
             var kunde = _k.Kunde;
             if (kunde == null) { Hilfen.Fehler(this, new System.InvalidOperationException("Bitte zuerst den Kunden wählen.")); return; }
-            var heute = K.Stamm.Bonuspunkte(kunde.Nummer);
+            var punktestand = K.Stamm.Bonuspunkte(kunde.Nummer);
             var eingabe = Hilfen.Abfragen(this, "Bonuspunkte",
-                kunde.Anzeige + " hat " + heute + " Punkte.\nWie viele Punkte einlösen?", heute.ToString());
+                kunde.Anzeige + " hat " + punktestand + " Punkte.\nWie viele Punkte einlösen?", punktestand.ToString());
             if (string.IsNullOrWhiteSpace(eingabe)) return;
             // The discount permission is checked inside Ausfuehren, so a missing permission is
             // reported like any other failure.
@@ -168,21 +168,20 @@ namespace Kasse.App
             catch (System.Exception ex) { Hilfen.Fehler(this, ex); return; }
             // The card is charged for the open amount plus the cash, e.g. 1250 cents open and 2000
             // cents cash give a card amount of 3250 cents.
-            var weg = KartenartDialog.Zeigen(this, _k.OffenCent + bargeld);
-            if (weg is not { } terminal) return;
+            if (KartenartDialog.Zeigen(this, _k.OffenCent + bargeld) is not { } kartenart) return;
             // An external terminal has to approve the full amount before anything is booked; if it
             // refuses, the receipt stays open and unchanged.
-            if (UeberTerminal(terminal) && !await TerminalZahlen(_k.OffenCent + bargeld)) return;
+            if (UeberTerminal(kartenart) && !await TerminalZahlen(_k.OffenCent + bargeld)) return;
 
             await Ausfuehren(async () =>
             {
-                var vorgang = await _k.KarteMitBargeld(terminal, bargeld);
+                var vorgang = await _k.KarteMitBargeld(kartenart, bargeld);
                 Abgeschlossen(vorgang);
                 // The cash payout is booked as a negative cash payment, so negating the sum of the
                 // cash payments gives the amount to hand out, e.g. a -2000 cent entry shows "20,00
                 // €".
-                var an = -vorgang.Zahlungen.Where(z => z.Zahlart == Zahlart.Bar).Sum(z => z.BetragCent);
-                MessageBox.Show(this, "Bitte " + Hilfen.Euro(an) + " € bar auszahlen.",
+                var auszahlungCent = -vorgang.Zahlungen.Where(z => z.Zahlart == Zahlart.Bar).Sum(z => z.BetragCent);
+                MessageBox.Show(this, "Bitte " + Hilfen.Euro(auszahlungCent) + " € bar auszahlen.",
                     "Bargeldauszahlung", MessageBoxButton.OK, MessageBoxImage.Information);
             });
         }

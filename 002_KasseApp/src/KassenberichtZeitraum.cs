@@ -26,12 +26,12 @@ internal static class KassenberichtZeitraum
         bool ok = false;
         var reihe = new System.Windows.Controls.Primitives.UniformGrid { Columns = 2 };
         // Only this button sets ok. Closing the window any other way cancels.
-        var b1 = Dialog.Taste("Bericht anzeigen", (_, _) => { ok = true; fenster.Close(); }, true, 18);
-        b1.IsDefault = true;
-        var b2 = Dialog.Taste("Abbrechen", (_, _) => fenster.Close(), false, 18);
-        b2.IsCancel = true;
-        reihe.Children.Add(b1);
-        reihe.Children.Add(b2);
+        var anzeigenTaste = Dialog.Taste("Bericht anzeigen", (_, _) => { ok = true; fenster.Close(); }, true, 18);
+        anzeigenTaste.IsDefault = true;
+        var abbrechenTaste = Dialog.Taste("Abbrechen", (_, _) => fenster.Close(), false, 18);
+        abbrechenTaste.IsCancel = true;
+        reihe.Children.Add(anzeigenTaste);
+        reihe.Children.Add(abbrechenTaste);
         stapel.Children.Add(reihe);
         fenster.ShowDialog();
         if (!ok) return;
@@ -39,14 +39,14 @@ internal static class KassenberichtZeitraum
         Hilfen.Versuchen(besitzer, () =>
         {
             // A cleared date picker falls back to today.
-            var abVon = von.SelectedDate?.Date ?? heute;
+            var vonTag = von.SelectedDate?.Date ?? heute;
             var bisTag = bis.SelectedDate?.Date ?? heute;
             // A reversed range is swapped instead of rejected.
-            if (bisTag < abVon) (abVon, bisTag) = (bisTag, abVon);
-            var kopf = $"KASSENBERICHT {Kasse.Core.Abschluss.Berichtstexte.Zeitraum(DateOnly.FromDateTime(abVon), DateOnly.FromDateTime(bisTag))}\nErstellt {DateTime.Now:dd.MM.yyyy HH:mm}";
+            if (bisTag < vonTag) (vonTag, bisTag) = (bisTag, vonTag);
+            var kopf = $"KASSENBERICHT {Kasse.Core.Abschluss.Berichtstexte.Zeitraum(DateOnly.FromDateTime(vonTag), DateOnly.FromDateTime(bisTag))}\nErstellt {DateTime.Now:dd.MM.yyyy HH:mm}";
             // The end is the start of the day after the last chosen day and is exclusive. For
             // example, 1 to 3 March covers 1 March 00:00 up to 4 March 00:00 local time.
-            string text = Kasse.Core.Abschluss.Berichte.Text(K.Abschluss.Zeitraum(BerichtDruck.TagesbeginnUtc(abVon), BerichtDruck.TagesbeginnUtc(bisTag.AddDays(1))),
+            string text = Kasse.Core.Abschluss.Berichte.Text(K.Abschluss.Zeitraum(BerichtDruck.TagesbeginnUtc(vonTag), BerichtDruck.TagesbeginnUtc(bisTag.AddDays(1))),
                 kopf);
             BerichtDruck.Zeigen(besitzer, "Kassenbericht Zeitraum", text);
         });

@@ -80,23 +80,23 @@ public sealed class KundenFenster : ListenFenster
             ("Aktiv (ja/nein)", k.Aktiv ? "ja" : "nein"),
         });
         if (w is null) return;
-        static string? wd(string s) => LieferantenFenster.wd(s.Trim());
+        static string? GetrimmtOderNull(string s) => LieferantenFenster.LeerAlsNull(s.Trim());
         static bool Ja(string s) => !s.StartsWith("n", StringComparison.OrdinalIgnoreCase);
         Hilfen.Versuchen(this, () =>
         {
             // Felder, die das Formular nicht zeigt (Anrede, Käuferreferenz), bleiben erhalten.
             K.Stamm.KundeSpeichern(k with
             {
-                Nummer = w[0], Name = w[1].Trim(), Firma = wd(w[2]), Strasse = wd(w[3]), Plz = wd(w[4]), Ort = wd(w[5]),
-                Telefon = wd(w[6]), Email = wd(w[7]), UstId = wd(w[8]),
+                Nummer = w[0], Name = w[1].Trim(), Firma = GetrimmtOderNull(w[2]), Strasse = GetrimmtOderNull(w[3]), Plz = GetrimmtOderNull(w[4]), Ort = GetrimmtOderNull(w[5]),
+                Telefon = GetrimmtOderNull(w[6]), Email = GetrimmtOderNull(w[7]), UstId = GetrimmtOderNull(w[8]),
                 RabattProzent = Hilfen.MengeLesen(w[9].Length == 0 ? "0" : w[9], "Kundenrabatt"),
                 ZahlungszielTage = Hilfen.ZahlLesen(w[10], "Zahlungsziel"),
-                RechnungErlaubt = Ja(w[11]), Kartennummer = wd(w[12]),
-                Iban = wd(w[13].Replace(" ", "").ToUpperInvariant()), Mandatsreferenz = wd(w[14]),
+                RechnungErlaubt = Ja(w[11]), Kartennummer = GetrimmtOderNull(w[12]),
+                Iban = GetrimmtOderNull(w[13].Replace(" ", "").ToUpperInvariant()), Mandatsreferenz = GetrimmtOderNull(w[14]),
                 MandatDatum = w[15].Trim().Length == 0 ? null
                     : DateOnly.TryParseExact(w[15].Trim(), "dd.MM.yyyy", out var d) ? d
                     : throw new FormatException("Mandat vom: bitte als TT.MM.JJJJ."),
-                Bemerkung = wd(w[16]), Aktiv = Ja(w[17]),
+                Bemerkung = GetrimmtOderNull(w[16]), Aktiv = Ja(w[17]),
             }, K.Angemeldet!);
             Laden();
         });

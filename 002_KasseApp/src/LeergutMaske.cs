@@ -60,7 +60,7 @@ public sealed class LeergutMaske : Window
 
         _summe = new TextBlock { FontSize = 22, Margin = new Thickness(0, 10, 0, 12) };
 
-        var taste = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
+        var knoepfe = new StackPanel { Orientation = Orientation.Horizontal, HorizontalAlignment = HorizontalAlignment.Right };
         var ok = new Button { Content = "Leergut buchen", IsDefault = true, MinWidth = 160, Height = 48,
             Margin = new Thickness(0, 0, 8, 0), Style = (Style)Application.Current.FindResource("HauptTaste") };
         ok.Click += (_, _) =>
@@ -72,13 +72,13 @@ public sealed class LeergutMaske : Window
             DialogResult = Ergebnis.Count > 0;
         };
         var abbruch = new Button { Content = "Abbrechen", IsCancel = true, MinWidth = 120, Height = 48 };
-        taste.Children.Add(ok);
-        taste.Children.Add(abbruch);
+        knoepfe.Children.Add(ok);
+        knoepfe.Children.Add(abbruch);
 
         var rumpf = new StackPanel { Margin = new Thickness(0, 0, 16, 16) };
         rumpf.Children.Add(raster);
         rumpf.Children.Add(_summe);
-        rumpf.Children.Add(taste);
+        rumpf.Children.Add(knoepfe);
         Content = new ScrollViewer { Content = rumpf, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = 760 };
         // A zero change at index 0 only fills in the total line ("0,00 €" style) before the window
         // is shown.

@@ -62,9 +62,9 @@ public sealed class LieferantenFenster : ListenFenster
             K.Stamm.LieferantSpeichern(new Lieferant
             {
                 Nummer = w[0], Name = w[1],
-                Strasse = wd(w[2]), Plz = wd(w[3]), Ort = wd(w[4]),
-                Telefon = wd(w[5]), Email = wd(w[6]), Ansprechpartner = wd(w[7]),
-                UnsereKundennummer = wd(w[8]), Bemerkung = wd(w[9]),
+                Strasse = LeerAlsNull(w[2]), Plz = LeerAlsNull(w[3]), Ort = LeerAlsNull(w[4]),
+                Telefon = LeerAlsNull(w[5]), Email = LeerAlsNull(w[6]), Ansprechpartner = LeerAlsNull(w[7]),
+                UnsereKundennummer = LeerAlsNull(w[8]), Bemerkung = LeerAlsNull(w[9]),
                 Aktiv = !w[10].StartsWith("n", StringComparison.OrdinalIgnoreCase),
             }, K.Angemeldet);
             Laden();
@@ -83,5 +83,5 @@ public sealed class LieferantenFenster : ListenFenster
     /// Turns an empty form field into null so optional fields are stored as absent rather than as
     /// empty text.
     /// </summary>
-    internal static string? wd(string s) => s.Length == 0 ? null : s;
+    internal static string? LeerAlsNull(string s) => s.Length == 0 ? null : s;
 }

@@ -26,11 +26,11 @@ internal static class LogoBild
             ? new TransformedBitmap(bild, new ScaleTransform(faktor, faktor))
             : bild;
         // Bgra32 gives four bytes per pixel in B, G, R, A order, which the loop below depends on.
-        var grau = new FormatConvertedBitmap(skaliert, PixelFormats.Bgra32, null, 0);
-        var b = grau.PixelWidth;
-        var h = grau.PixelHeight;
+        var bgra = new FormatConvertedBitmap(skaliert, PixelFormats.Bgra32, null, 0);
+        var b = bgra.PixelWidth;
+        var h = bgra.PixelHeight;
         var pixel = new byte[b * h * 4];
-        grau.CopyPixels(pixel, b * 4, 0);
+        bgra.CopyPixels(pixel, b * 4, 0);
         var graustufen = new byte[b * h];
         for (var i = 0; i < graustufen.Length; i++)
         {

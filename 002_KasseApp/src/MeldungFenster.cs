@@ -123,7 +123,7 @@ public sealed class MeldungFenster : Window
     /// </summary>
     private GroupBox Gruppe(string titel, DataGrid tabelle, params (string Text, Action Aktion)[] knoepfe)
     {
-        var klappe = new DockPanel();
+        var rahmen = new DockPanel();
         var reihe = new StackPanel { Orientation = Orientation.Horizontal };
         foreach (var (text, aktion) in knoepfe)
         {
@@ -132,9 +132,9 @@ public sealed class MeldungFenster : Window
             reihe.Children.Add(taste);
         }
         DockPanel.SetDock(reihe, Dock.Bottom);
-        klappe.Children.Add(reihe);
-        klappe.Children.Add(tabelle);
-        return new GroupBox { Header = titel, Content = klappe, Margin = new(0, 12, 0, 0) };
+        rahmen.Children.Add(reihe);
+        rahmen.Children.Add(tabelle);
+        return new GroupBox { Header = titel, Content = rahmen, Margin = new(0, 12, 0, 0) };
     }
 
     /// <summary>

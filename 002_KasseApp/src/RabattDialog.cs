@@ -10,13 +10,13 @@ internal static class RabattDialog
 {
     /// <summary>
     /// Fragt nach einem Rabatt auf den <paramref name="basisCent"/> (Summe vor Rabatt).
-    /// Rückgabe: <c>ProzentStrich</c> (z. B. 10,00 für 10 %) ODER
+    /// Rückgabe: <c>Prozent</c> (z. B. 10,00 für 10 %) ODER
     /// <c>BetragCent</c> (5,00 €); null bei Abbruch.
     /// </summary>
-    public static (decimal? ProzentStrich, long? BetragCent)? Zeigen(
+    public static (decimal? Prozent, long? BetragCent)? Zeigen(
         Window besitzer, string titel, long basisCent)
     {
-        (decimal? ProzentStrich, long? BetragCent)? ergebnis = null;
+        (decimal? Prozent, long? BetragCent)? ergebnis = null;
         var panel = new StackPanel { Margin = new Thickness(16) };
         panel.Children.Add(Dialog.Titel(titel, 20));
         panel.Children.Add(new TextBlock
@@ -58,11 +58,8 @@ internal static class RabattDialog
 
         // Schnellwahl: ein Tipp, fertig.
         var schnell = new UniformGrid { Columns = 6 };
-        foreach (var p in new[] { 5m, 10m, 15m, 20m, 25m, 50m })
+        foreach (var prozent in new[] { 5m, 10m, 15m, 20m, 25m, 50m })
         {
-            // The loop value is copied into its own local so that each button's handler keeps its
-            // own percentage.
-            var prozent = p;
             schnell.Children.Add(Dialog.Taste($"{prozent:0} %", (_, _) =>
             {
                 ergebnis = (prozent, null);

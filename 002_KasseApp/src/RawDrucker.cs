@@ -28,7 +28,7 @@ internal static class RawDrucker
     /// type); a null output file sends the job to the printer.
     /// </summary>
     [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-    private sealed class DOCINFO { public string pDocName = "Kassenbon"; public string? pOutputFile; public string pDataType = "RAW"; }
+    private sealed class DOC_INFO_1 { public string pDocName = "Kassenbon"; public string? pOutputFile; public string pDataType = "RAW"; }
 
     [DllImport("winspool.drv", EntryPoint = "OpenPrinter", CharSet = CharSet.Unicode, SetLastError = true)]
     private static extern bool OpenPrinter(string name, out nint handle, nint defaults);
@@ -37,7 +37,7 @@ internal static class RawDrucker
     private static extern bool ClosePrinter(nint handle);
 
     [DllImport("winspool.drv", EntryPoint = "StartDocPrinter", CharSet = CharSet.Unicode, SetLastError = true)]
-    private static extern int StartDocPrinter(nint handle, int level, [In] DOCINFO info);
+    private static extern int StartDocPrinter(nint handle, int level, [In] DOC_INFO_1 info);
 
     [DllImport("winspool.drv", EntryPoint = "EndDocPrinter", SetLastError = true)]
     private static extern bool EndDocPrinter(nint handle);
@@ -62,7 +62,7 @@ internal static class RawDrucker
         {
             // A return value of 0 means no job was started, so neither EndDocPrinter nor the write
             // may follow.
-            if (StartDocPrinter(handle, 1, new DOCINFO()) == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
+            if (StartDocPrinter(handle, 1, new DOC_INFO_1()) == 0) throw new Win32Exception(Marshal.GetLastWin32Error());
             try
             {
                 // The result of StartPagePrinter is not checked; a failure shows up at the latter

@@ -66,15 +66,15 @@ internal static class Rueckmeldung
         // size for the centring below.
         _fenster.UpdateLayout();
         // Besitzer maximiert → Arbeitsbereich des Bildschirms als Bezug; der Hinweis steht unten zentriert.
-        var randMax = besitzer.WindowState == WindowState.Maximized;
-        var randX = randMax ? 0 : besitzer.Left;
-        var randY = randMax ? 0 : besitzer.Top;
-        var randBreite = randMax ? SystemParameters.WorkArea.Width : besitzer.ActualWidth;
-        var randHoehe = randMax ? SystemParameters.WorkArea.Height : besitzer.ActualHeight;
-        _fenster.Left = randX + (randBreite - _fenster.ActualWidth) / 2;
+        var maximiert = besitzer.WindowState == WindowState.Maximized;
+        var bezugX = maximiert ? 0 : besitzer.Left;
+        var bezugY = maximiert ? 0 : besitzer.Top;
+        var bezugBreite = maximiert ? SystemParameters.WorkArea.Width : besitzer.ActualWidth;
+        var bezugHoehe = maximiert ? SystemParameters.WorkArea.Height : besitzer.ActualHeight;
+        _fenster.Left = bezugX + (bezugBreite - _fenster.ActualWidth) / 2;
         // The notice sits 60 units above the bottom edge, e.g. an owner at Top 100, 800 high and a
         // notice 50 high gives Top 790.
-        _fenster.Top = randY + randHoehe - _fenster.ActualHeight - 60;
+        _fenster.Top = bezugY + bezugHoehe - _fenster.ActualHeight - 60;
         Uhr.Stop(); Uhr.Start();
     }
 

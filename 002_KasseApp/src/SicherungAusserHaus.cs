@@ -114,7 +114,7 @@ internal static class SicherungAusserHaus
 
     public static IEnumerable<string> Laufwerke()
     {
-        var system = Path.GetPathRoot(KassenKontext.Datenordner);
+        var datenLaufwerk = Path.GetPathRoot(KassenKontext.Datenordner);
         foreach (var drive in DriveInfo.GetDrives())
         {
             // Einzeln absichern: das Durchlesen der Laufwerksliste darf nie davon abhängen,
@@ -132,7 +132,7 @@ internal static class SicherungAusserHaus
             }
 
             // The drive holding the data folder is never offered as a backup target.
-            if (vorhanden && !string.Equals(drive.RootDirectory.FullName, system,
+            if (vorhanden && !string.Equals(drive.RootDirectory.FullName, datenLaufwerk,
                     StringComparison.OrdinalIgnoreCase))
                 yield return drive.RootDirectory.FullName;
         }
@@ -291,12 +291,12 @@ internal static class SicherungAusserHaus
                 return false;
             }
 
-            var server = K.Stamm.EBonEinstellungen();
+            var ebon = K.Stamm.EBonEinstellungen();
             try
             {
                 // With ConfigureAwait(false) the rest may run off the UI thread. That is why the
                 // journal entry below goes through the dispatcher.
-                var name = await Klient.Hochladen(server.Server, server.Zugangsschluessel, datei).ConfigureAwait(false);
+                var name = await Klient.Hochladen(ebon.Server, ebon.Zugangsschluessel, datei).ConfigureAwait(false);
                 StatusAendern(x => x with
                 {
                     LetzteOnline = DateTimeOffset.Now,

@@ -58,12 +58,12 @@ internal sealed class SicherungFenster : Window
         _warnen.Text = e.WarnenNachTagen.ToString();
         _behalten.Text = e.UsbBehalten.ToString();
 
-        var groesse = new StackPanel { Margin = new Thickness(24, 16, 24, 20) };
-        groesse.Children.Add(Dialog.Titel("Datensicherung außer Haus", 22));
-        groesse.Children.Add(Text("Nach jedem Tagesabschluss sichert Dalvorio Ihre Kassendaten automatisch auf einen USB-Stick und/oder online. Die Sicherung wird vorher mit Ihrem Sicherungskennwort verschlüsselt. Niemand außer Ihnen kann sie öffnen – auch nicht Ihr Dalvorio-Anbieter. Online-Sicherungen werden zehn Jahre aufbewahrt (GoBD)."));
+        var rumpf = new StackPanel { Margin = new Thickness(24, 16, 24, 20) };
+        rumpf.Children.Add(Dialog.Titel("Datensicherung außer Haus", 22));
+        rumpf.Children.Add(Text("Nach jedem Tagesabschluss sichert Dalvorio Ihre Kassendaten automatisch auf einen USB-Stick und/oder online. Die Sicherung wird vorher mit Ihrem Sicherungskennwort verschlüsselt. Niemand außer Ihnen kann sie öffnen – auch nicht Ihr Dalvorio-Anbieter. Online-Sicherungen werden zehn Jahre aufbewahrt (GoBD)."));
 
-        groesse.Children.Add(Abschnitt("1. Sicherungskennwort"));
-        groesse.Children.Add(_kennwortStand);
+        rumpf.Children.Add(Abschnitt("1. Sicherungskennwort"));
+        rumpf.Children.Add(_kennwortStand);
         var zweispaltig = new Grid();
         zweispaltig.ColumnDefinitions.Add(new ColumnDefinition());
         zweispaltig.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(16) });
@@ -77,15 +77,15 @@ internal sealed class SicherungFenster : Window
         Grid.SetColumn(s2, 2);
         zweispaltig.Children.Add(s1);
         zweispaltig.Children.Add(s2);
-        groesse.Children.Add(zweispaltig);
+        rumpf.Children.Add(zweispaltig);
         var warnung = Text("Wichtig: Bitte schreiben Sie das Kennwort auf und bewahren Sie es sicher auf (nicht an der Kasse). Ohne Kennwort lässt sich keine Sicherung mehr öffnen, und niemand kann es wiederherstellen.", 14);
         warnung.Foreground = (Brush)FindResource("Schlecht");
         warnung.FontWeight = FontWeights.SemiBold;
-        groesse.Children.Add(warnung);
+        rumpf.Children.Add(warnung);
 
-        groesse.Children.Add(Abschnitt("2. USB-Stick"));
-        groesse.Children.Add(_usb);
-        groesse.Children.Add(new Label { Content = "USB-Stick (Laufwerk, z. B. E:\\)", FontSize = 14 });
+        rumpf.Children.Add(Abschnitt("2. USB-Stick"));
+        rumpf.Children.Add(_usb);
+        rumpf.Children.Add(new Label { Content = "USB-Stick (Laufwerk, z. B. E:\\)", FontSize = 14 });
         var stickZeile = new Grid();
         stickZeile.ColumnDefinitions.Add(new ColumnDefinition());
         stickZeile.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
@@ -97,13 +97,13 @@ internal sealed class SicherungFenster : Window
         Grid.SetColumn(waehlen, 2);
         stickZeile.Children.Add(_stick);
         stickZeile.Children.Add(waehlen);
-        groesse.Children.Add(stickZeile);
-        groesse.Children.Add(_stickStand);
-        groesse.Children.Add(Text("Tipp: Richten Sie zwei Sticks ein und wechseln Sie sie wöchentlich. Einer liegt immer zu Hause.", 14));
+        rumpf.Children.Add(stickZeile);
+        rumpf.Children.Add(_stickStand);
+        rumpf.Children.Add(Text("Tipp: Richten Sie zwei Sticks ein und wechseln Sie sie wöchentlich. Einer liegt immer zu Hause.", 14));
 
-        groesse.Children.Add(Abschnitt("3. Online-Sicherung"));
-        groesse.Children.Add(_online);
-        groesse.Children.Add(_onlineStand);
+        rumpf.Children.Add(Abschnitt("3. Online-Sicherung"));
+        rumpf.Children.Add(_online);
+        rumpf.Children.Add(_onlineStand);
 
         var erweitert = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         erweitert.ColumnDefinitions.Add(new ColumnDefinition());
@@ -118,18 +118,18 @@ internal sealed class SicherungFenster : Window
         Grid.SetColumn(s4, 2);
         erweitert.Children.Add(s3);
         erweitert.Children.Add(s4);
-        groesse.Children.Add(erweitert);
+        rumpf.Children.Add(erweitert);
 
-        groesse.Children.Add(_meldung);
+        rumpf.Children.Add(_meldung);
 
-        var knoepfe = new UniformGrid4();
+        var knoepfe = new Knopfleiste();
         knoepfe.Add(Dialog.Taste("Speichern", (_, _) => Speichern(), true, 18));
         knoepfe.Add(Dialog.Taste("Jetzt sichern", async (_, _) => await JetztSichern(), false, 18));
         knoepfe.Add(Dialog.Taste("Zurückspielen …", (_, _) => new WiederherstellenFenster { Owner = this }.ShowDialog(), false, 18));
         knoepfe.Add(Dialog.Taste("Schließen", (_, _) => Close(), false, 18));
-        groesse.Children.Add(knoepfe.Raster);
+        rumpf.Children.Add(knoepfe.Raster);
 
-        Content = new ScrollViewer { Content = groesse, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = SystemParameters.WorkArea.Height - 40 };
+        Content = new ScrollViewer { Content = rumpf, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, MaxHeight = SystemParameters.WorkArea.Height - 40 };
 
         StandZeigen();
         // Re-renders the status whenever the backup state changes elsewhere. The handler is
@@ -158,10 +158,10 @@ internal sealed class SicherungFenster : Window
         // counts as bad while USB is enabled.
         _stickStand.Foreground = (Brush)FindResource(_usb.IsChecked != true || stick is not null && status.UsbAusstehendSeit is null ? "Text" : "Schlecht");
 
-        var ezRegeln = K.Stamm.EBonEinstellungen();
-        bool zugang = !string.IsNullOrWhiteSpace(ezRegeln.Zugangsschluessel);
+        var ebon = K.Stamm.EBonEinstellungen();
+        bool zugang = !string.IsNullOrWhiteSpace(ebon.Zugangsschluessel);
         _onlineStand.Text = (zugang
-                ? $"Die Online-Sicherung nutzt den Kassenzugang aus Programm → E-Bon ({ezRegeln.Server})."
+                ? $"Die Online-Sicherung nutzt den Kassenzugang aus Programm → E-Bon ({ebon.Server})."
                 : "Für die Online-Sicherung fehlt noch der Zugangsschlüssel. Bitte unter Programm → E-Bon eintragen (er gilt für alle Dalvorio-Dienste).")
             + "\nLetzte Online-Sicherung: " + Zeit(status.LetzteOnline, jetzt) +
               (status.OnlineAusstehendSeit is not null && _online.IsChecked == true ? " – eine Sicherung wartet noch auf die Übertragung." : "") +
@@ -289,11 +289,11 @@ internal sealed class SicherungFenster : Window
         finally { IsEnabled = true; StandZeigen(); }
     }
 
-    private static TextBlock Text(string t, double groesse = 15) => new()
+    private static TextBlock Text(string t, double rumpf = 15) => new()
     {
         Text = t,
         TextWrapping = TextWrapping.Wrap,
-        FontSize = groesse,
+        FontSize = rumpf,
         Margin = new Thickness(0, 2, 0, 8),
     };
 
@@ -307,7 +307,7 @@ internal sealed class SicherungFenster : Window
 }
 
 /// <summary>Gleich breite Spalten für die Knöpfe, mit Abstand dazwischen.</summary>
-internal sealed class UniformGrid4
+internal sealed class Knopfleiste
 {
     private int _n;
     public Grid Raster { get; } = new() { Margin = new Thickness(0, 12, 0, 0) };

@@ -487,9 +487,9 @@ public partial class TastenfeldFenster : Window
                     throw new ArgumentException("Nach „M:“ bitte Artikelnummern mit Semikolon getrennt eintragen, z. B. M:100;110.");
                 // Each macro entry has to be a known and active article; both unknown and
                 // deactivated numbers are listed together in one message.
-                var makroMit = befehl.Liste.Where(n => K.Stamm.Artikel(n) is not { Aktiv: true }).ToList();
-                if (makroMit.Count > 0)
-                    throw new ArgumentException("Im Makro unbekannt oder deaktiviert: " + string.Join(", ", makroMit) + ".");
+                var ungueltigeArtikel = befehl.Liste.Where(n => K.Stamm.Artikel(n) is not { Aktiv: true }).ToList();
+                if (ungueltigeArtikel.Count > 0)
+                    throw new ArgumentException("Im Makro unbekannt oder deaktiviert: " + string.Join(", ", ungueltigeArtikel) + ".");
                 // Ein Makro schreibt den Preis fest: Preiseingabe ist so nicht möglich.
                 if (befehl.Liste.Select(n => K.Stamm.Artikel(n)).FirstOrDefault(x => x?.PreiseingabeAnKasse == true) is { } mitPreis)
                     throw new ArgumentException($"„{mitPreis.Bezeichnung}“ verlangt eine Preiseingabe und kann nicht in einem Makro liegen.");

@@ -254,8 +254,8 @@ public sealed class TischplanFenster : Window
                 int minuten = (int)dauer.TotalMinutes;
                 // Under an hour shows minutes only; from 60 on it switches to hours and
                 // zero-padded minutes, so 135 minutes reads "2:15 Std.".
-                string bon = minuten < 60 ? $"{minuten} Min." : $"{minuten / 60}:{minuten % 60:00} Std.";
-                string gaesteZeile = bon + (o.Gaeste is { } g ? $" · {g} Gäste" : "");
+                string dauerText = minuten < 60 ? $"{minuten} Min." : $"{minuten / 60}:{minuten % 60:00} Std.";
+                string gaesteZeile = dauerText + (o.Gaeste is { } g ? $" · {g} Gäste" : "");
                 inhalt.Children.Add(new TextBlock
                 {
                     Text = gaesteZeile, FontSize = 13, HorizontalAlignment = HorizontalAlignment.Center
@@ -334,10 +334,10 @@ public sealed class TischplanFenster : Window
         if (!int.TryParse(antwort, out int nr)) { Hilfen.Fehler(this, new ArgumentException("Bitte eine Tischnummer eingeben.")); return; }
         try
         {
-            var kette = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
-            // The table has to be open in the sale chain before its last receipt can be reversed
+            var kassiervorgang = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
+            // The table has to be open in a Kassiervorgang before its last receipt can be reversed
             // onto it.
-            kette.TischOeffnen(nr, K.Angemeldet.Anzeige, zuordnungPruefen: false, alleTische: true);
+            kassiervorgang.TischOeffnen(nr, K.Angemeldet.Anzeige, zuordnungPruefen: false, alleTische: true);
             var beleg = K.Vorgaenge.LetzterBelegDesTisches(nr)
                 ?? throw new InvalidOperationException(
                     $"Für {E.Tischname(nr)} gibt es keinen abgerechneten Beleg.");
@@ -345,8 +345,8 @@ public sealed class TischplanFenster : Window
                 return;
             // Reversing puts the lines back on the table; leaving the table afterwards stores it
             // so that the later TischOeffnen call loads it fresh in the normal till window.
-            await kette.TischRetten();
-            await kette.TischVerlassen();
+            await kassiervorgang.TischRetten();
+            await kassiervorgang.TischVerlassen();
             // After the reversal the most recent finished transaction is printed, so the
             // cancellation is on paper.
             if (K.Vorgaenge.LetzterAbgeschlossener() is { } g) Bondrucker.Drucken(this, g);
@@ -400,24 +400,23 @@ public sealed class TischplanFenster : Window
             // loop.
             var offene = K.Vorgaenge.OffeneTische();
             if (offene.Count == 0) return;
-            var ok = dlg;
-            if (MessageBox.Show(ok, $"Alle {offene.Count} offenen Tische ({Hilfen.Euro(offene.Sum(v => v.SummeCent))} €) bar abrechnen?\nDas sollte nur nach Geschäftsschluss geschehen, wenn das Geld in der Kasse ist.",
+            if (MessageBox.Show(dlg, $"Alle {offene.Count} offenen Tische ({Hilfen.Euro(offene.Sum(v => v.SummeCent))} €) bar abrechnen?\nDas sollte nur nach Geschäftsschluss geschehen, wenn das Geld in der Kasse ist.",
                 "Offene Tische", MessageBoxButton.YesNo, MessageBoxImage.Warning) != MessageBoxResult.Yes) return;
             try
             {
                 foreach (var v in offene)
                 {
-                    var kette = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
-                    // A fresh sale chain per table keeps the state of one table from leaking into
+                    var kassiervorgang = new Kasse.Core.Verkauf.Kassiervorgang(K.Vorgaenge, K.Stamm);
+                    // A fresh Kassiervorgang per table keeps the state of one table from leaking into
                     // the next.
-                    kette.TischOeffnen(v.TischNr!.Value, K.Angemeldet!.Anzeige, zuordnungPruefen: false, alleTische: true);
+                    kassiervorgang.TischOeffnen(v.TischNr!.Value, K.Angemeldet!.Anzeige, zuordnungPruefen: false, alleTische: true);
                     // A table that cannot be loaded is skipped and the rest are still settled.
-                    if (kette.Aktuell == null) continue;
+                    if (kassiervorgang.Aktuell == null) continue;
                     // Nothing is paid in cash when nothing is open, or when payments already
                     // exceed the total; such tables are only left.
-                    if (kette.OffenCent == 0 || (kette.Aktuell.Zahlungen.Count > 0 && kette.OffenCent < 0))
-                        await kette.TischVerlassen();   // nichts offen: nur den Tisch verlassen
-                    else { await kette.Bar(null); await kette.TischVerlassen(); }
+                    if (kassiervorgang.OffenCent == 0 || (kassiervorgang.Aktuell.Zahlungen.Count > 0 && kassiervorgang.OffenCent < 0))
+                        await kassiervorgang.TischVerlassen();   // nichts offen: nur den Tisch verlassen
+                    else { await kassiervorgang.Bar(null); await kassiervorgang.TischVerlassen(); }
                 }
             }
             catch (Exception ex) { Hilfen.Fehler(dlg, ex); }

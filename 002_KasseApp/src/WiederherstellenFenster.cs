@@ -93,7 +93,7 @@ internal sealed class WiederherstellenFenster : Window
         panel.Children.Add(new Label { Content = "Sicherungskennwort (nicht nötig für .db-Dateien)", FontSize = 14 });
         panel.Children.Add(_kennwort);
         panel.Children.Add(_meldung);
-        var leiste = new UniformGrid4();
+        var leiste = new Knopfleiste();
         leiste.Add(Dialog.Taste("Prüfen und zurückspielen", async (_, _) => await Zurueckspielen(), true, 18));
         leiste.Add(Dialog.Taste("Abbrechen", (_, _) => Close(), false, 18));
         panel.Children.Add(leiste.Raster);

@@ -34,7 +34,7 @@ internal static class WindowsDruck
     /// </summary>
     public static bool IstSeitendrucker(string name)
     {
-        lock (Seitendrucker) if (Seitendrucker.TryGetValue(name, out var groupe)) return groupe;
+        lock (Seitendrucker) if (Seitendrucker.TryGetValue(name, out var gemerkt)) return gemerkt;
         bool gefunden;
         try
         {
