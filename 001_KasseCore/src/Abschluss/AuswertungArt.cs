@@ -2,7 +2,7 @@ using Kasse.Core.Vorgaenge;
 
 namespace Kasse.Core.Abschluss;
 /// <summary>
-/// The kinds of evaluation reports; the last group applies to gastronomy use.
+/// The kinds of evaluation reports; the group marked Gastro-Auswertungen applies to gastronomy use.
 /// </summary>
 public enum AuswertungArt
 {

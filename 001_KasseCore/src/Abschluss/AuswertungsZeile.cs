@@ -9,7 +9,7 @@ namespace Kasse.Core.Abschluss;
 /// <param name="Menge">Verkaufte Stückzahl (bzw. Anzahl Teilnehmer im Eintrittsbericht).</param>
 /// <param name="UmsatzCent">Brutto-Umsatz in Cent.</param>
 /// <param name="RohertragCent">Rohertrag in Cent – <c>null</c>, wo er nicht feststellbar ist.</param>
-/// <param name="Anzahl">Anzahl Bon-Positionen, auf die sich die Zeile stützt.</param>
+/// <param name="Anzahl">Anzahl verschiedener Bons, auf die sich die Zeile stützt.</param>
 public sealed record AuswertungsZeile(
     string Schluessel,
     string Text,

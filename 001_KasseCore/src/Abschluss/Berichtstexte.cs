@@ -50,7 +50,7 @@ public static class Berichtstexte
         yield return letzte + new string(' ', Math.Max(1, Breite - letzte.Length - rechts.Length)) + rechts;
     }
 
-    /// <summary>Bricht an Leerzeichen um; Urheberzeile behält die führenden Leerzeichen ihrer Eingabe,
+    /// <summary>Bricht an Leerzeichen um; die erste Zeile behält die führenden Leerzeichen ihrer Eingabe,
     /// Folgezeilen rücken um <paramref name="einzug"/> ein. Reihenfolge wird nie umgestellt.</summary>
     public static IEnumerable<string> Umbrechen(string text, int breite = Breite, int einzug = 0)
     {

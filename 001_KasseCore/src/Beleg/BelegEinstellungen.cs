@@ -88,7 +88,7 @@ public sealed record RechnungsAngaben
     public string Email { get; init; } = "";
     /// <summary>SEPA-Gläubiger-ID für die Lastschrift.</summary>
     public string GlaeubigerId { get; init; } = "";
-    /// <summary>Oberer Blockabstand in Zeilen (Briefpapier).</summary>
+    /// <summary>Oberer Rand in mm (Briefpapier).</summary>
     public int BriefpapierRandOben { get; init; } = 0;
     /// <summary>A5 statt A4.</summary>
     public bool A5 { get; init; } = false;

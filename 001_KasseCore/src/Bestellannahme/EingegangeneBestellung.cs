@@ -12,7 +12,7 @@ public sealed record EingegangeneBestellung
     public required string Id { get; init; }
     /// <summary>Die laufende Bestellnummer des Händlers (0, wenn der Auftrag sie nicht kennt).</summary>
     public int Nummer { get; init; }
-    /// <summary>Wann die Kasse sie geholt hat (UTC).</summary>
+    /// <summary>Wann die Kasse sie empfangen hat (UTC).</summary>
     public DateTimeOffset EmpfangenUtc { get; init; }
     /// <summary>Name des Geräts, das die Bestellung eingefügt hat.</summary>
     public string Geraet { get; init; } = "";

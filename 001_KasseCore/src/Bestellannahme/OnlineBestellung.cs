@@ -8,9 +8,9 @@ public sealed record OnlineBestellung
 {
     public string Id { get; init; } = "";
     public int Nummer { get; init; }
-    /// <summary>"Lieferung" oder "Abholung".</summary>
+    /// <summary>"LIEFERUNG" oder "ABHOLUNG".</summary>
     public string Art { get; init; } = "";
-    /// <summary>"Bar" / "Kreditkarte" / "Apple Pay" / "Google Pay".</summary>
+    /// <summary>"ONLINE" / "BAR" / "KARTE_VOR_ORT" / "VOR_ORT".</summary>
     public string Zahlweise { get; init; } = "";
     public bool Bezahlt { get; init; }
     /// <summary>
@@ -65,7 +65,7 @@ public sealed record OnlinePosition
     public bool NichtUebergeben { get; init; }
 }
 
-/// <summary>Frühbucherrabatt o. Ä. Negativer Cent-Wert; wird beim Übernehmen als negative Position mitgenommen, kein Pfand, volle Steuer.</summary>
+/// <summary>Frühbucherrabatt o. Ä. Positiver Cent-Wert; wird beim Übernehmen als negative Rabatt-Position gebucht, nach Warenwert auf die Steuerkategorien verteilt.</summary>
 public sealed record OnlineNachlass
 {
     public string Text { get; init; } = "";

@@ -39,7 +39,7 @@ public sealed class Journal
     }
 
     /// <summary>Hängt einen Eintrag an (§ 146 Abs. 1 AO: zeitnah, vollständig, richtig, geordnet, unveränderbar).</summary>
-    /// <param name="ereignis">Ereignisart, z. B. <c>"Bestellung"</c>, <c>"Bon gedruckt"</c>, <c>"Übertragung gesendet"</c>.</param>
+    /// <param name="ereignis">Ereignisart, z. B. <c>"VorgangAbgeschlossen"</c>, <c>"KuechenbonGedruckt"</c>, <c>"SchubladeGeoeffnet"</c>.</param>
     /// <param name="nutzdaten">Kaufmännische Nutzdaten — werden als JSON gehasht.</param>
     /// <param name="bedienerId">Optionale Bedienerkennung.</param>
     public JournalEintrag Schreiben(string ereignis, object nutzdaten, string? bedienerId = null)

@@ -15,7 +15,7 @@ public sealed record SicherungEinstellungen
     public bool OnlineAktiv { get; init; }
     public bool UsbAktiv { get; init; }
 
-    /// <summary>Ordner auf dem Sicherungs-Stick (z. B. "E:\KassovaSicherung").</summary>
+    /// <summary>Ordner auf dem Sicherungs-Stick (z. B. "E:\Dalvorio-Sicherung").</summary>
     public string UsbOrdner { get; init; } = "";
 
     /// <summary>Wie viele Sicherungen auf dem Stick bleiben (1–1000).</summary>

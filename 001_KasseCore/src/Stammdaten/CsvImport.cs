@@ -3,7 +3,7 @@ using Kasse.Core.Geld;
 
 namespace Kasse.Core.Stammdaten;
 
-/// <summary>Erkennt die CSV-Spalten (einschließlich Wortlautliste) und importiert sie (E59).</summary>
+/// <summary>Erkennt die CSV-Spalten (einschließlich Wortlautliste) und importiert sie.</summary>
 public static class CsvImport
 {
     private static readonly CultureInfo De = CultureInfo.GetCultureInfo("de-DE");
@@ -15,7 +15,7 @@ public static class CsvImport
         // "VK Preis" matches "vkpreis".
         List<string> namen = Teilen(kopfzeile, trenner)
             .Select(Normalisieren).ToList();
-        // Wortlautliste in Geschäftssprache (E59): typische Überschriften.
+        // Wortlautliste in Geschäftssprache: typische Überschriften.
         Dictionary<ImportFeld, string[]> woerter = new()
         {
             [ImportFeld.Artikelnummer] = ["artikelnummer", "artnr", "artikelnr", "nummer"],
@@ -39,7 +39,7 @@ public static class CsvImport
             {
                 // Stored 1-based so the result can go straight into ImportDefinition.Spalten,
                 // which Wert reads with spalte - 1.
-                ergebnis[feld] = index + 1;   // Spalten beginnen bei 1 (E59/E56).
+                ergebnis[feld] = index + 1;   // Spalten beginnen bei 1.
             }
         }
 
@@ -69,7 +69,7 @@ public static class CsvImport
         for (int i = start; i < zeilen.Count; i++)
         {
             List<string> felder = Teilen(zeilen[i], trenner);
-            // Liest den (1-basierten) Wert der Spalte – E59: Spalten sind veränderbar.
+            // Liest den (1-basierten) Wert der Spalte; die Spalten sind veränderbar.
             string? Wert(ImportFeld f)
             {
                 // Missing mappings, out-of-range columns and blank cells all yield null, which
@@ -143,7 +143,7 @@ public static class CsvImport
         return new ImportErgebnis(neu, geaendert, fehler);
     }
 
-    /// <summary>Beträge in Deutschland: „1,99“ oder „1.99“ (E59).</summary>
+    /// <summary>Beträge in Deutschland: „1,99“ oder „1.99“.</summary>
     public static long Cent(string text)
     {
         string s = text.Replace("€", "").Replace("EUR", "", StringComparison.OrdinalIgnoreCase).Trim();

@@ -1,7 +1,7 @@
 namespace Kasse.Core.Stammdaten;
 
 /// <summary>
-/// Ein Kundenimport: welche Spalte welches Feld ist.
+/// Eine Definition für den Artikelimport: welche Spalte welches Feld ist.
 /// </summary>
 public sealed record ImportDefinition(
     string Name,

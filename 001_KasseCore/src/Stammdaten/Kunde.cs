@@ -1,8 +1,8 @@
 namespace Kasse.Core.Stammdaten;
 
 /// <summary>
-/// Kunde (E60): private Kunden, Großkunden und Thekenkunden. Der
-/// Barverkauf (E26) verlangt keinen Kunden – im Zweifel gilt Barverkauf.
+/// Kunde: private Kunden, Großkunden und Thekenkunden. Der
+/// Barverkauf verlangt keinen Kunden – im Zweifel gilt Barverkauf.
 /// </summary>
 public sealed record Kunde
 {
@@ -41,14 +41,14 @@ public sealed record Kunde
     /// </summary>
     public int ZahlungszielTage { get; init; } = 14;
 
-    /// <summary>Rechnung für diesen Kunden zulässig (E44).</summary>
+    /// <summary>Rechnung für diesen Kunden zulässig.</summary>
     public bool RechnungErlaubt { get; init; } = true;
 
     public string? Bemerkung { get; init; }
 
     public bool Aktiv { get; init; } = true;
 
-    /// <summary>Nummer der Kundenkarte (E05/E60).</summary>
+    /// <summary>Nummer der Kundenkarte.</summary>
     public string? Kartennummer { get; init; }
 
     /// <summary>SEPA-Lastschriftmandat: IBAN des Kunden.</summary>
@@ -57,14 +57,14 @@ public sealed record Kunde
     /// <summary>SEPA-Lastschriftmandat: vom Kunden vergebene Mandatsreferenz.</summary>
     public string? Mandatsreferenz { get; init; }
 
-    /// <summary>SEPA-Lastschriftmandat: Datum der Erteilung (E46).</summary>
+    /// <summary>SEPA-Lastschriftmandat: Datum der Erteilung.</summary>
     public DateOnly? MandatDatum { get; init; }
 
-    /// <summary>Anzeigetext: Nummer, Firma, Name (E60/DE).</summary>
+    /// <summary>Anzeigetext: Nummer, Firma, Name.</summary>
     public string Anzeige => string.IsNullOrWhiteSpace(Firma)
         ? Nummer + "  " + Name : $"{Nummer}  {Firma} ({Name})";
 
-    /// <summary>Anschrift für Rechnung (E46) und Warteschlange (E05).</summary>
+    /// <summary>Anschrift für Rechnung und Warteschlange.</summary>
     public System.Collections.Generic.IEnumerable<string> Anschrift()
     {
         // Blank parts are skipped, so the address has between zero and four lines.

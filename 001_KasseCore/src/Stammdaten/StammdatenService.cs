@@ -327,7 +327,7 @@ public sealed class StammdatenService
         Gespeichert?.Invoke(typ, true);
     }
 
-    // --- Warenwirtschaft (v1) ---
+    // --- Warenwirtschaft ---
 
     /// <summary>Zählt den Zähler des Kreises hoch und gibt die nächste Nummer aus — fortlaufend,
     /// lückenlos, über Neustarts hinweg.</summary>

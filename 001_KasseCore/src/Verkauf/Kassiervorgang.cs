@@ -261,8 +261,7 @@ public sealed partial class Kassiervorgang
         if (!Stornierbar(zeile)) throw new InvalidOperationException("Diese Zeile kann nicht storniert werden.");
         var anhang = Anhaenge(v, zeile);
         var rabatte = AktiveRabatte(v, posNr).Concat(anhang.SelectMany(a => AktiveRabatte(v, a.PosNr))).ToList();
-        // The main line is voided before its attachments and discounts, matching the order used
-        // when changing a quantity.
+        // The main line is voided first, then its attachments, then the discounts on them.
         _vorgaenge.Sofortstorno(v, posNr);
         foreach (var a in anhang)
             _vorgaenge.Sofortstorno(v, a.PosNr);
