@@ -11,7 +11,7 @@ namespace Kasse.App;
 /// Tastenreihe zur Wahl des Belegs für den Kunden: ohne Bon, Bon drucken oder E-Bon.
 /// Die E-Bon-Taste ist gesperrt, solange der E-Bon nicht eingerichtet ist.
 /// Die Vorwahl leitet sich aus den Einstellungen ab: ist ein Drucker fest
-/// eingetragen, wird gedruckt, sonst gilt die Sichtprüfung.
+/// eingetragen, wird gedruckt, sonst gilt die Standardwahl.
 /// </summary>
 internal sealed class BelegAuswahl
 {

@@ -12,7 +12,7 @@ namespace Kasse.App;
 /// <summary>Bon drucken, Schublade öffnen, Testdruck: gemeinsamer Unterbau für Kasse, Vorgänge und Einstellungen.</summary>
 internal static class Bondrucker
 {
-    /// <summary>Wird in den Druckhinweisen der Fremdvorgänge angehängt (Handbuch: „Einstellungen → Drucker“).</summary>
+    /// <summary>Steht unter der Bildschirmanzeige des Bons, solange kein Bondrucker eingestellt ist (Handbuch: „Einstellungen → Drucker“).</summary>
     public const string DruckerHinweis = "Tipp: Es ist noch kein Bondrucker eingestellt. Unter Programm → "
         + "Einstellungen → Drucker wählen Sie ihn einmal aus (zum Ausprobieren geht auch „Microsoft Print to PDF“). "
         + "Danach druckt Dalvorio ohne Nachfrage.";

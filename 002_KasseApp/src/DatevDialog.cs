@@ -44,7 +44,7 @@ public static class DatevDialog
                 Anzahlungen = Hilfen.ZahlLesen(w[12], "Anzahlungen"), Kassendifferenz = Hilfen.ZahlLesen(w[13], "Differenz"),
                 Privat = Hilfen.ZahlLesen(w[14], "Privat")
             };
-            // Without the export right the entered accounts still go into this export, but are not
+            // Without the settings right the entered accounts still go into this export, but are not
             // kept for next time.
             if (K.Darf(Recht.Einstellungen)) K.Stamm.DatevKontenSpeichern(k, K.Angemeldet);
             // The end date is inclusive: one day is added and compared with "<", so closings late
@@ -57,7 +57,7 @@ public static class DatevDialog
             var csv = DatevExportCsv(zs, k);
             var d = new SaveFileDialog { FileName = $"EXTF_Buchungsstapel_{von:yyyyMMdd}-{bis.AddDays(-1):yyyyMMdd}.csv", Filter = "DATEV (*.csv)|*.csv" };
             if (d.ShowDialog(besitzer) != true) return;
-            // The registration must come before GetEncoding(1252), because .NET 8 only ships the
+            // The registration must come before GetEncoding(1252), because .NET only ships the
             // Unicode and ASCII encodings by default.
             System.Text.Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             // The batch is written as Windows-1252, not UTF-8, so umlauts in the text fields keep

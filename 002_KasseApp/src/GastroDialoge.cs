@@ -12,8 +12,7 @@ internal static class BetriebsartDialog
     /// <summary>Wie wird die Kasse eingesetzt? Gibt die gewählte Betriebsart zurück, null bei Abbruch.</summary>
     public static Betriebsart? Zeigen(Window? besitzer)
     {
-        // Assigned only after the buttons' content is built, but the click handlers read it only
-        // once the window is shown, so it is set by then.
+        // Assigned before the buttons are built; the click handlers read it only when clicked.
         Window f = null!;
         Betriebsart? wahl = null;
 

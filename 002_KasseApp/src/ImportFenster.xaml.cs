@@ -147,7 +147,7 @@ public partial class ImportFenster : Window
         }
         catch (DecoderFallbackException)
         {
-            // Codepage 1252 is not built into .NET 8; the provider must be registered before
+            // Codepage 1252 is not built into .NET; the provider must be registered before
             // GetEncoding(1252), otherwise that call throws. Registering again on a later call is
             // harmless.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);

@@ -309,8 +309,7 @@ public partial class KassenFenster : Window
             Hilfen.Fehler(this, new InvalidOperationException("Dem Bon ist kein Kunde zugeordnet."));
             return;
         }
-        // Open items are read including inactive ones, so every open invoice of this customer is
-        // listed.
+        // Settled items are read too, so the customer's settled invoices are listed as well.
         var offen = K.Stamm.OffenePosten(auchErledigte: true).Where(o => o.KundeNr == k.Nummer).ToList();
         var meldung = string.Join("\n", k.Anschrift()) + "\n\n"
                       + (k.Telefon is null ? "" : $"Telefon: {k.Telefon}\n")

@@ -180,7 +180,7 @@ namespace Kasse.App
                 var neu = Kassiervorgang.MengeLesen(text.TrimStart('-'));
                 if (zeile.Menge < 0)
                     neu = -neu;
-                // Only a smaller amount counts as a partial void and needs the edit right; raising
+                // Only a smaller amount counts as a partial void and needs the line-void right; raising
                 // the amount needs no extra right here.
                 if (Math.Abs(neu) < Math.Abs(zeile.Menge))
                 {
@@ -214,7 +214,7 @@ namespace Kasse.App
             await Ausfuehren(async () =>
             {
                 Pruefe(Recht.Verkaufen);
-                // In return mode a special article is booked negative, which needs the void right
+                // In return mode a special article is booked negative, which needs the return right
                 // as well as the booking right.
                 if (_rueckgabe)
                     Pruefe(Recht.Retoure);
@@ -263,7 +263,7 @@ namespace Kasse.App
         /// <summary>Schaltet den Rückgabemodus um (nächste Ware reduziert den Bon).</summary>
         private void Rueckgabe(object sender, RoutedEventArgs e) => Hilfen.Versuchen(this, () =>
         {
-            // Only switching return mode on needs the void right; switching it off is always
+            // Only switching return mode on needs the return right; switching it off is always
             // allowed.
             if (!_rueckgabe)
                 Pruefe(Recht.Retoure);

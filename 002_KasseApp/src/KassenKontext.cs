@@ -17,7 +17,7 @@ using Kasse.Core.Vorgaenge;
 namespace Kasse.App;
 
 /// <summary>
-/// Ein geöffneter Kassenvorgang: die Datenbank, der simulierte TSE und das Journal.
+/// Der Kassenkontext der laufenden Anwendung: die Datenbank, der simulierte TSE, das Journal und die Dienste.
 /// Die Oberfläche fragt mit <see cref="Darf"/>, bevor sie einen Vorgang durchführt.
 /// </summary>
 public sealed class KassenKontext : IDisposable

@@ -127,7 +127,7 @@ internal static class KuechenDruck
         var datei = Path.Combine(KassenKontext.Datenordner, "kuechenbon-nr.txt");
         try
         {
-            // A missing or unreadable file restarts the count at 1.
+            // A missing file, or one that holds no number, restarts the count at 1.
             var nr = File.Exists(datei)
                      && long.TryParse(File.ReadAllText(datei).Trim(), out var vorige)
                 ? vorige + 1 : 1;

@@ -12,7 +12,7 @@ internal static class LagerListen
     private static KassenKontext K => KassenKontext.Aktuell;
 
     /// <summary>
-    /// Warehouse group number resolved to its name; an unknown group 0 yields an empty text, any
+    /// Product group (Warengruppe) number resolved to its name; an unknown group 0 yields an empty text, any
     /// other unknown number is shown as the number itself.
     /// </summary>
     private static string Gruppe(int nr) => K.Stamm.Warengruppe(nr)?.Bezeichnung ?? (nr == 0 ? "" : nr.ToString());
@@ -31,8 +31,7 @@ internal static class LagerListen
         });
         Window fenster = Dialog.Fenster(besitzer, "Inventurliste", auswahl);
         UniformGrid tasten = new() { Columns = 1 };
-        // The first button is the default one, so Enter picks the count list without the stock
-        // column.
+        // The first button is the main choice: the count list without the stock column.
         tasten.Children.Add(Dialog.Taste("Zählliste (ohne Bestand)", (_, _) => { mitSoll = false; fenster.Close(); }, haupt: true));
         tasten.Children.Add(Dialog.Taste("Bestandsliste (mit Bestand)", (_, _) => { mitSoll = true; fenster.Close(); }));
         Button abbrechen = Dialog.Taste("Abbrechen", (_, _) => fenster.Close());

@@ -86,7 +86,7 @@ internal static class RabattDialog
         {
             if (Wert() is { } wert)
             {
-                // Euros are converted to whole cents and rounded, so 5,005 becomes 501 cents under
+                // Euros are converted to whole cents and rounded, so 5,005 becomes 500 cents under
                 // the default banker's rounding.
                 ergebnis = (null, (long)Math.Round(wert * 100m));
                 f.DialogResult = true;

@@ -651,8 +651,8 @@ public partial class TastenfeldFenster : Window
                     $"Für „{ziel.G.Bezeichnung}“ gibt es noch keine Tasten-Seite. Seite {freieSeite} jetzt mit den Artikeln der Gruppe belegen?",
                     "Gruppentaste", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                // The page is filled from key 0; unlike SeiteAutomatisch this call does not run on
-                // to following pages.
+                // The page is filled from key 0; like SeiteAutomatisch, articles that do not fit run
+                // on to the following pages.
                 _feld.AutomatischBelegen(freieSeite, 0, K.Stamm.Artikel(), ziel.G, Sortierung.Bezeichnung, false);
                 GrpSeite.Text = freieSeite.ToString();
                 Geaendert($"Seite {freieSeite} mit {ziel.G.Bezeichnung} belegt.");
