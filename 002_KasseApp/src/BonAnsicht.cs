@@ -67,8 +67,7 @@ internal static class BonAnsicht
         }
         // Both scroll bars appear only when needed, because the receipt can be wider or longer
         // than the window.
-        ScrollViewer ansicht = new() { Content = stapel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
+        return new ScrollViewer { Content = stapel, VerticalScrollBarVisibility = ScrollBarVisibility.Auto,
             HorizontalScrollBarVisibility = ScrollBarVisibility.Auto, Background = Brushes.White };
-        return ansicht;
     }
 }

@@ -84,8 +84,7 @@ public partial class HauptFenster : Window
         // Erster Start: Betriebsart, Firmendaten, Kasse, Admin – in einem Zug.
         if (K.Stamm.Bediener().Count == 0)
         {
-            var willkommen = new ErsterStartFenster { Owner = this };
-            if (willkommen.ShowDialog() != true)
+            if (new ErsterStartFenster { Owner = this }.ShowDialog() != true)
             {
                 // Cancelling first-run setup ends the program without the exit question, because
                 // there is nothing to close down yet.
@@ -321,16 +320,14 @@ public partial class HauptFenster : Window
     private void SicherungEinrichten(object sender, RoutedEventArgs e)
         => MitRecht(Recht.Einstellungen, () =>
         {
-            var fenster = new SicherungFenster { Owner = this };
-            fenster.ShowDialog();
+            new SicherungFenster { Owner = this }.ShowDialog();
             HinweiseAktualisieren();
         });
 
     private void SicherungZurueckspielen(object sender, RoutedEventArgs e)
         => MitRecht(Recht.Einstellungen, () =>
         {
-            var fenster = new WiederherstellenFenster { Owner = this };
-            fenster.ShowDialog();
+            new WiederherstellenFenster { Owner = this }.ShowDialog();
         });
 
     /// <summary>

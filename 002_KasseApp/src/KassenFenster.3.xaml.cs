@@ -462,8 +462,7 @@ namespace Kasse.App
                         Bondrucker.SchubladeBeiTeilzahlung(this);
                     return;
                 }
-                var v = await _k.Bar(dlg.BetragCent);
-                Abgeschlossen(v);
+                Abgeschlossen(await _k.Bar(dlg.BetragCent));
             });
         }
 
@@ -500,8 +499,7 @@ namespace Kasse.App
             }
             await Ausfuehren(async () =>
             {
-                var v = await _k.Karte(art);
-                Abgeschlossen(v);
+                Abgeschlossen(await _k.Karte(art));
             });
         }
 

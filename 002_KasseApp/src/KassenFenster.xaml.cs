@@ -26,10 +26,9 @@ namespace Kasse.App
                 await KundeWaehlenAufgabe();
                 if (_k.Kunde == null) return;
             }
-            var frage = MessageBox.Show(this,
+            if (MessageBox.Show(this,
                 Hilfen.Euro(_k.OffenCent) + " € per SEPA-Lastschrift von " + _k.Kunde.Anzeige +
-                " einziehen?", "Lastschrift", MessageBoxButton.YesNo, MessageBoxImage.Question);
-            if (frage != MessageBoxResult.Yes) return;
+                " einziehen?", "Lastschrift", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
             await Ausfuehren(async () => Abgeschlossen(
                 await _k.SepaLastschrift()));
         }

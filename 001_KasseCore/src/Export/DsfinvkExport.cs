@@ -318,10 +318,9 @@ public static class DsfinvkExport
         foreach (var (name, d) in t.OrderBy(x => x.Key))
         {
             sb.Append("    <Table>\r\n      <URL>").Append(name).Append("</URL>\r\n      <Name>");
-            var basis = name;
             // Cuts the last four characters of the file name, so every table name must end in a
             // four-character extension such as ".csv"; a shorter name throws.
-            sb.Append(basis[..^4]).Append("</Name>\r\n");
+            sb.Append(name[..^4]).Append("</Name>\r\n");
             sb.Append("      <UTF8/>\r\n      <DecimalSymbol>,</DecimalSymbol>\r\n")
               .Append("      <DigitGroupingSymbol>.</DigitGroupingSymbol>\r\n")
               .Append("      <Range><From>2</From></Range>\r\n");
