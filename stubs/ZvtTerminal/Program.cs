@@ -1,4 +1,4 @@
-// Stellvertreter für das Kartenterminal (ZVT über TCP), mit dem ZvtKlient (Kasse.Core/src/Geraete/zvt-core.cs) spricht.
+// Stellvertreter für das Kartenterminal (ZVT über TCP), mit dem ZvtKlient (Kasse.Core/src/Geraete/ZvtKlient.cs) spricht.
 // Hört auf 127.0.0.1:<port> und beantwortet Anmeldung (06 00), Zahlung (06 01), Storno (06 30), Belegwiederholung (06 20)
 // und Tagesabschluss (06 50) so, wie ZvtKlient die Antworten liest; führt Belegnummern, Tagessumme und letzten Beleg.
 // Aufruf: ZvtTerminal <port> [--ablehnen] [--passwort=NNNNNN]   (--ablehnen: jede Zahlung wird abgelehnt, Code 05)
