@@ -33,8 +33,6 @@ public sealed partial class Kassiervorgang
         // line itself is checked to be positive above.
         var gesamt = basis.Sum(t => t.BruttoCent);
         var rabatt = RabattBetrag(gesamt, prozent, betragCent);
-        if (rabatt == 0)
-            throw new ArgumentException("Der Rabatt ergibt weniger als einen Cent.");
 
         // Ein Rabatt je Bezugsposten (und je Zusatz).
         foreach (var p in basis)
@@ -86,8 +84,6 @@ public sealed partial class Kassiervorgang
         if (gesamt <= 0)
             throw new InvalidOperationException("Auf diesem Bon ist nichts rabattfähig.");
         var rabatt = RabattBetrag(gesamt, prozent, betragCent);
-        if (rabatt == 0)
-            throw new ArgumentException("Der Rabatt ergibt weniger als einen Cent.");
         // vorhandene Bon-Rabatte weichen (ein Rabatt je Art)
         foreach (var r in AktiveBonRabatte(bon))
             _vorgaenge.Sofortstorno(bon, r.PosNr);
@@ -243,7 +239,8 @@ public sealed partial class Kassiervorgang
             // 100 % is allowed and removes the whole base. 0 % and negative values are rejected.
             if (p <= 0 || p > 100) throw new ArgumentException("Rabatt in Prozent: größer als 0 und höchstens 100.");
             // kaufmännisch runden (halbe Cent aufwärts)
-            return (long)Math.Round(basisCent * p / 100, MidpointRounding.AwayFromZero);
+            var cent = (long)Math.Round(basisCent * p / 100, MidpointRounding.AwayFromZero);
+            return cent != 0 ? cent : throw new ArgumentException("Der Rabatt ergibt weniger als einen Cent.");
         }
         // The percentage takes precedence. A cent amount is only used when no percentage is given.
         if (betragCent is not { } b || b <= 0)
