@@ -22,15 +22,13 @@ public sealed partial class Kassiervorgang
         if (aktuell != null && SichtbarePositionen(aktuell)
             .Any(p => p.GvTyp == GvTyp.Anzahlungsaufloesung && p.Herkunft == auftragNr.ToString()))
             throw new InvalidOperationException("Der Auftrag ist schon auf dem Bon.");
-        // Every article of the order must still exist before anything is booked onto the receipt.
-        foreach (AuftragPosition pruef in auftrag.Positionen)
-            if (_stamm.Artikel(pruef.ArtikelNr) is null)
-                throw new InvalidOperationException($"Artikel {pruef.ArtikelNr} gibt es nicht mehr.");
+        // Every article of the order is looked up before anything is booked onto the receipt, so a
+        // missing one stops the takeover with nothing booked.
+        List<ArtikelStamm> artikelListe = auftrag.Positionen.Select(ap => _stamm.Artikel(ap.ArtikelNr)
+            ?? throw new InvalidOperationException($"Artikel {ap.ArtikelNr} gibt es nicht mehr.")).ToList();
         if (auftrag.KundeNr != null) await KundeSetzen(auftrag.KundeNr, bediener, ct);
-        foreach (AuftragPosition ap in auftrag.Positionen)
+        foreach ((AuftragPosition ap, ArtikelStamm artikel) in auftrag.Positionen.Zip(artikelListe))
         {
-            ArtikelStamm artikel = _stamm.Artikel(ap.ArtikelNr)
-                ?? throw new InvalidOperationException($"Artikel {ap.ArtikelNr} gibt es nicht mehr.");
             Position neu = await ArtikelBuchenAsync(artikel, ap.Menge, bediener, ap.EinzelpreisCent, ct);
             // The note is attached to the position just booked, by its position number.
             if (ap.Zusatztext != null) _vorgaenge.ZusatztextSetzen(Aktuell, neu.PosNr, ap.Zusatztext);
