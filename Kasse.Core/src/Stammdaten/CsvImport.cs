@@ -107,8 +107,8 @@ public static class CsvImport
                     VkBruttoCent = Wert(ImportFeld.VkBrutto) is { } vk ? Cent(vk) : basis.VkBruttoCent,
                     Einheit = Wert(ImportFeld.Einheit) ?? basis.Einheit,
                     Basismenge = Wert(ImportFeld.Basismenge) is { } bm
-                        ? decimal.Parse(bm.Contains(',') ? bm.Replace(".", "").Replace(',', '.') : bm,
-                            NumberStyles.Number, CultureInfo.InvariantCulture) : basis.Basismenge,
+                        ? decimal.Parse(MitDezimalpunkt(bm), NumberStyles.Number, CultureInfo.InvariantCulture)
+                        : basis.Basismenge,
                     EinheitBasismenge = Wert(ImportFeld.EinheitBasismenge) ?? basis.EinheitBasismenge,
                     PfandCent = Wert(ImportFeld.Pfandbetrag) is { } pf ? Cent(pf) : basis.PfandCent,
                     Barcodes = barcodes.Count > 0 ? barcodes : basis.Barcodes,
@@ -150,10 +150,7 @@ public static class CsvImport
         // Only when a comma is present are dots taken as thousands separators: "1.234,50" becomes
         // "1234.50" and thus 123450 cents. Without a comma, "1.99" stays a decimal point and gives
         // 199 cents.
-        if (s.Contains(',') ) // Tausenderpunkte entfernen, Komma → Punkt
-        {
-            s = s.Replace(".", "").Replace(',', '.');
-        }
+        s = MitDezimalpunkt(s);
 
         if (!decimal.TryParse(s, NumberStyles.Number, CultureInfo.InvariantCulture, out decimal wert))
         {
@@ -164,6 +161,9 @@ public static class CsvImport
         // whole cent value rather than failing.
         return Betrag.Runden(wert * 100m);
     }
+
+    /// <summary>Tausenderpunkte entfernen, Komma → Punkt – nur, wenn ein Komma vorkommt.</summary>
+    private static string MitDezimalpunkt(string s) => s.Contains(',') ? s.Replace(".", "").Replace(',', '.') : s;
 
     private static Steuer.Steuerkategorie Kategorie(string text, Steuer.Steuertabelle steuern, DateTimeOffset jetzt)
     {
