@@ -236,22 +236,25 @@ public sealed class MeldungFenster : Window
             ("Anschaffung (TT.MM.JJJJ)", k.Angeschafft.ToString("dd.MM.yyyy")),
             ("Außerbetriebnahme (leer = in Betrieb)", k.AusserBetrieb?.ToString("dd.MM.yyyy") ?? ""),
             ("Grund der Außerbetriebnahme", k.Grund ?? ""));
-        // Neu runs first, also on cancel or a bad date, so that an entry just appended by KasseNeu appears in the grid.
-        Neu();
-        if (werte is null) return;
-        var neu = new MeldeKasse
+        // Neu runs in every case, also on cancel or a bad date, so that an entry just appended by
+        // KasseNeu appears in the grid.
+        try
         {
-            Seriennummer = werte[0].Trim(), Art = werte[1].Trim(), Hersteller = werte[2].Trim(),
-            Modell = werte[3].Trim(), Software = werte[4].Trim(), SoftwareVersion = werte[5].Trim(),
-            Angeschafft = Datum(werte[6], "Anschaffung"), AusserBetrieb = DatumOderLeer(werte[7], "Außerbetriebnahme"),
-            Grund = string.IsNullOrWhiteSpace(werte[8]) ? null : werte[8].Trim()
-        };
-        // The list is copied and the record replaced with `with`, so the previous _m is never
-        // changed in place.
-        var liste = _m.Kassen.ToList();
-        liste[i] = neu;
-        _m = _m with { Kassen = liste };
-        Neu();
+            if (werte is null) return;
+            var neu = new MeldeKasse
+            {
+                Seriennummer = werte[0].Trim(), Art = werte[1].Trim(), Hersteller = werte[2].Trim(),
+                Modell = werte[3].Trim(), Software = werte[4].Trim(), SoftwareVersion = werte[5].Trim(),
+                Angeschafft = Datum(werte[6], "Anschaffung"), AusserBetrieb = DatumOderLeer(werte[7], "Außerbetriebnahme"),
+                Grund = string.IsNullOrWhiteSpace(werte[8]) ? null : werte[8].Trim()
+            };
+            // The list is copied and the record replaced with `with`, so the previous _m is never
+            // changed in place.
+            var liste = _m.Kassen.ToList();
+            liste[i] = neu;
+            _m = _m with { Kassen = liste };
+        }
+        finally { Neu(); }
     }
 
     /// <summary>
