@@ -344,7 +344,7 @@ public partial class ArtikelFenster : Window
             var ek = Hilfen.CentLesen(EkFeld.Text, "EK");
             var satz = K.Steuern.Fuer(WarengruppenFenster.SteuerAusIndex(SteuerFeld.SelectedIndex),
                 DateTimeOffset.UtcNow).SatzBasispunkte;
-            var netto = vk - SteuerAusBrutto(vk, satz);
+            var netto = vk - Steuerberechnung.SteuerAusBrutto(vk, satz);
             var roh = netto - ek;
             // Margin is calculated on net price. For example, with VK 1190 cents, tax 190 and EK
             // 600, netto is 1000 and roh is 400, shown as 40.0 %. A net price of zero shows "–",
@@ -353,9 +353,6 @@ public partial class ArtikelFenster : Window
         }
         catch (Exception) { RohertragFeld.Text = "–"; }
     }
-
-    private static long SteuerAusBrutto(long brutto, int satz) =>
-        Kasse.Core.Steuer.Steuerberechnung.SteuerAusBrutto(brutto, satz);
 
     private void Schliessen(object sender, RoutedEventArgs e) => Close();
 }
