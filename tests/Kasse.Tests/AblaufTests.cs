@@ -161,6 +161,17 @@ public class AblaufTests
         Assert.Matches(@"Umsatzsteuer 7 %\s+0,14", text);
         Assert.Matches(@"Rechnungsbetrag EUR\s+4,52", text);
         Assert.DoesNotContain("Auf Rechnung", text);
+
+        // Tax-exempt and non-taxable lines at 0 % stay two groups with their own codes.
+        await k.KundeSetzen("10001", "1");
+        await k.Buchen(kasse.Artikel("3", "Ausfuhr", 500, Steuerkategorie.Steuerfrei), 1, null, "1");
+        await k.Buchen(kasse.Artikel("4", "Gutschein", 300, Steuerkategorie.NullOderNichtSteuerbar), 1, null, "1");
+        var frei = await k.Rechnung();
+        var xml = XDocument.Parse(Rechnungsdokument.XRechnung(kasse.Vorgaenge.Laden(frei.Id)!,
+            kasse.Stamm.OffenePosten().Single(o => o.VorgangId == frei.Id), kasse.Stamm.Kunde("10001")!, kasse.Stamm.BelegEinstellungen(), Zone));
+        XNamespace cac = "urn:oasis:names:specification:ubl:schema:xsd:CommonAggregateComponents-2";
+        Assert.Equal(["E", "Z"], xml.Descendants(cac + "TaxSubtotal").Select(t => t.Element(cac + "TaxCategory")!.Elements().First().Value).Order());
+        Assert.Single(xml.Descendants().Where(e => e.Name.LocalName == "TaxExemptionReason"));
     }
 
     [Fact]

@@ -222,7 +222,7 @@ public static class Rechnungsdokument
                     BetragElement("TaxableAmount", g.netto), BetragElement("TaxAmount", g.steuer),
                     new XElement(Cac + "TaxCategory", new XElement(Cbc + "ID", KategorieCode(g.Kategorie, g.SatzBasispunkte)),
                         new XElement(Cbc + "Percent", ((decimal)g.SatzBasispunkte / 100).ToString("0.##", Inv)),
-                        g.SatzBasispunkte == 0 ? new XElement(Cbc + "TaxExemptionReason", "Steuerfrei") : null,
+                        KategorieCode(g.Kategorie, g.SatzBasispunkte) == "E" ? new XElement(Cbc + "TaxExemptionReason", "Steuerfrei") : null,
                         new XElement(Cac + "TaxScheme", new XElement(Cbc + "ID", "VAT")))))),
             new XElement(Cac + "LegalMonetaryTotal",
                 BetragElement("LineExtensionAmount", summeNetto), BetragElement("TaxExclusiveAmount", summeNetto),
@@ -269,10 +269,11 @@ public static class Rechnungsdokument
         => new(Cbc + name, new XAttribute("currencyID", "EUR"), BetragText(cent));
 
     /// <summary>
-    /// Depends only on the rate: 0 gives "Z", anything else "S". Header groups and line items both
-    /// use it, so their codes match.
+    /// A rate above 0 gives "S"; at 0, tax-exempt items give "E" and all others "Z". Header groups
+    /// and line items both use it, so their codes match.
     /// </summary>
-    internal static string KategorieCode(Steuerkategorie kat, int bp) => bp != 0 ? "S" : "Z";
+    internal static string KategorieCode(Steuerkategorie kat, int bp)
+        => bp != 0 ? "S" : kat == Steuerkategorie.Steuerfrei ? "E" : "Z";
 
     internal static XElement Postanschrift(string strasse, string plz, string ort)
         => new(Cac + "PostalAddress",
