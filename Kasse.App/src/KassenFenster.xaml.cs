@@ -98,9 +98,9 @@ namespace Kasse.App
                 });
                 return;
             }
-            // All orders are fetched, not only open ones, and only the first 15 are listed; a
-            // number outside that list can still be typed.
-            var offen = K.Stamm.Auftraege(auchErledigte: true);
+            // Only open orders are fetched, and only the first 15 are listed; a number outside
+            // that list can still be typed.
+            var offen = K.Stamm.Auftraege();
             if (offen.Count == 0) { Hilfen.Fehler(this, new System.InvalidOperationException("Es gibt keine offenen Kundenbestellungen.")); return; }
             var zeilen = string.Join("\n", offen.Take(15).Select(a =>
                 a.Nr + "  " + (a.KundeNr != null ? K.Stamm.Kunde(a.KundeNr)?.Anzeige : a.Name) +

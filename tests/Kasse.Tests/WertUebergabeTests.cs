@@ -96,6 +96,7 @@ public class WertUebergabeTests
         Assert.Equal(4500, k.SummeCent);
         await k.Bar(null);
         Assert.Equal(AuftragStatus.Abgeholt, kasse.Stamm.Auftrag(auftrag.Nr)!.Status);
+        Assert.Empty(kasse.Stamm.Auftraege());
     }
 
     [Fact]
