@@ -195,8 +195,13 @@ public partial class KassenFenster : Window
         _verlassen = true; // Schließen ohne Rückfrage
         // Deferred to the dispatcher so the payment handler returns first. _verlassen is already
         // true, so the Close() below passes GastroSchliessen without asking again and without
-        // starting TischVerlassen a second time.
-        Dispatcher.BeginInvoke(async () => { await _k.TischVerlassen(); Close(); });
+        // starting TischVerlassen a second time. If leaving fails, the error is shown and
+        // _verlassen is reset, so the next close tries again.
+        Dispatcher.BeginInvoke(async () =>
+        {
+            try { await _k.TischVerlassen(); Close(); }
+            catch (Exception ex) { _verlassen = false; Hilfen.Fehler(this, ex); }
+        });
     }
 
     /// <summary>Schließen am Tisch läuft über „Tisch verlassen“. true = am Tisch behandelt.</summary>
