@@ -92,13 +92,13 @@ public partial class KassenFenster : Window
                 // Der Tisch ging mit: raus damit, ihn gibt es nicht mehr.
                 SummeZusatz.Text = "Alles auf " + GE.Tischname(nach) + " umgesetzt.";
                 // Set before TischVerlassen so the closing handler can tell the table is being
-                // left on purpose.
+                // left on purpose; reset below if leaving fails, so the next close tries again.
                 _verlassen = true;
                 await _k.TischVerlassen();
                 Close();
             }
         }
-        catch (Exception ex) { Meldung("Umsetzen", ex.Message); }
+        catch (Exception ex) { _verlassen = false; Meldung("Umsetzen", ex.Message); }
     }
 
     /// <summary>Ein Hinweis als Meldungsfenster.</summary>
